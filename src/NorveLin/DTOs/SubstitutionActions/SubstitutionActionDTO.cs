@@ -1,0 +1,71 @@
+using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
+
+namespace NorveLin.DTOs.SubstitutionActions
+{
+    /// <summary>
+    /// Read model for one step of a cover arrangement, with the documents and tickets handed over
+    /// in that step.
+    /// </summary>
+    public class SubstitutionActionDTO
+    {
+        public int Id { get; set; }
+        public int UnitId { get; set; }
+        public int? UserId { get; set; }
+        public int? SubstitutionId { get; set; }
+        public int? StatusId { get; set; }
+        public bool? TransferDocuments { get; set; }
+        public bool? TransferTickets { get; set; }
+        public DateTime? SubstituteStartDate { get; set; }
+        public DateTime? SubstituteEndDate { get; set; }
+        public long? SubstituteEmployeeId { get; set; }
+        public DateTime? CreationDate { get; set; }
+
+        public List<UtilityDTO_Int> DocumentsList { get; set; }
+
+        public List<UtilityDTO_Int> TicketingList { get; set; }
+
+        /// <summary>
+        /// Both document and ticket collections must be loaded; Count is read on each without a
+        /// null check.
+        /// </summary>
+        public SubstitutionActionDTO(LeaveManagementSubstitutionAction substitutionActions)
+        {
+            this.Id = substitutionActions.Id;
+            this.UnitId = substitutionActions.UnitId;
+            this.UserId = substitutionActions.UserId;
+            this.SubstitutionId = substitutionActions.SubstitutionId;
+            this.StatusId = substitutionActions.StatusId;
+            // The employee id is widened to long, and null is kept as null.
+            this.SubstituteEmployeeId = substitutionActions.SubstituteEmployeeId == null ? null : Convert.ToInt64(substitutionActions.SubstituteEmployeeId);
+            // A null transfer flag is reported as false, so callers can treat both flags as plain
+            // yes or no.
+            this.TransferDocuments = substitutionActions.TransferDocuments == null ? false : substitutionActions.TransferDocuments;
+            this.TransferTickets = substitutionActions.TransferTickets == null ? false : substitutionActions.TransferTickets;
+            this.CreationDate = substitutionActions.CreationDate;
+            this.SubstituteStartDate = substitutionActions.SubstituteStartDate;
+            this.SubstituteEndDate = substitutionActions.SubstituteEndDate;
+
+            // The lists are always created, so an action with no documents or tickets gives empty
+            // lists rather than null.
+            this.DocumentsList = new();
+            if (substitutionActions.LeaveManagementSubstitutionActionDocuments.Count > 0)
+            {
+                foreach (LeaveManagementSubstitutionActionDocument document in substitutionActions.LeaveManagementSubstitutionActionDocuments.Where(x => x.SubstitutionActionId == substitutionActions.Id))
+                {
+                    
+                }
+            }
+
+            this.TicketingList = new();
+            if (substitutionActions.LeaveManagementSubstitutionActionTickets.Count > 0)
+            {
+                foreach (LeaveManagementSubstitutionActionTicket ticket in substitutionActions.LeaveManagementSubstitutionActionTickets.Where(x => x.SubstitutionActionId == substitutionActions.Id))
+                {
+                    
+                }
+            }
+        }
+
+        public SubstitutionActionDTO() { }
+    }
+}

@@ -1,0 +1,36 @@
+using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
+
+namespace NorveLin.DTOs.TimeOff
+{
+    /// <summary>
+    /// A calendar entry. The constructor always sets AllDay to true and leaves TimeoffActionId,
+    /// CreationDate and BusinessDaysOff at their defaults.
+    /// </summary>
+    public class TimeOffSchedulerDTO
+    {
+        public int Id { get; set; }
+        public int? TimeoffActionId { get; set; }
+        public bool AllDay { get; set; }
+        public DateTime? StartDate { get; set; }
+        public DateTime? EndDate { get; set; }
+        public DateTime? CreationDate { get; set; }
+        public int EmployeeId { get; set; }
+        public string EmployeeName { get; set; }
+        public int BusinessDaysOff { get; set; }
+        public TimeOffSchedulerDTO()
+        { }
+
+        /// <summary>
+        /// employee must not be null, because its names are read without ?.
+        /// </summary>
+        public TimeOffSchedulerDTO(LeaveManagementScheduleTimeOff timeOff, PersonsView employee)
+        {
+            Id = timeOff.Id;
+            AllDay = true;
+            StartDate = timeOff.StartDate;
+            EndDate = timeOff.EndDate;
+            EmployeeId = timeOff.EmployeeId;
+            EmployeeName = employee.FirstName + " " + employee.LastName;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Linq;
+using System.Threading.Tasks;
+using NorveLin.DTOs.Employee;
+
+namespace NorveLin.Interfaces
+{
+    public interface IEmployeeService
+    {
+        /// <summary>
+        /// Returns a query, so filtering and paging run in the database when the caller enumerates
+        /// it.
+        /// </summary>
+        IQueryable<EmployeeDTO> GetAllEmployees(int unitId, bool onlyInactive = false);
+        Task<EmployeeDTO> GetByIdAsync(int employeeId);
+        Task<int> GetUsedPaidDaysOff(int unitId, int employeeId, int year);
+    }
+}

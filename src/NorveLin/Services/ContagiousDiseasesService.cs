@@ -1,0 +1,81 @@
+using System.Collections;
+using PELVAVIOLeaveManagementDB.Models;
+using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
+using Microsoft.EntityFrameworkCore;
+using NorveLin.DTOs;
+using NorveLin.Interfaces;
+
+namespace NorveLin.Services
+{
+    public class ContagiousDiseasesService
+        : IContagiousDiseasesService
+    {
+        private IApplicationDbContext _dbContext;
+
+        public ContagiousDiseasesService(IApplicationDbContext dbContext)
+        {
+            _dbContext = dbContext;
+        }
+
+        public async Task<int> AddContagiousDisease(UtilityDTO_Int contagiousDiseaseDTO)
+        {
+            // The caller supplies the Id; when the key is store-generated the saved value is what
+            // gets returned.
+            LeaveManagementContagiousDisease contagiousDisease = new LeaveManagementContagiousDisease() { Id = contagiousDiseaseDTO.Id, Name = contagiousDiseaseDTO.Name };
+
+            _dbContext.LeaveManagementContagiousDiseases.Add(contagiousDisease);
+
+            await _dbContext.Instance.SaveChangesAsync();
+
+            return contagiousDisease.Id;
+        }
+
+        public async Task<bool> DeleteContagiousDisease(int id)
+        {
+            // SingleOrDefaultAsync throws if more than one row has this Id, and gives null when
+            // none does.
+            var result = await _dbContext.LeaveManagementContagiousDiseases.Where(x => x.Id == id).SingleOrDefaultAsync();
+            if (result != null)
+            {
+                // Marking the tracked entity Deleted removes it on save; an unknown id saves
+                // nothing and reports false.
+                _dbContext.Instance.Entry(result).State = EntityState.Deleted;
+                await _dbContext.Instance.SaveChangesAsync();
+
+                return true;
+            }
+            return false;
+        }
+
+        public async Task<UtilityDTO_Int> GetContagiousDisease(int id)
+        {
+            var result = await _dbContext.LeaveManagementContagiousDiseases.Where(x => x.Id == id).SingleOrDefaultAsync();
+
+            // When no row matches, result is null and this line throws a NullReferenceException.
+            return new UtilityDTO_Int(result.Id, result.Name);
+        }
+
+        public async Task<IEnumerable<UtilityDTO_Int>> GetContagiousDiseases()
+        {
+            List<LeaveManagementContagiousDisease> allContagiousDiseases = await _dbContext.LeaveManagementContagiousDiseases.ToListAsync();
+
+            // Projection runs in memory after the full table is loaded, so every row is read.
+            return allContagiousDiseases.Select(x => { return new UtilityDTO_Int() { Id = x.Id, Name = x.Name }; }).ToList();
+        }
+
+        public async Task<UtilityDTO_Int> UpdateContagiousDisease(UtilityDTO_Int contagiousDiseaseDTO)
+        {
+            var contagiousDisease = await _dbContext.LeaveManagementContagiousDiseases.Where(x => x.Id == contagiousDiseaseDTO.Id).SingleOrDefaultAsync();
+
+            // A missing Id leaves contagiousDisease null and this assignment throws before
+            // anything is saved.
+            contagiousDisease.Name = contagiousDiseaseDTO.Name;
+            _dbContext.Instance.Entry(contagiousDisease).State = EntityState.Modified;
+
+            await _dbContext.Instance.SaveChangesAsync();
+
+            // Returns the input DTO, not values re-read from the database.
+            return contagiousDiseaseDTO;
+        }
+    }
+}

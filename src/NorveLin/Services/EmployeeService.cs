@@ -1,0 +1,82 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using PELVAVIOAuthenticatorDB.Models.User;
+using PELVAVIOLeaveManagementDB.Models;
+using NorveLin.DTOs.Employee;
+using NorveLin.Interfaces;
+
+namespace NorveLin.Services
+{
+    public class EmployeeService : IEmployeeService
+    {
+        private IApplicationDbContext _dbContext;
+        public EmployeeService(IApplicationDbContext dbContext)
+        {
+            _dbContext = dbContext;
+           
+        }
+     
+        public async Task<int> GetUsedPaidDaysOff(int unitId, int employeeId, int year)
+        {
+            // No row for the unit, employee and year counts as zero days used; if several match,
+            // one unspecified row is used.
+            return (await _dbContext.LeaveManagementEmployeeTimeOffDays
+                .FirstOrDefaultAsync(e => e.UnitId == unitId && e.EmployeeId == employeeId && e.Year == year))?.UsedDays ?? 0;
+        }
+
+        /// <summary>
+        /// Returns an unexecuted query, so filtering and paging added by the caller run in the
+        /// database.
+        /// </summary>
+        public IQueryable<EmployeeDTO> GetAllEmployees(int unitId , bool onlyActive)
+        {
+            var _result = GetEmployeeQuerry().Where(e => e.UnitId == unitId);  
+
+           // When onlyActive is false, inactive users are included as well.
+           if(onlyActive == true)
+            {      
+                _result = _result.Where(e => e.IsActive == true ); 
+            }      
+
+            return _result;
+        }
+
+        public async Task<EmployeeDTO> GetByIdAsync(int employeeId)
+        {
+            // Throws if the join yields more than one row for this user, such as a person matched
+            // twice.
+            return await GetEmployeeQuerry().Where(e => e.Id == employeeId).SingleOrDefaultAsync();
+        }
+
+        private IQueryable<EmployeeDTO> GetEmployeeQuerry()
+        {
+            // Inner join: users without a matching person row are left out of every result.
+            var _result = _dbContext.UsersViews.Join(_dbContext.PersonsViews,
+            user => user.PersonId,
+            person => person.Id,
+            (User, Person) => new { User, Person })
+            .Select(e => new EmployeeDTO
+            {
+                Id = e.User.Id,
+                UnitId = e.User.UnitId,
+                Person = new PersonDTO()
+                {
+                    Id = e.User.Id,
+                    FirstName = e.Person.FirstName,
+                    LastName = e.Person.LastName,
+                    PersonalIdentificationNumber = e.Person.PersonalIdentificationNumber,
+                    EmailAddress = e.Person.EmailAddress,
+                    PhoneNumber = e.Person.PhoneNumber
+                },
+                EmailAddress = e.User.EmailAddress,
+                PhoneNumber = e.User.PhoneNumber,
+                IsActive = e.User.IsActive
+            });
+
+            return _result;
+        }
+    }
+}

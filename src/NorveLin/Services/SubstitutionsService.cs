@@ -1,0 +1,408 @@
+using DevExpress.XtraReports.Parameters;
+
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+
+using System;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Linq;
+using System.Net.Http.Headers;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+
+using PELVAVIOAuthenticatorDB.Models.BusinessUnit;
+using PELVAVIOAuthenticatorDB.Models.User;
+
+using PELVAVIOAuthService.Helpers;
+using PELVAVIOAuthService.Interfaces.Approver;
+using PELVAVIOAuthService.Interfaces.Jobtitle;
+using PELVAVIOAuthService.Interfaces.UnitUserJobTitle;
+using PELVAVIOAuthService.Results;
+
+
+using PELVAVIODocumentManagementSystem_Backend_Service.BindingObjects;
+
+using PELVAVIOLeaveManagementDB.BindingObjects;
+using PELVAVIOLeaveManagementDB.Models;
+using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
+using NorveLin.DTOs;
+using NorveLin.DTOs.Documents;
+using NorveLin.DTOs.LeaveTypes;
+using NorveLin.DTOs.SubstitutionActions;
+using NorveLin.DTOs.Substitutions;
+using NorveLin.DTOs.TimeOffDaysAdded;
+using NorveLin.DTOs.UnitContracts;
+using NorveLin.Errors;
+using NorveLin.External.Services;
+using NorveLin.Helpers;
+using NorveLin.Interfaces;
+using NorveLin.Interfaces.Document;
+using NorveLin.Interfaces.LeaveType;
+using NorveLin.Interfaces.Person;
+using NorveLin.Interfaces.TimeOff;
+using NorveLin.Interfaces.TimeOffAction;
+using NorveLin.Interfaces.UnitContract;
+using NorveLin.Searching;
+
+
+namespace NorveLin.Services
+{
+    public class SubstitutionsService : ISubstitutionsService
+    {
+        #region Init
+
+        #region variables
+
+        private readonly IApplicationDbContext _context;
+        private readonly PELVAVIOAuthService.Interfaces.User.IUserService _authUserService;
+        private readonly ITicketingApi _ticketingApi;
+
+        #endregion
+
+        #region MyRegion
+        public SubstitutionsService(IApplicationDbContext dbContext,
+         PELVAVIOAuthService.Interfaces.User.IUserService authUserService,
+         ITicketingApi ticketingApi)
+        {
+            _context = dbContext;
+            _authUserService = authUserService;
+            _ticketingApi = ticketingApi;
+        }
+        #endregion
+
+        #endregion
+
+        public async Task<int> AddSubstitution(SubstitutionUpsertDTO substitutionDTO, int unitId, int userId)
+        {
+            LeaveManagementSubstitution substitution = new()
+            {
+                TimeOffId = substitutionDTO.TimeOffId,
+                UnitId = unitId,
+                StartDate = substitutionDTO.TimeOffStartDate,
+                EndDate = substitutionDTO.TimeOffEndDate,
+                SubstitutedEmployeeId = substitutionDTO.SubstitutedEmployeeId
+            };
+            _context.LeaveManagementSubstitutions.Add(substitution);
+            await _context.Instance.SaveChangesAsync();
+
+
+            LeaveManagementSubstitutionAction substitutionAction = new()
+            {
+                UnitId = unitId,
+                UserId = userId,
+                SubstitutionId = substitution.Id,
+                SubstituteStartDate = substitutionDTO.StartDate,
+                SubstituteEndDate = substitutionDTO.EndDate,
+                CreationDate = DateTime.UtcNow,
+                TransferDocuments = substitutionDTO.TransferDocuments,
+                TransferTickets = substitutionDTO.TransferTickets,
+                StatusId = 2,
+                SubstituteEmployeeId = substitutionDTO.SubstituteEmployeeId
+            };
+            _context.LeaveManagementSubstitutionActions.Add(substitutionAction);
+            await _context.Instance.SaveChangesAsync();
+
+
+            if (substitutionDTO.TransferTickets is true)
+            {
+                var getTicketIds = await _ticketingApi.GetDueTicketsForAgentInRange(substitutionDTO.SubstitutedEmployeeId,
+                                                                        substitutionDTO.TimeOffStartDate,
+                                                                        substitutionDTO.TimeOffEndDate);
+                var substitutedEmployeeTicketIds = getTicketIds.Content;
+
+
+                List<LeaveManagementSubstitutionActionTicket> leaveManagementSubstitutionActionTickets = substitutedEmployeeTicketIds
+                    .Select(s => new LeaveManagementSubstitutionActionTicket
+                    {
+                        TicketId = s,
+                        SubstitutionActionId = substitutionAction.Id
+                    })
+                    .ToList();
+                _context.LeaveManagementSubstitutionActionTickets.AddRange(leaveManagementSubstitutionActionTickets);
+                await _context.Instance.SaveChangesAsync();
+
+
+                await _ticketingApi.ReplaceAgentInTickets(substitutionDTO.SubstitutedEmployeeId,
+                                                            substitutionDTO.SubstituteEmployeeId,
+                                                            substitutedEmployeeTicketIds);
+
+            }
+
+            return substitution.Id;
+        }
+        public async Task<bool> UpdateSubstitution(SubstitutionUpsertDTO substitutionDTO, int unitId, int userId)
+        {
+            var substitution = await _context.LeaveManagementSubstitutions
+                .Include(x => x.TimeOff)
+                .ThenInclude(x => x.LeaveManagementTimeOffActions)
+                .Include(x => x.LeaveManagementSubstitutionActions)
+                .ThenInclude(x => x.LeaveManagementSubstitutionActionDocuments)
+                .Include(x => x.LeaveManagementSubstitutionActions)
+                .ThenInclude(x => x.LeaveManagementSubstitutionActionTickets)
+                .FirstOrDefaultAsync(x => x.Id == substitutionDTO.Id && x.UnitId == unitId);
+
+            substitution.StartDate = substitutionDTO.StartDate;
+            substitution.EndDate = substitutionDTO.EndDate;
+
+            var lastSubstitutionAction = substitution.LeaveManagementSubstitutionActions.OrderByDescending(x => x.CreationDate).First();
+
+            LeaveManagementSubstitutionAction substitutionAction = new()
+            {
+                UnitId = unitId,
+                UserId = userId,
+                SubstitutionId = substitution.Id,
+                SubstituteStartDate = substitutionDTO.StartDate,
+                SubstituteEndDate = substitutionDTO.EndDate,
+                CreationDate = DateTime.UtcNow,
+                TransferDocuments = substitutionDTO.TransferDocuments,
+                TransferTickets = substitutionDTO.TransferTickets,
+                StatusId = 2,
+                SubstituteEmployeeId = substitutionDTO.SubstituteEmployeeId
+            };
+            _context.LeaveManagementSubstitutionActions.Add(substitutionAction);
+
+            if (substitutionDTO.TransferTickets is true)
+            {
+                List<int> substitutedEmployeeTicketIds = lastSubstitutionAction.LeaveManagementSubstitutionActionTickets
+                    .Select(a => a.TicketId)
+                    .ToList();
+                await _ticketingApi.ReplaceAgentInTickets(lastSubstitutionAction.SubstituteEmployeeId.Value,
+                    substitutionDTO.SubstituteEmployeeId, substitutedEmployeeTicketIds);
+
+            }
+
+            await _context.Instance.SaveChangesAsync();
+
+            return true;
+        }
+
+        public async Task<Result> DeleteSubstitution(int id)
+        {
+            var substitution = await _context.LeaveManagementSubstitutions
+                .Include(x => x.LeaveManagementSubstitutionActions)
+                .ThenInclude(x => x.LeaveManagementSubstitutionActionDocuments)
+                .Include(x => x.LeaveManagementSubstitutionActions)
+                .ThenInclude(x => x.LeaveManagementSubstitutionActionTickets)
+                .SingleOrDefaultAsync(x => x.Id == id);
+
+            if (substitution == null)
+            {
+                return SubstitutionErrors.NotFound();
+            }
+
+            if (substitution.StartDate <= DateTime.UtcNow)
+            {
+                return SubstitutionErrors.CannotDelete();
+            }
+
+            foreach (var add in substitution.LeaveManagementSubstitutionActions)
+            {
+                if (add.SubstituteStartDate >= DateTime.UtcNow)
+                {
+                    _context.LeaveManagementSubstitutionActionDocuments.RemoveRange(add.LeaveManagementSubstitutionActionDocuments);
+                    _context.LeaveManagementSubstitutionActionTickets.RemoveRange(add.LeaveManagementSubstitutionActionTickets);
+
+                    await _context.Instance.SaveChangesAsync();
+                }
+            }
+
+            _context.LeaveManagementSubstitutionActions.RemoveRange(substitution.LeaveManagementSubstitutionActions);
+
+            await _context.Instance.SaveChangesAsync();
+
+            _context.LeaveManagementSubstitutions.Remove(substitution);
+
+            await _context.Instance.SaveChangesAsync();
+
+            return Result.Success();
+        }
+
+        public async Task<SubstitutionDTO> GetDetails(int id, int unitId)
+        {
+            var obj = await _context.LeaveManagementSubstitutions
+                .Include(x => x.TimeOff)
+                .ThenInclude(x => x.LeaveManagementTimeOffActions)
+                .ThenInclude(x => x.Type)
+                .Include(x => x.TimeOff)
+                .ThenInclude(x => x.LeaveManagementTimeOffActions)
+                .ThenInclude(x => x.Status)
+                .Include(x => x.TimeOff)
+                .Include(x => x.LeaveManagementSubstitutionActions)
+                .ThenInclude(x => x.Status)
+                .FirstOrDefaultAsync(x => x.Id == id && x.UnitId == unitId);
+
+            return obj is not null ? new SubstitutionDTO(obj) : null;
+        }
+
+        public async Task<IEnumerable<UtilityDTO_Int>> GetEmployeesWithActiveContractsByTimeOff(int unitId)
+        {
+            var timeOffs = await _context.LeaveManagementTimeOffs
+                .Include(x => x.LeaveManagementTimeOffActions)
+                .Where(x => x.UnitId == unitId)
+                .ToListAsync();
+
+
+            var userIds = timeOffs.Select(t => t.EmployeeId).Distinct().ToList();
+
+            var employees = await _context.UsersViews
+               .Join(_context.PersonsViews, user => user.PersonId, person => person.Id, (user, person) => new { user, person })
+               .Where(x => userIds.Contains(x.user.Id))
+               .Select(x => new { x.user.Id, Person = x.person })
+               .ToDictionaryAsync(x => x.Id, x => x.Person);
+
+            var result = new List<UtilityDTO_Int>();
+            foreach (var timeOff in timeOffs)
+            {
+                var action = timeOff.LeaveManagementTimeOffActions.OrderByDescending(x => x.CreationDate).FirstOrDefault();
+                if (action.StatusId == 2 &&
+                    action.EndDate >= DateTime.UtcNow)
+                {
+                    var person = employees[timeOff.EmployeeId];
+                    var item = new UtilityDTO_Int
+                    {
+                        Id = timeOff.EmployeeId,
+                        Name = $"{person.FirstName} {person.LastName}"
+                    };
+                    result.Add(item);
+                }
+            }
+
+            return result;
+        }
+        public async Task<List<UtilityDTO_Int>> GetStatusList()
+        {
+            var obj = await _context.LeaveManagementSubstitutionStatuses.ToListAsync();
+
+            List<UtilityDTO_Int> result = new List<UtilityDTO_Int>();
+            foreach (var item in obj)
+            {
+                UtilityDTO_Int toAdd = new UtilityDTO_Int
+                {
+                    Id = item.Id,
+                    Name = item.Name,
+                };
+                result.Add(toAdd);
+            }
+
+            return result;
+        }
+
+        public async Task<SubstitutionDTO> GetSubstitutionByEmployee(int timeoffId, int unitId)
+        {
+            var obj = await _context.LeaveManagementSubstitutions
+                .Include(x => x.TimeOff)
+                .ThenInclude(x => x.LeaveManagementTimeOffActions)
+                .Include(x => x.LeaveManagementSubstitutionActions)
+                .ThenInclude(x => x.Status)
+                .FirstOrDefaultAsync(x => x.TimeOffId == timeoffId);
+
+            if (obj != null)
+            {
+                return new SubstitutionDTO(obj);
+            }
+
+            var timeOff = await _context.LeaveManagementTimeOffs
+                .Include(x => x.LeaveManagementTimeOffActions)
+                .FirstOrDefaultAsync(x => x.Id == timeoffId);
+
+            return new SubstitutionDTO
+            {
+                Id = 0,
+                TimeOffId = timeoffId,
+                TimeOffStartDate = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.StartDate,
+                TimeOffEndDate = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.EndDate,
+                SubstitutedEmployeeId = timeOff.EmployeeId,
+                UnitId = unitId,
+                SubstitutionActions = new List<SubstitutionActionDTO>()
+            };
+        }
+
+        public async Task<IEnumerable<SubstitutionDTO>> GetSubstitutions(int unitId)
+        {
+            var obj = await _context.LeaveManagementSubstitutions
+                                               .Include(x => x.TimeOff)
+                                               .ThenInclude(x => x.LeaveManagementTimeOffActions)
+                                               .ThenInclude(x => x.Type)
+                                               .Include(x => x.TimeOff)
+                                               .ThenInclude(x => x.LeaveManagementTimeOffActions)
+                                               .ThenInclude(x => x.Status)
+                                               .Include(x => x.TimeOff)
+                                               .Include(x => x.LeaveManagementSubstitutionActions)
+                                               .ThenInclude(x => x.Status)
+                                               .Where(x => x.UnitId == unitId)
+                                               .ToListAsync();
+            var result = obj.Select(x => new SubstitutionDTO(x)).ToList();
+            return result;
+        }
+
+        public async Task ReturnSubstitutionActions()
+        {
+
+        }
+
+
+        public async Task<int> VerifyUser(int timeOffId, int unitId)
+        {
+            var timeOff = await _context.LeaveManagementTimeOffs
+                .Include(x => x.LeaveManagementTimeOffActions)
+                .FirstOrDefaultAsync(x => x.Id == timeOffId);
+
+            User substitutedUser = await _authUserService.GetUserById(timeOff.EmployeeId, new UserDTO());
+
+            if (substitutedUser != null)
+            {
+                if (timeOff.LeaveManagementTimeOffActions.OrderByDescending(x => x.CreationDate).FirstOrDefault().StatusId == 2)
+                {
+                    return timeOffId;
+                }
+            }
+
+            return 0;
+        }
+
+        public async Task<int> DashboardGetNumberOfRedirectedTickets(DateTime startDate, DateTime endDate, int unitId)
+        {
+            var allRedirectedTickets = await _context.LeaveManagementSubstitutionActionTickets
+                .Include(e => e.SubstitutionAction)
+                .Where(e => e.SubstitutionAction != null &&
+                    e.SubstitutionAction.UnitId == unitId &&
+                    e.SubstitutionAction.SubstituteStartDate != null &&
+                    e.SubstitutionAction.SubstituteStartDate >= startDate &&
+                    e.SubstitutionAction.SubstituteEndDate != null &&
+                    e.SubstitutionAction.SubstituteEndDate <= endDate)
+                .CountAsync();
+
+            return allRedirectedTickets;
+        }
+
+        public async Task<int> DashboardGetNumberOfRedirectedDocuments(DateTime startDate, DateTime endDate, int unitId)
+        {
+            var allRedirectedDocuments = await _context.LeaveManagementSubstitutionActionDocuments
+                .Include(e => e.SubstitutionAction)
+                .Where(e => e.SubstitutionAction != null &&
+                    e.SubstitutionAction.UnitId == unitId &&
+                    e.SubstitutionAction.SubstituteStartDate != null &&
+                    e.SubstitutionAction.SubstituteStartDate >= startDate &&
+                    e.SubstitutionAction.SubstituteEndDate != null &&
+                    e.SubstitutionAction.SubstituteEndDate <= endDate)
+                .CountAsync();
+
+            return allRedirectedDocuments;
+        }
+
+        public async Task<int> DashboardGetNumberOfSubstitutedEmployees(DateTime startDate, DateTime endDate, int unitId)
+        {
+            var numberOfSubstitutes = await _context.LeaveManagementSubstitutions
+                .Where(e => e.UnitId == unitId &&
+                    e.StartDate != null &&
+                    e.StartDate >= startDate &&
+                    e.EndDate != null &&
+                    e.EndDate <= endDate)
+                .CountAsync();
+
+            return numberOfSubstitutes;
+        }
+    }
+}

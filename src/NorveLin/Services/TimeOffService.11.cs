@@ -1,0 +1,62 @@
+using Microsoft.EntityFrameworkCore;
+using System.Linq.Expressions;
+using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
+using NorveLin.Common;
+using NorveLin.DTOs.TimeOff;
+using NorveLin.Interfaces;
+
+namespace NorveLin.Services
+{
+    public partial class TimeOffService : ITimeOffService
+    {
+        /// <summary>
+        /// Gets a list of deadlines based on the unit ID
+        /// </summary>
+        public async Task<IEnumerable<TimeOffDTO>> GetTimeOffByUnitIdAsync(int unitId)
+        {
+            // Query deadlines by unit ID
+            List<LeaveManagementTimeOff> deadlines = await la.LeaveManagementTimeOffs
+                                                            .Include(e => e.LeaveManagementTimeOffActions)
+                                                            .ThenInclude(e => e.Type)
+                                                            .Include(e => e.LeaveManagementTimeOffActions)
+                                                            .ThenInclude(e => e.Status)
+                                                            .Where(e => e.UnitId == unitId)
+                                                            .ToListAsync();
+
+            // Gets a list of distinct "UserIds" from deadlines
+            List<int> userIds = deadlines.Select(t => t.EmployeeId).Concat(deadlines.Select(t => t.UserId)).Distinct().ToList();
+
+            // User names and complete names
+            Dictionary<int, PersonsView> userData = await la.UsersViews
+                .Join(la.PersonsViews, user => user.PersonId, person => person.Id, (user, person) => new { user, person })
+                .Where(d => userIds.Contains(d.user.Id))
+                .Select(x => new { x.user.Id, Person = x.person })
+                .ToDictionaryAsync(x => x.Id, x => x.Person);
+
+            // Map the query to the DTO using LINQ
+            return deadlines.Select(t => new TimeOffDTO(t, userData.GetValueOrDefault(t.EmployeeId), userData.GetValueOrDefault(t.UserId)));
+        }
+
+        /// <summary>
+        /// Gets a list of time off for the schedule based on the unit ID
+        /// </summary>
+        public async Task<IEnumerable<TimeOffSchedulerDTO>> GetTimeOffSchedulerByUnitIdAsync(int unitId)
+        {
+            // Query of unit deadlines mapped to the schedule DTO
+            List<TimeOffSchedulerDTO> deadlines = await la.LeaveManagementTimeOffs
+                .Include(e => e.LeaveManagementTimeOffActions)
+                    .ThenInclude(e => e.Type)
+                .Include(e => e.LeaveManagementTimeOffActions)
+                    .ThenInclude(e => e.Status)
+                .Where(e => e.UnitId == unitId)
+                .Select(t => new TimeOffSchedulerDTO(t))
+                .ToListAsync();
+
+            // The list is already materialized, so callers can enumerate it more than once without
+            // running the query again. A unit with no time-off records yields an empty list, not
+            // null. Unlike the unit listing above, no employee or requester person details are
+            // attached here.
+            return deadlines;
+        }
+    }
+}

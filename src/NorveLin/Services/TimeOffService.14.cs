@@ -1,0 +1,8 @@
+using NorveLin.Interfaces;
+
+namespace NorveLin.Services
+{
+    public partial class TimeOffService : ITimeOffService
+    {
+    }
+}

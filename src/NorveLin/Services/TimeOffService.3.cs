@@ -1,0 +1,317 @@
+#nullable disable
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using PELVAVIOAuthService.Models.ContextGeneral;
+using PELVAVIODocumentManagementSystem_Backend_Service.Services.DataAccess;
+using PELVAVIODocumentManagementSystem_Backend_Service.Services.Interfaces;
+using PELVAVIOLeaveManagementDB.Models;
+using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
+using NorveLin.DTOs;
+using NorveLin.DTOs.DocumentManagement;
+using NorveLin.DTOs.EmployeeTimeOffDays;
+using NorveLin.DTOs.TimeOff;
+using NorveLin.DTOs.TimeOffFromData;
+using NorveLin.Interfaces;
+
+namespace NorveLin.Services;
+
+public partial class TimeOffService : ITimeOffService
+{
+    public async Task<IEnumerable<UtilityDTO_Int>> GetTimeOffSimplyeListByEmployee(int employeeId) 
+    {
+        
+        var timeOffs = await la.LeaveManagementTimeOffs
+                                            .Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.Type)
+                                            .Where(x=>x.EmployeeId == employeeId)
+                                            .ToListAsync();
+        var timeoffs = new List<UtilityDTO_Int>();
+        foreach (var timeOff in timeOffs) 
+        {
+            var lastAction = timeOff.LeaveManagementTimeOffActions.OrderByDescending(x => x.CreationDate).FirstOrDefault();
+            if (lastAction.StatusId == 2)
+            {
+                timeoffs.Add(new()
+                {
+                    Id = timeOff.Id,
+                    Name = lastAction.Type.Code + ": " + lastAction.StartDate.Value.ToShortDateString() + " - " + lastAction.EndDate.Value.ToShortDateString()
+                }    );
+            }
+
+        }
+        return timeoffs;
+    }
+
+    public async Task<List<TimeOffStatusDTO>> GetTimeOffStatuses(int languageId) 
+    {
+        var timeOffStatuses = await la.LeaveManagementTimeOffStatuses.Include(t => t.LeaveManagementTimeOffStatusTranslations).ToListAsync();
+
+        List<TimeOffStatusDTO> result = new();
+        foreach (var timeOffStatus in timeOffStatuses) 
+        {
+            TimeOffStatusDTO timeOffStatusDTO = new()
+            {
+                Id = timeOffStatus.Id,                
+            };
+
+            var translation = timeOffStatus.LeaveManagementTimeOffStatusTranslations.FirstOrDefault(t => t.LanguageId == languageId);
+            if (translation != null)
+            {
+                timeOffStatusDTO.Name = translation.Name;
+            }
+            else
+            {
+                timeOffStatusDTO.Name = timeOffStatus.Name;
+            }
+
+            if (timeOffStatus.Name == "În așteptare")
+            {
+                timeOffStatusDTO.Default = true;
+            }
+
+            result.Add(timeOffStatusDTO);
+        }
+        //Return a list
+        return result;
+    }
+
+    public async Task<List<TimeOffTypeDTO>> GetTimeOffTypes(int languageId) 
+    {
+        //Get the type
+        var timeOffTypes = await la.LeaveManagementLeaveTypes.Include(t => t.LeaveManagementLeaveTypeTranslations).ToListAsync();
+        
+        List<TimeOffTypeDTO> result = new();
+        foreach (var timeOffType in timeOffTypes) 
+        {
+            TimeOffTypeDTO timeOffTypeDTO = new()
+            {
+                Id = timeOffType.Id,
+            };
+
+            var translation = timeOffType.LeaveManagementLeaveTypeTranslations.FirstOrDefault(t => t.LanguageId == languageId);
+            if (translation != null)
+            {
+                timeOffTypeDTO.Name = translation.Name;
+                timeOffTypeDTO.Abbreviation = translation.Abbreviation;
+            }
+            else
+            {
+                timeOffTypeDTO.Name = timeOffType.Name;
+                timeOffTypeDTO.Abbreviation = timeOffType.Code;
+            }
+
+            if (timeOffType.Code == "I")
+            {
+                timeOffTypeDTO.TimeInterval = true;
+            }
+
+            if (timeOffType.Code.Trim() == "CO")
+            {
+                timeOffTypeDTO.Default = true;
+            }
+
+            result.Add(timeOffTypeDTO);
+        }
+        //Return a list
+        return result;
+    }
+
+    public async Task<List<UtilityDTO_Int>> GetTypesList()
+    {
+        var types = await la.LeaveManagementLeaveTypes.ToListAsync();
+        var typesDTO = new List<UtilityDTO_Int>();
+        foreach (var type in types)
+        {
+            UtilityDTO_Int typeDTO = new UtilityDTO_Int();
+            typeDTO.Id = type.Id;
+            typeDTO.Name = type.Name;
+            typesDTO.Add(typeDTO);
+        }
+        return typesDTO;
+    }
+
+    public async Task<int> GetVacationDaysLeft(int unitId, int employeeId, int year) 
+    {
+        int vacationDays = 21;
+        
+        var timeOffDays = await la.LeaveManagementEmployeeTimeOffDays
+            .FirstOrDefaultAsync(e => e.UnitId == unitId && e.EmployeeId == employeeId && e.Year == year);
+
+        if (timeOffDays != null)
+        {
+            vacationDays = (timeOffDays.DaysFromPreviousYear ?? 0) + timeOffDays.Days - (timeOffDays.UsedDays ?? 0);
+        }
+        return vacationDays;
+    }
+
+
+    public async Task<int> GetVacationDaysUsed(int unitId, int employeeId, int year) 
+    {
+        int vacationDaysUsed = (await la.LeaveManagementEmployeeTimeOffDays
+            .FirstOrDefaultAsync(e => e.UnitId == unitId && e.EmployeeId == employeeId && e.Year == year))?.UsedDays ?? 0;
+
+        return vacationDaysUsed;
+    }
+
+    public async Task Update(TimeOffFromDataDTO timeOffFromData, int unitId, int userId)
+    {
+        var timeOff = await la.LeaveManagementTimeOffs
+            .Include(t => t.LeaveManagementTimeOffActions)
+            .FirstOrDefaultAsync(t => t.Id == timeOffFromData.Id && t.UnitId == unitId);
+
+        if (timeOff == null) 
+        {
+            return;
+        }
+
+        LeaveManagementTimeOffAction action = new LeaveManagementTimeOffAction
+        {
+            CreationDate = DateTimeOffset.Now.DateTime,
+            UnitId = unitId,
+            UserId = userId,
+            StatusId = timeOffFromData.StatusId,
+            TypeId = timeOffFromData.TypeId,
+            StartDate = timeOffFromData.StartDate,
+            EndDate = timeOffFromData.EndDate,
+            BusinessDaysOff = timeOffFromData.BusinessDaysOff,
+            StartHour = TimeOnly.Parse(timeOffFromData.StartHour),
+            EndHour = TimeOnly.Parse(timeOffFromData.EndHour),
+            BusinessHoursOff = timeOffFromData.BusinessHoursOff,
+            Order = (timeOff.LeaveManagementTimeOffActions.Where(ta => ta.Order != null).Max(ta => ta.Order) ?? 0) + 1,
+            Observation = timeOffFromData.Observation,
+        };
+        timeOff.LeaveManagementTimeOffActions.Add(action);
+        await la.Instance.SaveChangesAsync();
+        await UpdateDocument(timeOff.Id, unitId);
+
+    }
+
+    public async Task<int> UpdateEmployeesTimeOffDays(EmployeeTimeOffDaysDTO timeOffDaysConfigDTO)
+    {
+        var timeOffDays = await la.LeaveManagementEmployeeTimeOffDays
+                                         .Where(x => x.Id == timeOffDaysConfigDTO.Id)
+                                         .FirstOrDefaultAsync();
+
+        timeOffDays.Days = timeOffDaysConfigDTO.Days;
+        timeOffDays.DaysFromPreviousYear = timeOffDaysConfigDTO.DaysFromPreviousYear;
+        timeOffDays.UsedDays = timeOffDaysConfigDTO.UsedDays;
+
+        await la.Instance.SaveChangesAsync();
+
+        return timeOffDaysConfigDTO.Id;
+    }
+
+    public async Task<int> UpdateEmployeesTimeOffDaysFromPreviousYear(int unitId, int previousYear)
+    {
+        return 1;
+    }
+
+    public async Task<int> UpdateOrCreateEmployeesTimeOffDays(EmployeeTimeOffDaysFromDataDTO employeeTimeOffDaysFromData, int unitId)
+    {
+        var employeesTimeOffDays = await la.LeaveManagementEmployeeTimeOffDays
+                                            .Where(d => d.Id == employeeTimeOffDaysFromData.Id && d.UnitId == unitId)
+                                            .FirstOrDefaultAsync();
+
+        if (employeesTimeOffDays == null) 
+        {
+            employeesTimeOffDays = new() 
+            { 
+                UnitId = unitId,
+                DaysFromPreviousYear = employeeTimeOffDaysFromData.DaysFromPreviousYear,
+                Days = employeeTimeOffDaysFromData.Days,
+                UsedDays = employeeTimeOffDaysFromData.UsedDays,
+                Year = employeeTimeOffDaysFromData.Year,
+                Observation = employeeTimeOffDaysFromData.Observation,
+                EmployeeId = employeeTimeOffDaysFromData.EmployeeId,
+                EmployeeTimeOffTypeId = SetEmployeeTimeOffType(unitId)
+            };
+        }
+        else 
+        {
+            employeesTimeOffDays.Days = employeeTimeOffDaysFromData.Days;
+            employeesTimeOffDays.DaysFromPreviousYear = employeeTimeOffDaysFromData.DaysFromPreviousYear;
+            employeesTimeOffDays.UsedDays = employeeTimeOffDaysFromData.UsedDays;
+            employeesTimeOffDays.Observation = employeeTimeOffDaysFromData.Observation;
+            employeesTimeOffDays.EmployeeTimeOffTypeId = SetEmployeeTimeOffType(unitId);
+        }
+        await la.Instance.SaveChangesAsync();
+
+        return (employeesTimeOffDays?.Id) ?? 0 ;
+    }
+
+    public async Task<int?> UpdateOrCreateEmployeeTimeOffDays(EmployeeTimeOffDaysFromDataDTO employeeTimeOffDaysFromData, int unitId)
+    {
+        var employeeTimeOffDays = await la.LeaveManagementEmployeeTimeOffDays
+                                            .FirstOrDefaultAsync(d => d.EmployeeId == employeeTimeOffDaysFromData.EmployeeId && d.UnitId == unitId && d.Year == employeeTimeOffDaysFromData.Year);
+
+        if (employeeTimeOffDays == null)
+        {
+            employeeTimeOffDays = new()
+            {
+                UnitId = unitId,
+                Days = employeeTimeOffDaysFromData.Days,
+                DaysFromPreviousYear = employeeTimeOffDaysFromData.DaysFromPreviousYear,
+                UsedDays = employeeTimeOffDaysFromData.UsedDays,
+                Year = employeeTimeOffDaysFromData.Year,
+                EmployeeId = employeeTimeOffDaysFromData.EmployeeId
+            };
+        }
+        else
+        {
+            employeeTimeOffDays.Days = employeeTimeOffDaysFromData.Days;
+            employeeTimeOffDays.DaysFromPreviousYear = employeeTimeOffDaysFromData.DaysFromPreviousYear;
+            employeeTimeOffDays.UsedDays = employeeTimeOffDaysFromData.UsedDays;
+        }
+        await la.Instance.SaveChangesAsync();
+
+        return employeeTimeOffDays?.Id;
+    }
+
+
+    public async Task<TimeOffSchedulerDTO> UpdateScheduler(TimeOffSchedulerDTO schedulerDTO, int unitId, int userId)
+    {
+        var timeOff = await la.LeaveManagementScheduleTimeOffs.FirstOrDefaultAsync(t => t.Id == schedulerDTO.Id && t.UnitId == unitId);
+        int numberOfDaysOff = await GetNumberOfBusinessDaysOff(schedulerDTO.StartDate ?? DateTime.UtcNow.AddDays(1), schedulerDTO.EndDate ?? DateTime.UtcNow.AddDays(1), unitId);
+
+        if (timeOff != null)
+        {
+            timeOff.EmployeeId = schedulerDTO.EmployeeId;
+            timeOff.CreationDate = DateTime.UtcNow;
+            timeOff.DaysOff = numberOfDaysOff; 
+            timeOff.StartDate = schedulerDTO.StartDate;
+            timeOff.EndDate = schedulerDTO.EndDate;
+            timeOff.UserId = userId;
+            la.LeaveManagementScheduleTimeOffs.Add(timeOff);
+            await la.Instance.SaveChangesAsync();
+        }
+        schedulerDTO.CreationDate = timeOff?.CreationDate;
+        return new()
+        {
+            EmployeeId = schedulerDTO.EmployeeId,
+            StartDate = schedulerDTO.StartDate,
+            EndDate = schedulerDTO.EndDate
+        };
+    }
+
+    public async Task<SpecialLeavesDTO> UpdateSpecialLeave(int workContractId, SpecialLeavesDTO specialLeavesDTO)
+    {
+        return null;
+    }
+
+    private async Task UpdateDocument(int timeOffId, int unitId)
+    {
+    }
+
+
+    public async Task<int> DashboardGetCurrentNumberOfEmployeesWithTimeOff(DateTime startDate, DateTime endDate, int unitId)
+    {
+        var numberOfEmployeesWithTimeOffs = 0;
+
+        numberOfEmployeesWithTimeOffs = await la.LeaveManagementTimeOffActions
+                                                .Where(e => e.UnitId == unitId && e.StartDate != null && e.StartDate >= startDate && e.EndDate != null && e.EndDate <= endDate)
+                                                .CountAsync();
+
+        return numberOfEmployeesWithTimeOffs;
+    }
+
+
+}

@@ -1,0 +1,106 @@
+using Microsoft.EntityFrameworkCore;
+using System.Collections.Generic;
+using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
+using NorveLin.DTOs;
+using NorveLin.DTOs.TimeOff;
+using NorveLin.DTOs.TimeOff.TimeOffActions;
+using NorveLin.Interfaces;
+
+namespace NorveLin.Services
+{
+    public partial class TimeOffService : ITimeOffService
+    {
+        /// <summary>
+        /// Returns the recorded actions on one time-off, limited to the given unit. An unknown id
+        /// or unit gives an empty list, not null.
+        /// </summary>
+        public async Task<List<TimeOffActionDTO>> GetTimeOffActionsForTimeOffAsync(int id, int unitId)
+        {
+            // The joins are inner joins, so an action whose user has no UsersViews row, or whose
+            // user has no PersonsViews row, is left out of the result.
+            var res = await _context.LeaveManagementTimeOffActions
+                .Include(e => e.TimeOff)
+                .Include(e => e.Type).ThenInclude(e => e.LeaveManagementLeaveTypeTranslations)
+                .Include(e => e.Status).ThenInclude(e => e.LeaveManagementTimeOffStatusTranslations)
+                .Where(t => t.TimeOffId == id && t.UnitId == unitId)
+                .Join(
+                    _context.UsersViews,
+                    timeOffAction => timeOffAction.UserId,
+                    user => user.Id,
+                    (timeOffAction, user) => new { timeOffAction, user }
+                )
+                .Join(
+                    _context.PersonsViews,
+                    x => x.user.PersonId,
+                    person => person.Id,
+                    (x, person) => new TimeOffActionJoin
+                    {
+                        TimeOffAction = x.timeOffAction,
+                        Person = person
+                    }
+                )
+                .Select(TimeOffActionMapper.ToDtoProjection())
+                .ToListAsync();
+
+            return res;
+        }
+        /// <summary>
+        /// Builds one entry per action whose time-off has no substitution row. The unitId argument
+        /// is copied onto each entry.
+        /// </summary>
+        public async Task<List<SimpleApprovedTimeOffsDTO>> GetSubtitutedApprovedTimeOffsForUserAsync(int unitId)
+        {
+            // The same projection as the single-time-off query, but with no time-off or unit
+            // condition. Every action that survives the joins is loaded.
+            var resActions = await _context.LeaveManagementTimeOffActions
+                            .Include(e => e.TimeOff)
+                            .Include(e => e.Type).ThenInclude(e => e.LeaveManagementLeaveTypeTranslations)
+                            .Include(e => e.Status).ThenInclude(e => e.LeaveManagementTimeOffStatusTranslations)
+                            .Join(
+                                _context.UsersViews,
+                                timeOffAction => timeOffAction.UserId,
+                                user => user.Id,
+                                (timeOffAction, user) => new { timeOffAction, user }
+                            )
+                            .Join(
+                                _context.PersonsViews,
+                                x => x.user.PersonId,
+                                person => person.Id,
+                                (x, person) => new TimeOffActionJoin
+                                {
+                                    TimeOffAction = x.timeOffAction,
+                                    Person = person
+                                }
+                            )
+                            .Select(TimeOffActionMapper.ToDtoProjection())
+                            .ToListAsync();
+
+            var res = new List<SimpleApprovedTimeOffsDTO>();
+            foreach (var elem in resActions)
+            {
+                // This runs one synchronous query per action, inside the async method.
+                var subsTimeOff = _context.LeaveManagementSubstitutions.FirstOrDefault(x => x.TimeOffId == elem.TimeOffId);
+                // Any substitution row for the time-off excludes it, whatever that row holds.
+                if (subsTimeOff is not null) continue;
+
+                // The user named on the action is reported as the absent employee. The dates come
+                // from the projected action.
+                var toAdd = new SimpleApprovedTimeOffsDTO()
+                {
+                    Id = elem.TimeOffId,
+                    UnitId = unitId,
+                    SubstitutedUser = new UtilityDTO_Int
+                    {
+                        Id = elem.User.Id,
+                        Name = elem.User.Name
+                    },
+                    startDate = elem.StartDate,
+                    endDate = elem.EndDate,
+                };
+                res.Add(toAdd);
+            }
+
+            return res;
+        }
+    }
+}
