@@ -1,5 +1,4 @@
 using PELVAVIOAuthenticatorDB.Models.ContextGeneral;
-using PELVAVIOAuthService.Models.DTO;
 
 namespace NorveLin.DTOs;
 

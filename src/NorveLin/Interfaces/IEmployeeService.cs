@@ -13,5 +13,6 @@ namespace NorveLin.Interfaces
         IQueryable<EmployeeDTO> GetAllEmployees(int unitId, bool onlyInactive = false);
         Task<EmployeeDTO> GetByIdAsync(int employeeId);
         Task<int> GetUsedPaidDaysOff(int unitId, int employeeId, int year);
+        Task<int> GetVacationDaysByEmployee(int employeeId, int consumedDays, int unitId, bool isNewPeriod, DateOnly periodDay, DateTime periodStart, DateTime periodEnd, DateTime? weddingDate, DateTime startDate, DateTime? dateBirth, List<DateTime> holidays, int year);
     }
 }

@@ -2,6 +2,7 @@ using NorveLin.DTOs;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.DTOs.EmployeeTimeOffDays;
 using NorveLin.DTOs.TimeOffFromData;
+using TimeOffActions = NorveLin.DTOs.TimeOff.TimeOffActions;
 namespace NorveLin.Interfaces
 {
     /// <summary>

@@ -63,6 +63,17 @@ namespace NorveLin.Services
             return allContagiousDiseases.Select(x => { return new UtilityDTO_Int() { Id = x.Id, Name = x.Name }; }).ToList();
         }
 
+        /// <summary>
+        /// The contagious diseases that at least one sick leave cites.
+        /// </summary>
+        public async Task<IEnumerable<UtilityDTO_Int>> GetContagiousDiseasesIsolationList()
+        {
+            return await _dbContext.LeaveManagementContagiousDiseases
+                .Where(x => _dbContext.LeaveManagementSickLeaves.Any(s => s.ContagiousDiseaseCodeId == x.Id))
+                .Select(x => new UtilityDTO_Int() { Id = x.Id, Name = x.Name })
+                .ToListAsync();
+        }
+
         public async Task<UtilityDTO_Int> UpdateContagiousDisease(UtilityDTO_Int contagiousDiseaseDTO)
         {
             var contagiousDisease = await _dbContext.LeaveManagementContagiousDiseases.Where(x => x.Id == contagiousDiseaseDTO.Id).SingleOrDefaultAsync();

@@ -28,6 +28,20 @@ namespace NorveLin.Services
         }
 
         /// <summary>
+        /// The vacation days of an employee's period: 21, one more for each full five years of
+        /// service at the period's start (seniority from StartDate), less consumedDays.
+        /// </summary>
+        public Task<int> GetVacationDaysByEmployee(int employeeId, int consumedDays, int unitId, bool isNewPeriod, DateOnly periodDay, DateTime periodStart, DateTime periodEnd, DateTime? weddingDate, DateTime startDate, DateTime? dateBirth, List<DateTime> holidays, int year)
+        {
+            int yearsOfService = periodStart.Year - startDate.Year;
+            if (periodStart < startDate.AddYears(yearsOfService))
+            {
+                yearsOfService--;
+            }
+            return Task.FromResult(21 + Math.Max(yearsOfService, 0) / 5 - consumedDays);
+        }
+
+        /// <summary>
         /// Returns an unexecuted query, so filtering and paging added by the caller run in the
         /// database.
         /// </summary>

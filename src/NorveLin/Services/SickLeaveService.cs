@@ -7,12 +7,9 @@ using PELVAVIOLeaveManagementDB.Models;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.DTOs;
 using NorveLin.DTOs.HealthInsurance;
-using NorveLin.DTOs.LeavesPaymentOrder;
-using NorveLin.DTOs.Payroll;
 using NorveLin.DTOs.SickLeave;
 using NorveLin.DTOs.SickLeavesCertificateCodes;
 using NorveLin.DTOs.TimeOff;
-using NorveLin.DTOs.TimeOffRequestsView;
 using NorveLin.Interfaces;
 
 namespace NorveLin.Services
@@ -432,6 +429,34 @@ namespace NorveLin.Services
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// Without monthly contributions, the six months before FromDate's month are listed with
+        /// their business days as contribution days and no income; then the allowance is worked
+        /// out from them.
+        /// </summary>
+        public async Task<SickLeaveDTO> GetSickLeaveCalculationBase(SickLeaveDTO sickLeave, int unitId)
+        {
+            if (sickLeave.MonthlyContributions == null || sickLeave.MonthlyContributions.Count == 0)
+            {
+                var firstOfMonth = new DateTime(Convert.ToDateTime(sickLeave.FromDate).Year, Convert.ToDateTime(sickLeave.FromDate).Month, 1);
+                sickLeave.MonthlyContributions = new List<MonthlyContributionDTO>();
+                for (int i = 6; i >= 1; i--)
+                {
+                    var month = firstOfMonth.AddMonths(-i);
+                    var businessDays = await _timeOffService.GetNumberOfBusinessDaysOff(month, month.AddMonths(1).AddDays(-1), unitId);
+                    sickLeave.MonthlyContributions.Add(new MonthlyContributionDTO
+                    {
+                        Year = month.Year,
+                        Month = month.Month,
+                        BusinessDays = businessDays,
+                        ContributionDays = businessDays,
+                        MonthlyGrossIncome = 0
+                    });
+                }
+            }
+            return await GetReCalculationMonthlyContributions(sickLeave, unitId);
         }
 
         public async Task<SickLeaveDTO> GetSickLeaveReCalculationBase(SickLeaveDTO sickLeave, int unitId)

@@ -1,4 +1,3 @@
-using DevExpress.XtraReports.Parameters;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -12,39 +11,20 @@ using System.Text.Json;
 using System.Threading.Tasks;
 
 
-using PELVAVIOAuthenticatorDB.Models.BusinessUnit;
 using PELVAVIOAuthenticatorDB.Models.User;
 
-using PELVAVIOAuthService.Helpers;
-using PELVAVIOAuthService.Interfaces.Approver;
-using PELVAVIOAuthService.Interfaces.Jobtitle;
-using PELVAVIOAuthService.Interfaces.UnitUserJobTitle;
 using PELVAVIOAuthService.Results;
 
 
-using PELVAVIODocumentManagementSystem_Backend_Service.BindingObjects;
 
-using PELVAVIOLeaveManagementDB.BindingObjects;
 using PELVAVIOLeaveManagementDB.Models;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.DTOs;
-using NorveLin.DTOs.Documents;
-using NorveLin.DTOs.LeaveTypes;
 using NorveLin.DTOs.SubstitutionActions;
 using NorveLin.DTOs.Substitutions;
-using NorveLin.DTOs.TimeOffDaysAdded;
-using NorveLin.DTOs.UnitContracts;
 using NorveLin.Errors;
 using NorveLin.External.Services;
-using NorveLin.Helpers;
 using NorveLin.Interfaces;
-using NorveLin.Interfaces.Document;
-using NorveLin.Interfaces.LeaveType;
-using NorveLin.Interfaces.Person;
-using NorveLin.Interfaces.TimeOff;
-using NorveLin.Interfaces.TimeOffAction;
-using NorveLin.Interfaces.UnitContract;
-using NorveLin.Searching;
 
 
 namespace NorveLin.Services

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
-using NorveLin.Common;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.Interfaces;
 
@@ -15,7 +14,7 @@ namespace NorveLin.Services
         public async Task<IEnumerable<TimeOffDTO>> GetTimeOffByUnitIdAsync(int unitId)
         {
             // Query deadlines by unit ID
-            List<LeaveManagementTimeOff> deadlines = await la.LeaveManagementTimeOffs
+            List<LeaveManagementTimeOff> deadlines = await _dbContext.LeaveManagementTimeOffs
                                                             .Include(e => e.LeaveManagementTimeOffActions)
                                                             .ThenInclude(e => e.Type)
                                                             .Include(e => e.LeaveManagementTimeOffActions)
@@ -27,8 +26,8 @@ namespace NorveLin.Services
             List<int> userIds = deadlines.Select(t => t.EmployeeId).Concat(deadlines.Select(t => t.UserId)).Distinct().ToList();
 
             // User names and complete names
-            Dictionary<int, PersonsView> userData = await la.UsersViews
-                .Join(la.PersonsViews, user => user.PersonId, person => person.Id, (user, person) => new { user, person })
+            Dictionary<int, PersonsView> userData = await _dbContext.UsersViews
+                .Join(_dbContext.PersonsViews, user => user.PersonId, person => person.Id, (user, person) => new { user, person })
                 .Where(d => userIds.Contains(d.user.Id))
                 .Select(x => new { x.user.Id, Person = x.person })
                 .ToDictionaryAsync(x => x.Id, x => x.Person);
@@ -43,7 +42,7 @@ namespace NorveLin.Services
         public async Task<IEnumerable<TimeOffSchedulerDTO>> GetTimeOffSchedulerByUnitIdAsync(int unitId)
         {
             // Query of unit deadlines mapped to the schedule DTO
-            List<TimeOffSchedulerDTO> deadlines = await la.LeaveManagementTimeOffs
+            List<TimeOffSchedulerDTO> deadlines = await _dbContext.LeaveManagementTimeOffs
                 .Include(e => e.LeaveManagementTimeOffActions)
                     .ThenInclude(e => e.Type)
                 .Include(e => e.LeaveManagementTimeOffActions)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using PELVAVIOLeaveManagementDB.Models;
 using NorveLin.DTOs;
 using NorveLin.Interfaces;
-using NorveLin.Models;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.DTOs.TimeOff.TimeOffActions;
 using NorveLin.DTOs.EmployeeTimeOffDays;
@@ -19,7 +18,7 @@ namespace NorveLin.Services
     {
         public async Task<IEnumerable<TimeOffDTO>> GetTimeOffsAsync(int unitId, int? typeId = null, int? employeeId = null)
         {
-            var query = la.LeaveManagementTimeOffActions
+            var query = _dbContext.LeaveManagementTimeOffActions
                 .Include(a => a.TimeOff)
                 .ThenInclude(t => t.Employee)
                 .Include(a => a.Type)
@@ -48,7 +47,7 @@ namespace NorveLin.Services
 
         public async Task<IEnumerable<UtilityDTO_Int>> GetEmployeeList(int unitId)
         {
-            return await la.LeaveManagementEmployees
+            return await _dbContext.LeaveManagementEmployees
                 .Include(x => x.WorkContracts)
                 .Where(x => x.UnitId == unitId)
                 .Select(x => new UtilityDTO_Int
@@ -64,7 +63,7 @@ namespace NorveLin.Services
         /// </summary>
         public async Task<IEnumerable<EmployeeTimeOffDaysDTO>> GetEmployeesTimeOff(int year, int unitId)
         {
-            return await la.LeaveManagementEmployeeTimeOffDays
+            return await _dbContext.LeaveManagementEmployeeTimeOffDays
                 .Include(x => x.TimeOffConfig)
                 .Include(x => x.Employee)
                 .ThenInclude(e => e.Person)
@@ -80,7 +79,7 @@ namespace NorveLin.Services
         public async Task<bool> GetEmployeeTimeOffDays(int employeeId)
         {
             // Returns true when the employee has any leave-balance record at all, for any year.
-            if (await la.LeaveManagementEmployeeTimeOffDays.FirstOrDefaultAsync(x => x.EmployeeId == employeeId) != null)
+            if (await _dbContext.LeaveManagementEmployeeTimeOffDays.FirstOrDefaultAsync(x => x.EmployeeId == employeeId) != null)
             {
                 return true;
             }
@@ -101,7 +100,7 @@ namespace NorveLin.Services
             // Holidays go into a HashSet so each day in the loop is a constant-time lookup. The
             // match is on the exact DateTime, so a holiday carrying a time part never equals a
             // midnight date.
-            var holidays = new HashSet<DateTime>(await lb.GetNationalHolidays(startDate, endDate, unitId));
+            var holidays = new HashSet<DateTime>(await _configHolidayService.GetNationalHolidays(startDate, endDate, unitId));
             int businessDays = 0;
             // The loop steps a whole day at a time from startDate, so a time part on startDate is
             // kept on every date tested against the holiday set.
@@ -124,7 +123,7 @@ namespace NorveLin.Services
 
         public async Task<List<SimpleApprovedTimeOffsDTO>> GetSimpleApprovedList(int unitId)
         {
-            return await la.LeaveManagementTimeOffs
+            return await _dbContext.LeaveManagementTimeOffs
                 .Include(x => x.LeaveManagementTimeOffActions)
                 .ThenInclude(t => t.Status)
                 .ThenInclude(s => s.LeaveManagementTimeOffStatusTranslations)
@@ -144,7 +143,7 @@ namespace NorveLin.Services
 
         public async Task<List<UtilityDTO_Int>> GetSpecialLeaveTypesList()
         {
-            List<UtilityDTO_Int> specialLeaveTypes = await la.LeaveManagementSpecialLeaveTypes.Select(x => new UtilityDTO_Int()
+            List<UtilityDTO_Int> specialLeaveTypes = await _dbContext.LeaveManagementSpecialLeaveTypes.Select(x => new UtilityDTO_Int()
             {
                 Id = x.Id,
                 Name = x.Name,
@@ -163,26 +162,26 @@ namespace NorveLin.Services
 
         public async Task<TimeOffFromDataDTO> GetTimeOff(int id, int unitId, int userId)
         {
-            var timeOff = await la.LeaveManagementTimeOffs
+            var timeOff = await _dbContext.LeaveManagementTimeOffs
             .Include(x => x.LeaveManagementTimeOffActions)
             .FirstOrDefaultAsync(x => x.Id == id && x.UnitId == unitId);
             // This filters on the time-off-days record Id and compares it with the employee id. A
             // null timeOff throws here.
-            var employeeTmeOffDays = await la.LeaveManagementEmployeeTimeOffDays.Where(e => e.Id == timeOff.EmployeeId).ToListAsync();
+            var employeeTmeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(e => e.Id == timeOff.EmployeeId).ToListAsync();
             var timeOffFromData = new TimeOffFromDataDTO(timeOff, employeeTmeOffDays);
             // A missing start or end date falls back to tomorrow (UTC), so an open request counts
             // at most that one day.
             timeOffFromData.BusinessDaysOff = await GetNumberOfBusinessDaysOff(timeOffFromData.StartDate ?? DateTime.UtcNow.AddDays(1), timeOffFromData.EndDate ?? DateTime.UtcNow.AddDays(1), unitId);
             // Used paid days are always taken for the current local year, whatever the request's
             // own dates are.
-            timeOffFromData.UsedPaidDaysOff = await lc.GetUsedPaidDaysOff(unitId, timeOffFromData.EmployeeId, DateTime.Now.Year);
+            timeOffFromData.UsedPaidDaysOff = await _employeeService.GetUsedPaidDaysOff(unitId, timeOffFromData.EmployeeId, DateTime.Now.Year);
             return timeOffFromData;
         }
 
 
         public async Task<List<TimeOffActionDTO>> GetTimeOffActions(int id, int unitId, int languageId)
         {
-            return await la.LeaveManagementTimeOffActions
+            return await _dbContext.LeaveManagementTimeOffActions
                 .Include(x => x.TimeOff)
                 .Include(x => x.Type)
                     .ThenInclude(t => t.LeaveManagementLeaveTypeTranslations)
@@ -197,7 +196,7 @@ namespace NorveLin.Services
 
         public async Task<EmployeeTimeOffDaysDTO> GetTimeOffDaysConfig(int timeoffConfigId, int unitId)
         {
-            var timeOffDaysConfig = await la.LeaveManagementEmployeeTimeOffDays
+            var timeOffDaysConfig = await _dbContext.LeaveManagementEmployeeTimeOffDays
             .Include(x => x.TimeOffConfig)
             .Include(x => x.Employee)
             .ThenInclude(e => e.Person)
@@ -213,12 +212,12 @@ namespace NorveLin.Services
         public async Task<IEnumerable<TimeOffDTO>> GetTimeOffFromWorkContract(int employeeId)
         {
             // busco en leave_time_off mediante leave_employees
-            return await la.LeaveManagementEmployees
+            return await _dbContext.LeaveManagementEmployees
                 .Include(e => e.WorkContracts)
                     .ThenInclude(w => w.TimeOffs)
                         .ThenInclude(t => t.LeaveManagementTimeOffActions)
                 .Where(x => x.Id == employeeId).SelectMany(y => y.WorkContracts.SelectMany(z => z.TimeOffs.Select(
-                    i => new TimeOffDTO(i, i.LeaveManagementTimeOffActions.OrderByDescending(t => t.CreatedAt).FirstOrDefault()))))
+                    i => new TimeOffDTO(i, i.LeaveManagementTimeOffActions.OrderByDescending(t => t.CreationDate).FirstOrDefault()))))
                     .ToListAsync();
 
         }
@@ -229,7 +228,7 @@ namespace NorveLin.Services
         /// </summary>
         private async Task<int?> GetUsedDays(int employeeId, int year)
         {
-            var timeOffs = await la.LeaveManagementTimeOffs
+            var timeOffs = await _dbContext.LeaveManagementTimeOffs
             .Where(t =>
                 t.EmployeeId == employeeId &&
                 ((t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().StartDate.Value.Year == year || t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().EndDate.Value.Year == year)) &&
@@ -256,7 +255,7 @@ namespace NorveLin.Services
 
         public async Task<TimeOffHistoryDTO> GetTimeOffHistory(int id, int languageId)
         {
-            var timeOffData = await la.LeaveManagementTimeOffs
+            var timeOffData = await _dbContext.LeaveManagementTimeOffs
             .Include(t => t.LeaveManagementTimeOffActions)
                 .ThenInclude(t => t.Type)
                     .ThenInclude(t => t.LeaveManagementLeaveTypeTranslations)
@@ -272,18 +271,18 @@ namespace NorveLin.Services
             // The employee's person is found by joining the users view on the time-off's
             // EmployeeId, and the requester's person is found through UserId. Either can be null
             // when no user matches.
-            var employee = await la.UsersViews
+            var employee = await _dbContext.UsersViews
             .Where(u => u.Id == timeOffData.EmployeeId)
             .Join(
-                la.PersonsViews,
+                _dbContext.PersonsViews,
                 user => user.PersonId,
                 person => person.Id,
                 (user, person) => person)
             .FirstOrDefaultAsync();
-            var employeeName = await la.UsersViews
+            var employeeName = await _dbContext.UsersViews
             .Where(u => u.Id == timeOffData.UserId)
             .Join(
-                la.PersonsViews,
+                _dbContext.PersonsViews,
                 userView => userView.PersonId,
                 person => person.Id,
                 (userView, person) => person)
@@ -293,7 +292,7 @@ namespace NorveLin.Services
 
         public async Task<IEnumerable<TimeOffDTO>> GetTimeOffList(int unitId)
         {
-            return await la.LeaveManagementTimeOffs
+            return await _dbContext.LeaveManagementTimeOffs
                 .Include(x => x.LeaveManagementTimeOffActions)
                 .ThenInclude(t => t.Status)
                 .ThenInclude(s => s.LeaveManagementTimeOffStatusTranslations)
@@ -307,7 +306,7 @@ namespace NorveLin.Services
             // Keeps only employees with a work contract whose first contract has an area. The
             // CloseDate test compares that first contract's close date with the current year
             // number.
-            return await la.LeaveManagementEmployees
+            return await _dbContext.LeaveManagementEmployees
             .Where(x => x.WorkContracts.Any() && x.WorkContracts.Select(w => w.Area.Id).FirstOrDefault() != null && x.UnitId == unitId && x.WorkContracts.Select(w => w.CloseDate).FirstOrDefault() != DateTime.Now.Year)
                 .Select(y => new TimeOffSchedulerDTO(y))
                 .ToListAsync();

@@ -1,13 +1,9 @@
 #nullable disable
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using PELVAVIOAuthService.Models.ContextGeneral;
-using PELVAVIODocumentManagementSystem_Backend_Service.Services.DataAccess;
-using PELVAVIODocumentManagementSystem_Backend_Service.Services.Interfaces;
 using PELVAVIOLeaveManagementDB.Models;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.DTOs;
-using NorveLin.DTOs.DocumentManagement;
 using NorveLin.DTOs.EmployeeTimeOffDays;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.DTOs.TimeOffFromData;
@@ -20,7 +16,7 @@ public partial class TimeOffService : ITimeOffService
     public async Task<IEnumerable<UtilityDTO_Int>> GetTimeOffSimplyeListByEmployee(int employeeId) 
     {
         
-        var timeOffs = await la.LeaveManagementTimeOffs
+        var timeOffs = await _dbContext.LeaveManagementTimeOffs
                                             .Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.Type)
                                             .Where(x=>x.EmployeeId == employeeId)
                                             .ToListAsync();
@@ -43,7 +39,7 @@ public partial class TimeOffService : ITimeOffService
 
     public async Task<List<TimeOffStatusDTO>> GetTimeOffStatuses(int languageId) 
     {
-        var timeOffStatuses = await la.LeaveManagementTimeOffStatuses.Include(t => t.LeaveManagementTimeOffStatusTranslations).ToListAsync();
+        var timeOffStatuses = await _dbContext.LeaveManagementTimeOffStatuses.Include(t => t.LeaveManagementTimeOffStatusTranslations).ToListAsync();
 
         List<TimeOffStatusDTO> result = new();
         foreach (var timeOffStatus in timeOffStatuses) 
@@ -77,7 +73,7 @@ public partial class TimeOffService : ITimeOffService
     public async Task<List<TimeOffTypeDTO>> GetTimeOffTypes(int languageId) 
     {
         //Get the type
-        var timeOffTypes = await la.LeaveManagementLeaveTypes.Include(t => t.LeaveManagementLeaveTypeTranslations).ToListAsync();
+        var timeOffTypes = await _dbContext.LeaveManagementLeaveTypes.Include(t => t.LeaveManagementLeaveTypeTranslations).ToListAsync();
         
         List<TimeOffTypeDTO> result = new();
         foreach (var timeOffType in timeOffTypes) 
@@ -117,7 +113,7 @@ public partial class TimeOffService : ITimeOffService
 
     public async Task<List<UtilityDTO_Int>> GetTypesList()
     {
-        var types = await la.LeaveManagementLeaveTypes.ToListAsync();
+        var types = await _dbContext.LeaveManagementLeaveTypes.ToListAsync();
         var typesDTO = new List<UtilityDTO_Int>();
         foreach (var type in types)
         {
@@ -133,7 +129,7 @@ public partial class TimeOffService : ITimeOffService
     {
         int vacationDays = 21;
         
-        var timeOffDays = await la.LeaveManagementEmployeeTimeOffDays
+        var timeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays
             .FirstOrDefaultAsync(e => e.UnitId == unitId && e.EmployeeId == employeeId && e.Year == year);
 
         if (timeOffDays != null)
@@ -146,7 +142,7 @@ public partial class TimeOffService : ITimeOffService
 
     public async Task<int> GetVacationDaysUsed(int unitId, int employeeId, int year) 
     {
-        int vacationDaysUsed = (await la.LeaveManagementEmployeeTimeOffDays
+        int vacationDaysUsed = (await _dbContext.LeaveManagementEmployeeTimeOffDays
             .FirstOrDefaultAsync(e => e.UnitId == unitId && e.EmployeeId == employeeId && e.Year == year))?.UsedDays ?? 0;
 
         return vacationDaysUsed;
@@ -154,7 +150,7 @@ public partial class TimeOffService : ITimeOffService
 
     public async Task Update(TimeOffFromDataDTO timeOffFromData, int unitId, int userId)
     {
-        var timeOff = await la.LeaveManagementTimeOffs
+        var timeOff = await _dbContext.LeaveManagementTimeOffs
             .Include(t => t.LeaveManagementTimeOffActions)
             .FirstOrDefaultAsync(t => t.Id == timeOffFromData.Id && t.UnitId == unitId);
 
@@ -180,14 +176,14 @@ public partial class TimeOffService : ITimeOffService
             Observation = timeOffFromData.Observation,
         };
         timeOff.LeaveManagementTimeOffActions.Add(action);
-        await la.Instance.SaveChangesAsync();
+        await _dbContext.Instance.SaveChangesAsync();
         await UpdateDocument(timeOff.Id, unitId);
 
     }
 
     public async Task<int> UpdateEmployeesTimeOffDays(EmployeeTimeOffDaysDTO timeOffDaysConfigDTO)
     {
-        var timeOffDays = await la.LeaveManagementEmployeeTimeOffDays
+        var timeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays
                                          .Where(x => x.Id == timeOffDaysConfigDTO.Id)
                                          .FirstOrDefaultAsync();
 
@@ -195,7 +191,7 @@ public partial class TimeOffService : ITimeOffService
         timeOffDays.DaysFromPreviousYear = timeOffDaysConfigDTO.DaysFromPreviousYear;
         timeOffDays.UsedDays = timeOffDaysConfigDTO.UsedDays;
 
-        await la.Instance.SaveChangesAsync();
+        await _dbContext.Instance.SaveChangesAsync();
 
         return timeOffDaysConfigDTO.Id;
     }
@@ -207,7 +203,7 @@ public partial class TimeOffService : ITimeOffService
 
     public async Task<int> UpdateOrCreateEmployeesTimeOffDays(EmployeeTimeOffDaysFromDataDTO employeeTimeOffDaysFromData, int unitId)
     {
-        var employeesTimeOffDays = await la.LeaveManagementEmployeeTimeOffDays
+        var employeesTimeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays
                                             .Where(d => d.Id == employeeTimeOffDaysFromData.Id && d.UnitId == unitId)
                                             .FirstOrDefaultAsync();
 
@@ -233,14 +229,14 @@ public partial class TimeOffService : ITimeOffService
             employeesTimeOffDays.Observation = employeeTimeOffDaysFromData.Observation;
             employeesTimeOffDays.EmployeeTimeOffTypeId = SetEmployeeTimeOffType(unitId);
         }
-        await la.Instance.SaveChangesAsync();
+        await _dbContext.Instance.SaveChangesAsync();
 
         return (employeesTimeOffDays?.Id) ?? 0 ;
     }
 
     public async Task<int?> UpdateOrCreateEmployeeTimeOffDays(EmployeeTimeOffDaysFromDataDTO employeeTimeOffDaysFromData, int unitId)
     {
-        var employeeTimeOffDays = await la.LeaveManagementEmployeeTimeOffDays
+        var employeeTimeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays
                                             .FirstOrDefaultAsync(d => d.EmployeeId == employeeTimeOffDaysFromData.EmployeeId && d.UnitId == unitId && d.Year == employeeTimeOffDaysFromData.Year);
 
         if (employeeTimeOffDays == null)
@@ -261,7 +257,7 @@ public partial class TimeOffService : ITimeOffService
             employeeTimeOffDays.DaysFromPreviousYear = employeeTimeOffDaysFromData.DaysFromPreviousYear;
             employeeTimeOffDays.UsedDays = employeeTimeOffDaysFromData.UsedDays;
         }
-        await la.Instance.SaveChangesAsync();
+        await _dbContext.Instance.SaveChangesAsync();
 
         return employeeTimeOffDays?.Id;
     }
@@ -269,7 +265,7 @@ public partial class TimeOffService : ITimeOffService
 
     public async Task<TimeOffSchedulerDTO> UpdateScheduler(TimeOffSchedulerDTO schedulerDTO, int unitId, int userId)
     {
-        var timeOff = await la.LeaveManagementScheduleTimeOffs.FirstOrDefaultAsync(t => t.Id == schedulerDTO.Id && t.UnitId == unitId);
+        var timeOff = await _dbContext.LeaveManagementScheduleTimeOffs.FirstOrDefaultAsync(t => t.Id == schedulerDTO.Id && t.UnitId == unitId);
         int numberOfDaysOff = await GetNumberOfBusinessDaysOff(schedulerDTO.StartDate ?? DateTime.UtcNow.AddDays(1), schedulerDTO.EndDate ?? DateTime.UtcNow.AddDays(1), unitId);
 
         if (timeOff != null)
@@ -280,8 +276,8 @@ public partial class TimeOffService : ITimeOffService
             timeOff.StartDate = schedulerDTO.StartDate;
             timeOff.EndDate = schedulerDTO.EndDate;
             timeOff.UserId = userId;
-            la.LeaveManagementScheduleTimeOffs.Add(timeOff);
-            await la.Instance.SaveChangesAsync();
+            _dbContext.LeaveManagementScheduleTimeOffs.Add(timeOff);
+            await _dbContext.Instance.SaveChangesAsync();
         }
         schedulerDTO.CreationDate = timeOff?.CreationDate;
         return new()
@@ -297,6 +293,14 @@ public partial class TimeOffService : ITimeOffService
         return null;
     }
 
+    /// <summary>
+    /// The balance type of a unit's yearly leave rows: the vacation type.
+    /// </summary>
+    private int SetEmployeeTimeOffType(int unitId)
+    {
+        return (int)TimeOffType.CO;
+    }
+
     private async Task UpdateDocument(int timeOffId, int unitId)
     {
     }
@@ -306,7 +310,7 @@ public partial class TimeOffService : ITimeOffService
     {
         var numberOfEmployeesWithTimeOffs = 0;
 
-        numberOfEmployeesWithTimeOffs = await la.LeaveManagementTimeOffActions
+        numberOfEmployeesWithTimeOffs = await _dbContext.LeaveManagementTimeOffActions
                                                 .Where(e => e.UnitId == unitId && e.StartDate != null && e.StartDate >= startDate && e.EndDate != null && e.EndDate <= endDate)
                                                 .CountAsync();
 

@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using PELVAVIOLeaveManagementDB;
-using PELVAVIOLeaveManagementDB.DAO;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.DTOs;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.Interfaces;
-using NorveLin.Models;
 
 namespace NorveLin.Services
 {
@@ -18,10 +16,10 @@ namespace NorveLin.Services
         public async Task<IEnumerable<UtilityDTO_Int>> GetAllUsersByUnitId(int unitId)
         {
             // Users with no matching person row are dropped by the inner join.
-            var data = await la.UsersViews
+            var data = await _dbContext.UsersViews
                 .Where(user => user.UnitId == unitId)
                 .Join(
-                  la.PersonsViews,
+                  _dbContext.PersonsViews,
                   user => user.PersonId,
                   person => person.Id,
                   (user, person) => new { user, person })
@@ -43,7 +41,7 @@ namespace NorveLin.Services
         {
             // Actions are loaded twice through Include so each action brings both its Type and its
             // Status; an unknown unit returns an empty list, not null.
-            var list = await la.LeaveManagementTimeOffs
+            var list = await _dbContext.LeaveManagementTimeOffs
                 .Include(e => e.LeaveManagementTimeOffActions)
                 .ThenInclude(e => e.Type)
                 .Include(e => e.LeaveManagementTimeOffActions)
@@ -63,8 +61,8 @@ namespace NorveLin.Services
                 .ToList();
 
             // ✅ Fetch users and their persons only once
-            var userData = await la.UsersViews
-                .Join(la.PersonsViews,
+            var userData = await _dbContext.UsersViews
+                .Join(_dbContext.PersonsViews,
                     user => user.PersonId,
                     person => person.Id,
                     (user, person) => new { user, person })

@@ -18,19 +18,19 @@ namespace NorveLin.Services
         {
             // The joins are inner joins, so an action whose user has no UsersViews row, or whose
             // user has no PersonsViews row, is left out of the result.
-            var res = await _context.LeaveManagementTimeOffActions
+            var res = await _dbContext.LeaveManagementTimeOffActions
                 .Include(e => e.TimeOff)
                 .Include(e => e.Type).ThenInclude(e => e.LeaveManagementLeaveTypeTranslations)
                 .Include(e => e.Status).ThenInclude(e => e.LeaveManagementTimeOffStatusTranslations)
                 .Where(t => t.TimeOffId == id && t.UnitId == unitId)
                 .Join(
-                    _context.UsersViews,
+                    _dbContext.UsersViews,
                     timeOffAction => timeOffAction.UserId,
                     user => user.Id,
                     (timeOffAction, user) => new { timeOffAction, user }
                 )
                 .Join(
-                    _context.PersonsViews,
+                    _dbContext.PersonsViews,
                     x => x.user.PersonId,
                     person => person.Id,
                     (x, person) => new TimeOffActionJoin
@@ -52,18 +52,18 @@ namespace NorveLin.Services
         {
             // The same projection as the single-time-off query, but with no time-off or unit
             // condition. Every action that survives the joins is loaded.
-            var resActions = await _context.LeaveManagementTimeOffActions
+            var resActions = await _dbContext.LeaveManagementTimeOffActions
                             .Include(e => e.TimeOff)
                             .Include(e => e.Type).ThenInclude(e => e.LeaveManagementLeaveTypeTranslations)
                             .Include(e => e.Status).ThenInclude(e => e.LeaveManagementTimeOffStatusTranslations)
                             .Join(
-                                _context.UsersViews,
+                                _dbContext.UsersViews,
                                 timeOffAction => timeOffAction.UserId,
                                 user => user.Id,
                                 (timeOffAction, user) => new { timeOffAction, user }
                             )
                             .Join(
-                                _context.PersonsViews,
+                                _dbContext.PersonsViews,
                                 x => x.user.PersonId,
                                 person => person.Id,
                                 (x, person) => new TimeOffActionJoin
@@ -79,7 +79,7 @@ namespace NorveLin.Services
             foreach (var elem in resActions)
             {
                 // This runs one synchronous query per action, inside the async method.
-                var subsTimeOff = _context.LeaveManagementSubstitutions.FirstOrDefault(x => x.TimeOffId == elem.TimeOffId);
+                var subsTimeOff = _dbContext.LeaveManagementSubstitutions.FirstOrDefault(x => x.TimeOffId == elem.TimeOffId);
                 // Any substitution row for the time-off excludes it, whatever that row holds.
                 if (subsTimeOff is not null) continue;
 

@@ -1,23 +1,9 @@
-using DevExpress.XtraPrinting;
-using DevExpress.XtraReports.Native.XtraPrinters;
-using DevExpress.XtraReports.UI;
 using Microsoft.EntityFrameworkCore;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
-using NorveLin.DTOs.Department;
 using NorveLin.DTOs.Employee;
-using NorveLin.DTOs.EmployeeTimeOff;
 using NorveLin.DTOs.EmployeeTimeOffDays;
-using NorveLin.DTOs.Holiday;
-using NorveLin.DTOs.LeaveManagementService;
-using NorveLin.DTOs.PublicAnnouncement;
-using NorveLin.DTOs.Report;
 using NorveLin.DTOs.TimeOff;
-using NorveLin.DTOs.UserAccessProfile;
-using NorveLin.Helpers;
 using NorveLin.Interfaces;
-using NorveLin.ReportTemplatesDevExpress;
-using NorveLin.Utilites;
-using NorveLin.Utilites.Constants;
 using System.Linq.Expressions;
 
 namespace NorveLin.Services;
@@ -29,7 +15,7 @@ public partial class TimeOffService : ITimeOffService
         // Filters on the type of each request's latest action by CreationDate, so a request whose
         // newest action has another type is excluded even if earlier actions match typeId. A
         // request with no actions yields a null latest action, and it never matches.
-        var rawSelection = await _context.LeaveManagementTimeOffs
+        var rawSelection = await _dbContext.LeaveManagementTimeOffs
             .Include(e => e.LeaveManagementTimeOffActions)
                 .ThenInclude(e => e.Type)
             .Include(e => e.LeaveManagementTimeOffActions)
@@ -51,8 +37,8 @@ public partial class TimeOffService : ITimeOffService
 
         // One query resolves every referenced user to a person. ToDictionaryAsync throws if a user
         // id appears twice in the join.
-        var userData = await _context.UsersViews
-            .Join(_context.PersonsViews, user => user.PersonId, person => person.Id, (user, person) => new {user, person})
+        var userData = await _dbContext.UsersViews
+            .Join(_dbContext.PersonsViews, user => user.PersonId, person => person.Id, (user, person) => new {user, person})
             .Where(x => userIds.Contains(x.user.Id))
             .Select(x => new { x.user.Id, Person = x.person })
             .ToDictionaryAsync(x => x.Id, x => x.Person);

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using PELVAVIOLeaveManagementDB.Data;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.Interfaces;
 using NorveLin.DTOs.EmployeeTimeOffDays;
@@ -18,13 +17,13 @@ namespace NorveLin.Services
         {
             // Inner joins drop the row when its employee has no user, or the user no person. The
             // mapping runs in the final projection, so it is evaluated after both joins.
-            var result = await _context.LeaveManagementEmployeeTimeOffDays
+            var result = await _dbContext.LeaveManagementEmployeeTimeOffDays
                 .Where(x => x.Id == timeoffConfigId && x.UnitId == unitId)
-                .Join(_context.UsersViews,
+                .Join(_dbContext.UsersViews,
                       employeeTimeOffDay => employeeTimeOffDay.EmployeeId,
                       user => user.Id,
                       (employeeTimeOffDay, user) => new { employeeTimeOffDay, user })
-                .Join(_context.PersonsViews,
+                .Join(_dbContext.PersonsViews,
                       x => x.user.PersonId,
                       person => person.Id,
                       (x, person) => EmployeeTimeOffDaysMapper.ToDTO(x.employeeTimeOffDay, person))

@@ -2,11 +2,8 @@ using Microsoft.EntityFrameworkCore;
 using PELVAVIOLeaveManagementDB.Models;
 using NorveLin.DTOs;
 using NorveLin.DTOs.EmployeeTimeOffDays;
-using NorveLin.DTOs.Reports;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.DTOs.TimeOffFromData;
-using NorveLin.Enums;
-using NorveLin.Extensions;
 using NorveLin.Interfaces;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 
@@ -26,7 +23,7 @@ namespace NorveLin.Services
 
         public async Task<IEnumerable<UtilityDTO_Int>> GetEmployeesWithTimeOffDays(int unitId)
         {
-            var employees = await _dbContext.Employees
+            var employees = await _dbContext.LeaveManagementEmployees
                 .Where(x => x.EmployeesUnitAssignations.Any(x => x.UnitId == unitId)).Select(x => new UtilityDTO_Int()
                 {
                     Id = x.Id,
@@ -292,7 +289,7 @@ namespace NorveLin.Services
             // seniority calculation based off employee.StartDate
             DateTime yearCalcThresold = new DateTime(year, 12, 31);
 
-            var employees = await _dbContext.Employees.Where(x => x.EmployeesUnitAssignations.Any(z => z.UnitId == unitId)
+            var employees = await _dbContext.LeaveManagementEmployees.Where(x => x.EmployeesUnitAssignations.Any(z => z.UnitId == unitId)
                                && x.StartDate <= yearCalcThresold // hired its due for leaves
                                     &&
                                     (x.EmployeeStatus.IsAl == false && x.EmployeeStatus.IsNal == false)   // allowed to take leaves for these status
@@ -306,12 +303,12 @@ namespace NorveLin.Services
 
             var employeesTimeOffsDaysDict = employeesTimeOffDays.ToDictionary(e => e.EmployeeId, e => e.Days);
 
-            var configHolidays = await _configHolidayService.GetConfigHoliday(unitId);
+            var configHolidays = await _configHolidayService.GetHolidayConfig(unitId);
 
             var holidays = new List<DateTime>();
             if (configHolidays != null)
             {
-                holidays = configHolidays.Where(x => x.Entity == "LeaveManagementHoliday").Select(h => h.Day).Distinct().ToList();
+                holidays = configHolidays.Holidays.Select(h => h.Date).Distinct().ToList();
             }
 
             IList<LeaveManagementEmployeeTimeOffDay> leaveManagementEmployeeTimeOffDays = new List<LeaveManagementEmployeeTimeOffDay>();

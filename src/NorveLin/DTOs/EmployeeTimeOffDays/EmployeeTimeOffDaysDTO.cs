@@ -33,6 +33,26 @@ namespace NorveLin.DTOs.EmployeeTimeOffDays
         public int? DaysFromPreviousYear { get; set; }
         public int? UsedDays { get; set; }
         public int Year { get; set; }
+
+        public EmployeeTimeOffDaysDTO()
+        {
+        }
+
+        /// <summary>
+        /// A missing row gives zeros. The name is employeeName, else the person's, else that of
+        /// the row's employee.
+        /// </summary>
+        public EmployeeTimeOffDaysDTO(LeaveManagementEmployeeTimeOffDay? entity, PersonsView? person, string? employeeName)
+        {
+            Id = entity?.Id ?? 0;
+            UnitId = entity?.UnitId ?? 0;
+            EmployeeId = entity?.EmployeeId ?? 0;
+            Days = entity?.Days ?? 0;
+            Year = entity?.Year ?? 0;
+            DaysFromPreviousYear = entity?.DaysFromPreviousYear;
+            UsedDays = entity?.UsedDays;
+            EmployeeName = employeeName ?? (person != null ? person.FirstName + ' ' + person.LastName : entity?.Employee?.Person?.Name + " " + entity?.Employee?.Person?.Surname);
+        }
     }
     /// <summary>
     /// Carries WorkContractId, which the entity constructor never sets, so it stays 0 there.
@@ -47,6 +67,7 @@ namespace NorveLin.DTOs.EmployeeTimeOffDays
         public int Days { get; set; }
         public int? DaysFromPreviousYear { get; set; }
         public int? UsedDays { get; set; }
+        public string? Observation { get; set; }
 
         public EmployeeTimeOffDaysFromDataDTO()
         {

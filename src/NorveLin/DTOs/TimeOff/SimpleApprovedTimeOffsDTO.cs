@@ -1,3 +1,5 @@
+using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
+
 namespace NorveLin.DTOs.TimeOff;
 
 /// <summary>
@@ -12,4 +14,21 @@ public class SimpleApprovedTimeOffsDTO
     public int RegistryYear { get; set; }
     public DateTime? startDate { get; set; }
     public DateTime? endDate { get; set; }
+
+    public SimpleApprovedTimeOffsDTO()
+    {
+    }
+
+    /// <summary>
+    /// The dates of the request's latest action; languageId is the caller's language, and no
+    /// member here is translated.
+    /// </summary>
+    public SimpleApprovedTimeOffsDTO(LeaveManagementTimeOff timeOff, int languageId)
+    {
+        var action = timeOff.LeaveManagementTimeOffActions.OrderByDescending(a => a.CreationDate).FirstOrDefault();
+        Id = timeOff.Id;
+        UnitId = timeOff.UnitId;
+        startDate = action?.StartDate;
+        endDate = action?.EndDate;
+    }
 }

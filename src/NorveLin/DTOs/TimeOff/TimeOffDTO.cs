@@ -1,5 +1,4 @@
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
-using NorveLin.Interfaces.Common;
 using TimeOnly = System.TimeOnly;
 
 namespace NorveLin.DTOs.TimeOff;
@@ -28,6 +27,15 @@ public class TimeOffDTO
     public string? Department { get; set; }
     public int? UsedDays { get; set; }
     public string? Section { get; set; }
+    public bool Selected { get; set; }
+    public bool Processed { get; set; }
+    public string? EmployeeName { get; set; }
+    public string? ProfileImage { get; set; }
+    public int? TypeId { get; set; }
+    public string? TypeName { get; set; }
+    public int? StatusId { get; set; }
+    public int? TimeOffDays { get; set; }
+    public List<TimeOffActionListDTO>? Actions { get; set; }
 
     public TimeOffDTO()
     {
@@ -60,5 +68,35 @@ public class TimeOffDTO
         // Counts the actions after the first one. Three actions give 2, and an empty collection
         // gives -1.
         AnswerCount = x.LeaveManagementTimeOffActions.Count()-1;
+    }
+
+    /// <summary>
+    /// Names come from the person rows of the request's user and employee, looked up by id.
+    /// </summary>
+    public TimeOffDTO(LeaveManagementTimeOff x, Dictionary<int, PersonsView> userData)
+        : this(x, userData.GetValueOrDefault(x.UserId), userData.GetValueOrDefault(x.EmployeeId))
+    {
+    }
+
+    /// <summary>
+    /// The type, status, dates and hours come from the given action, usually the request's latest.
+    /// </summary>
+    public TimeOffDTO(LeaveManagementTimeOff x, LeaveManagementTimeOffAction? action)
+    {
+        Id = x.Id;
+        UnitId = x.UnitId;
+        EmployeeId = x.EmployeeId;
+        WorkContractId = x.WorkContractId;
+        Description = x.Description;
+        Type = new TimeOffTypeDTO() { Id = action?.TypeId ?? 0, Name = action?.Type?.Name };
+        Status = new TimeOffStatusDTO() { Id = action?.StatusId ?? 0, Name = action?.Status?.Name };
+        StartDate = action?.StartDate;
+        EndDate = action?.EndDate;
+        Observation = action?.Observation;
+        BusinessDaysOff = action?.BusinessDaysOff;
+        StartHour = action?.StartHour;
+        EndHour = action?.EndHour;
+        BusinessHoursOff = action?.BusinessHoursOff;
+        AnswerCount = x.LeaveManagementTimeOffActions.Count - 1;
     }
 }

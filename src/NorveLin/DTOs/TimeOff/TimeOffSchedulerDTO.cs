@@ -32,5 +32,31 @@ namespace NorveLin.DTOs.TimeOff
             EmployeeId = timeOff.EmployeeId;
             EmployeeName = employee.FirstName + " " + employee.LastName;
         }
+
+        /// <summary>
+        /// An employee's row in the unit's calendar.
+        /// </summary>
+        public TimeOffSchedulerDTO(LeaveManagementEmployee employee)
+        {
+            AllDay = true;
+            EmployeeId = employee.Id;
+            EmployeeName = employee.NameEmployee + " " + employee.SurnameEmployee;
+        }
+
+        /// <summary>
+        /// A request as a calendar entry, with the dates and days of its latest action.
+        /// </summary>
+        public TimeOffSchedulerDTO(LeaveManagementTimeOff timeOff)
+        {
+            var action = timeOff.LeaveManagementTimeOffActions.OrderByDescending(a => a.CreationDate).FirstOrDefault();
+            Id = timeOff.Id;
+            AllDay = true;
+            EmployeeId = timeOff.EmployeeId;
+            TimeoffActionId = action?.Id;
+            StartDate = action?.StartDate;
+            EndDate = action?.EndDate;
+            CreationDate = action?.CreationDate;
+            BusinessDaysOff = action?.BusinessDaysOff ?? 0;
+        }
     }
 }

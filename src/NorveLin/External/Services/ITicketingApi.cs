@@ -3,7 +3,6 @@ using Refit;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using NorveLin.DTOs.Refit;
 
 namespace NorveLin.External.Services
 {

@@ -30,5 +30,38 @@ namespace NorveLin.DTOs.TimeOff.TimeOffActions
 
         public TimeOffActionDTO()
         { }
+
+        /// <summary>
+        /// Type and status names in languageId, falling back to the type's Name and Code and the
+        /// status's Name.
+        /// </summary>
+        public TimeOffActionDTO(LeaveManagementTimeOffAction action, int languageId)
+        {
+            Id = action.Id;
+            UnitId = action.UnitId;
+            TimeOffId = action.TimeOffId;
+            Order = action.Order;
+            CreationDate = action.CreationDate;
+            StartDate = action.StartDate;
+            EndDate = action.EndDate;
+            BusinessDaysOff = action.BusinessDaysOff;
+            StartHour = action.StartHour;
+            EndHour = action.EndHour;
+            BusinessHoursOff = action.BusinessHoursOff;
+            User = new UtilityDTO_Int { Id = action.UserId ?? 0 };
+            var typeTranslation = action.Type?.LeaveManagementLeaveTypeTranslations.FirstOrDefault(t => t.LanguageId == languageId);
+            Type = new TimeOffTypeDTO
+            {
+                Id = action.TypeId ?? 0,
+                Name = typeTranslation?.Name ?? action.Type?.Name ?? "",
+                Abbreviation = typeTranslation?.Abbreviation ?? action.Type?.Code ?? ""
+            };
+            Status = new UtilityDTO_Int
+            {
+                Id = action.StatusId ?? 0,
+                Name = action.Status?.LeaveManagementTimeOffStatusTranslations.FirstOrDefault(t => t.LanguageId == languageId)?.Name ?? action.Status?.Name ?? ""
+            };
+            Observation = action.Observation ?? "";
+        }
     }
 }

@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using PELVAVIOLeaveManagementDB.Models;
-using NorveLin.DTOs.Persons;
 
 namespace NorveLin.DTOs.TimeOff.TimeOffActions
 {

@@ -1,7 +1,4 @@
 using PELVAVIOLeaveManagementDB.Models;
-using PELVAVIOLeaveManagementDB.Models.User;
-using PELVAVIOLeaveManagementDB.Models.User.UserPermissions;
-using NorveLin.DTOs.Common.Permissions;
 
 namespace NorveLin.Interfaces.Common.Roles
 {

@@ -139,9 +139,8 @@ namespace NorveLin.Services.Common.Reports
             using var s2 = new MemoryStream();
             var report2 = new XtraReport();
             report2.SaveLayoutToXml(s2);
-            // GetBuffer returns the stream's whole internal array, which can be longer than the
-            // written data, so trailing zero bytes may follow the XML.
-            return s2.GetBuffer();
+            // ToArray gives only the written XML; GetBuffer's trailing zero bytes made it unloadable.
+            return s2.ToArray();
         }
 
         public override Dictionary<string, string> GetUrls()
@@ -155,7 +154,9 @@ namespace NorveLin.Services.Common.Reports
 
         public int GetReportTypeFromUrl(string type)
         {
-            throw new ArgumentException("Report type not present in DocumentReportStorage");
+            // The id of the report type whose ResourceName is the name in the URL (as GetUrls writes it).
+            return authDbContext.AuthDynamicReportTypes.Where(x => x.ResourceName == type).Select(x => (int?)x.Id).FirstOrDefault()
+                ?? throw new ArgumentException("Report type not present in DocumentReportStorage");
         }
 
         public override bool IsValidUrl(string url)
@@ -206,9 +207,8 @@ namespace NorveLin.Services.Common.Reports
                 {
                     using var stream = new MemoryStream();
                     report.SaveLayoutToXml(stream);
-                    // GetBuffer can store trailing unused bytes after the XML; ToArray would store
-                    // exactly the written length.
-                    reportLayout.LayoutData = stream.GetBuffer();
+                    // ToArray stores exactly the written XML; GetBuffer's trailing zero bytes made it unloadable.
+                    reportLayout.LayoutData = stream.ToArray();
                     authDbContext.Instance.Entry(reportLayout).State = EntityState.Modified;
                     await authDbContext.Instance.SaveChangesAsync();
                 }
@@ -218,7 +218,7 @@ namespace NorveLin.Services.Common.Reports
                     using (var stream = new MemoryStream())
                     {
                         report.SaveLayoutToXml(stream);
-                        reportLayout.LayoutData = stream.GetBuffer();
+                        reportLayout.LayoutData = stream.ToArray();
                     }
                     authDbContext.Instance.Entry(reportLayout).State = EntityState.Added;
                     await authDbContext.Instance.SaveChangesAsync();

@@ -1,0 +1,59 @@
+// Stand-in for the maker's PELVAVIOAuthService result types (not served): the members that the
+// services' return statements and NorveLin.Errors use.
+namespace PELVAVIOAuthService.Results;
+
+public enum ErrorType
+{
+    Failure,
+    NotFound,
+    Problem
+}
+
+/// <summary>A failure's code, text and kind; Error.None marks success.</summary>
+public record Error(string Code, string Description, ErrorType Type)
+{
+    public static readonly Error None = new(string.Empty, string.Empty, ErrorType.Failure);
+
+    public static Error NotFound(string code, string description) => new(code, description, ErrorType.NotFound);
+
+    public static Error Problem(string code, string description) => new(code, description, ErrorType.Problem);
+}
+
+/// <summary>Success, or a failure that carries its Error; an Error converts to a failed Result.</summary>
+public class Result
+{
+    protected Result(bool isSuccess, Error error)
+    {
+        IsSuccess = isSuccess;
+        Error = error;
+    }
+
+    public bool IsSuccess { get; }
+
+    public bool IsFailure => !IsSuccess;
+
+    public Error Error { get; }
+
+    public static Result Success() => new(true, Error.None);
+
+    public static Result Failure(Error error) => new(false, error);
+
+    public static implicit operator Result(Error error) => Failure(error);
+}
+
+/// <summary>A Result with the value of a success; a value converts to a successful Result.</summary>
+public class Result<TValue> : Result
+{
+    private readonly TValue? _value;
+
+    private Result(TValue? value, bool isSuccess, Error error) : base(isSuccess, error)
+    {
+        _value = value;
+    }
+
+    public TValue Value => IsSuccess ? _value! : throw new InvalidOperationException("A failed result has no value.");
+
+    public static implicit operator Result<TValue>(TValue value) => new(value, true, Error.None);
+
+    public static implicit operator Result<TValue>(Error error) => new(default, false, error);
+}
