@@ -18,43 +18,18 @@ using PELVAVIOAuthService.Interfaces.User;
 using PELVAVIOAuthService.Services;
 using PELVAVIODocumentManagementSystem_Backend.Interfaces;
 using PELVAVIODocumentManagementSystem_Backend.Services;
-using Xunit;
 
 namespace NorveLin.Tests;
 
-/// <summary>Jobs 21 (leave documents) and 22 (report layouts), composed as the web host does.</summary>
-public class DocumentsAndReportsTests : IDisposable
+/// <summary>Jobs 21 (leave documents) and 22 (report layouts).</summary>
+public class DocumentsAndReportsTests : ServiceTestBase
 {
-    private readonly SqliteConnection _connection = new("DataSource=:memory:");
     private readonly string _storageFolder = Path.Combine(Path.GetTempPath(), "norvelin-documents-" + Guid.NewGuid());
-    private readonly ServiceProvider _provider;
-    private readonly IServiceScope _scope;
     private readonly string _designerUrl;
 
     public DocumentsAndReportsTests()
     {
-        _connection.Open();
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["DocumentManagement:StorageFolder"] = _storageFolder })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddMemoryCache();
-        services.AddHttpContextAccessor();
-        services.AddDbContext<AuthApplicationDbContext>(o => o.UseSqlite(_connection));
-        services.AddScoped<IAuthApplicationDbContext>(sp => sp.GetRequiredService<AuthApplicationDbContext>());
-        services.AddScoped<IUserService, UserService>();
-        services.AddSingleton<IDocumentManagementServices, DocumentManagementServices>();
-        // The registrations as DI_Root makes them.
-        services.AddScoped<IFileManagerLeaveManagement, FileManagerLeaveManagement>();
-        services.AddScoped<IDTOService, DTOService>();
-        services.AddScoped<ReportStorageWebExtension, DocumentReportStorage>();
-        services.AddScoped<IReportProviderAsync, DocumentReportProviderAsync>();
-        _provider = services.BuildServiceProvider();
-        _scope = _provider.CreateScope();
-
-        var db = _scope.ServiceProvider.GetRequiredService<AuthApplicationDbContext>();
-        db.Database.EnsureCreated();
+        var db = Get<AuthApplicationDbContext>();
         var timeOff = new AuthDynamicReportType { Name = "Time off", ResourceName = "HrTimeOff" };
         var request = new AuthDynamicReportType { Name = "Request", ResourceName = "HrTimeOffRequest", Parent = timeOff };
         db.AddRange(timeOff, request, new AuthDynamicReportType { Name = "Payroll", ResourceName = "PayrollReport" });
@@ -63,7 +38,7 @@ public class DocumentsAndReportsTests : IDisposable
         _designerUrl = $"Designer/HrTimeOffRequest/{request.Id}";
     }
 
-    private T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
+    protected override Dictionary<string, string?> Settings => new(base.Settings) { ["DocumentManagement:StorageFolder"] = _storageFolder };
 
     private void SignIn(int unitId) =>
         Get<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { Items = { ["User"] = new UserDTO { Id = 7, UnitId = unitId } } };
@@ -89,7 +64,7 @@ public class DocumentsAndReportsTests : IDisposable
             { Headers = new HeaderDictionary(), ContentType = "application/pdf" };
 
         var first = await files.UploadFile(form, 3, 7);
-        var second = await files.UploadFile(form, 3, 7);
+        var second = await Get<IFileManagerLeaveManagement>().UploadFile(form, 3, 7);
         var otherUnit = await files.UploadFile(form, 4, 7);
 
         Assert.Equal(first.folderId, second.folderId);
@@ -105,10 +80,9 @@ public class DocumentsAndReportsTests : IDisposable
     public async Task DesignerLayout_SavedThenLoaded_GivesLabelText()
     {
         SignIn(3);
-        var storage = Get<ReportStorageWebExtension>();
+        var urls = Get<ReportStorageWebExtension>().GetUrls();
 
-        var urls = storage.GetUrls();
-        await storage.SetDataAsync(Report("Cerere de concediu"), urls.Keys.Single());
+        await Get<ReportStorageWebExtension>().SetDataAsync(Report("Cerere de concediu"), urls.Keys.Single());
         var report = await Get<IReportProviderAsync>().GetReportAsync(_designerUrl, new ReportProviderContext());
 
         Assert.Equal(new Dictionary<string, string> { [_designerUrl] = "Request [Time off]" }, urls);
@@ -124,15 +98,14 @@ public class DocumentsAndReportsTests : IDisposable
         db.AuthDynamicReports.Add(new AuthDynamicReport { TypeId = db.AuthDynamicReportTypes.Single(x => x.ResourceName == "HrTimeOffRequest").Id, LayoutData = shared.ToArray() });
         db.SaveChanges();
         SignIn(3);
-        var storage = Get<ReportStorageWebExtension>();
 
-        Assert.Equal("Shared", Title(await storage.GetDataAsync(_designerUrl)));
-        await storage.SetDataAsync(Report("First"), _designerUrl);
-        await storage.SetDataAsync(Report("Second"), _designerUrl);
-        Assert.Equal("Second", Title(await storage.GetDataAsync(_designerUrl)));
-        Assert.Equal(1, db.AuthDynamicReports.Count(x => x.UnitId == 3));
+        Assert.Equal("Shared", Title(await Get<ReportStorageWebExtension>().GetDataAsync(_designerUrl)));
+        await Get<ReportStorageWebExtension>().SetDataAsync(Report("First"), _designerUrl);
+        await Get<ReportStorageWebExtension>().SetDataAsync(Report("Second"), _designerUrl);
+        Assert.Equal("Second", Title(await Get<ReportStorageWebExtension>().GetDataAsync(_designerUrl)));
+        Assert.Equal(1, Get<AuthApplicationDbContext>().AuthDynamicReports.Count(x => x.UnitId == 3));
         SignIn(4);
-        Assert.Equal("Shared", Title(await storage.GetDataAsync("HrTimeOffRequest")));
+        Assert.Equal("Shared", Title(await Get<ReportStorageWebExtension>().GetDataAsync("HrTimeOffRequest")));
     }
 
     [Fact]
@@ -142,11 +115,9 @@ public class DocumentsAndReportsTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => Get<ReportStorageWebExtension>().GetDataAsync("Designer/HrUnknown/1"));
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        _scope.Dispose();
-        _provider.Dispose();
-        _connection.Dispose();
+        base.Dispose();
         if (Directory.Exists(_storageFolder))
         {
             Directory.Delete(_storageFolder, true);

@@ -1,13 +1,12 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using PELVAVIOAuthenticatorDB.Models;
 using PELVAVIOLeaveManagementDB;
 using PELVAVIOLeaveManagementDB.Models;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
-using NorveLin.Interfaces;
-using NorveLin.Interfaces.Common.Roles;
-using NorveLin.Services;
-using NorveLin.Services.Common.Roles;
+using NorveLin.Configurations;
 
 namespace NorveLin.Tests;
 
@@ -18,34 +17,42 @@ namespace NorveLin.Tests;
 public abstract class ServiceTestBase : IDisposable
 {
     private readonly SqliteConnection _connection = new("DataSource=:memory:");
+    private readonly SqliteConnection _authConnection = new("DataSource=:memory:");
     private readonly List<IServiceScope> _scopes = new();
     protected readonly ServiceProvider Provider;
 
     protected ServiceTestBase()
     {
         _connection.Open();
+        _authConnection.Open();
         var services = new ServiceCollection();
-        services.AddDbContext<ApplicationDbContext>(o => o.UseSqlite(_connection));
-        services.AddScoped<IApplicationDbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
-        services.AddMemoryCache();
-        services.AddHttpContextAccessor();
         Compose(services);
         Provider = services.BuildServiceProvider();
         Get<SeedDataService>().SeedAsync().GetAwaiter().GetResult();
+        Get<AuthApplicationDbContext>().Database.EnsureCreated();
     }
 
-    /// <summary>The registrations of DI_Root.AddServices.</summary>
+    /// <summary>The settings a host would read; the ticketing address is a closed loopback port unless a test starts the stand-in.</summary>
+    protected virtual Dictionary<string, string?> Settings => new()
+    {
+        ["TicketingApi:BaseUrl"] = "http://127.0.0.1:9",
+        ["DocumentManagement:StorageFolder"] = Path.Combine(Path.GetTempPath(), "norvelin-documents")
+    };
+
+    /// <summary>The web host's part (databases, cache, HttpContextAccessor, the other products' stand-ins), then DI_Root.AddServices.</summary>
     protected virtual void Compose(IServiceCollection services)
     {
-        services.AddTransient<SeedDataService>();
-        services.AddScoped<ITimeOffConfigurationService, TimeOffConfigurationService>();
-        services.AddScoped<ITimeOffService, TimeOffService>();
-        services.AddScoped<IConfigHolidayService, ConfigHolidayService>();
-        services.AddScoped<IEmployeeService, EmployeeService>();
-        services.AddScoped<ISickLeaveService, SickLeaveService>();
-        services.AddScoped<IContagiousDiseasesService, ContagiousDiseasesService>();
-        services.AddSingleton<IPermissionsCacheService, PermissionsCacheService>();
-        services.AddScoped<IRolesService, RolesService>();
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(Settings).Build();
+        services.AddSingleton<IConfiguration>(configuration);
+        services.AddDbContext<ApplicationDbContext>(o => o.UseSqlite(_connection));
+        services.AddScoped<IApplicationDbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
+        services.AddDbContext<AuthApplicationDbContext>(o => o.UseSqlite(_authConnection));
+        services.AddScoped<IAuthApplicationDbContext>(sp => sp.GetRequiredService<AuthApplicationDbContext>());
+        services.AddScoped<PELVAVIOAuthService.Interfaces.User.IUserService, PELVAVIOAuthService.Services.UserService>();
+        services.AddSingleton<PELVAVIODocumentManagementSystem_Backend.Interfaces.IDocumentManagementServices, PELVAVIODocumentManagementSystem_Backend.Services.DocumentManagementServices>();
+        services.AddMemoryCache();
+        services.AddHttpContextAccessor();
+        services.AddServices(configuration);
     }
 
     /// <summary>A service from a new scope.</summary>
@@ -81,7 +88,7 @@ public abstract class ServiceTestBase : IDisposable
             });
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         foreach (var scope in _scopes)
         {
@@ -89,5 +96,6 @@ public abstract class ServiceTestBase : IDisposable
         }
         Provider.Dispose();
         _connection.Dispose();
+        _authConnection.Dispose();
     }
 }

@@ -4,11 +4,16 @@ using Refit;
 using System;
 using System.Net.Http;
 using PELVAVIOLeaveManagementDB;
+using NorveLin.External;
 using NorveLin.External.Services;
 using NorveLin.Interfaces;
+using NorveLin.Interfaces.Common.Reports;
 using NorveLin.Interfaces.Common.Roles;
 using NorveLin.Services;
+using NorveLin.Services.Common.Reports;
 using NorveLin.Services.Common.Roles;
+using DevExpress.XtraReports.Services;
+using DevExpress.XtraReports.Web.Extensions;
 
 namespace NorveLin.Configurations
 {
@@ -29,7 +34,9 @@ namespace NorveLin.Configurations
             // Typed Refit client for the ticketing service; the base URL must be set under
             // TicketingApi:BaseUrl, or new Uri throws on null.
             services.AddRefitClient<ITicketingApi>()
-                .ConfigureHttpClient(c => c.BaseAddress = new Uri(configuration["TicketingApi:BaseUrl"]));
+                .ConfigureHttpClient(c => c.BaseAddress = new Uri(configuration["TicketingApi:BaseUrl"]))
+                .AddHttpMessageHandler<RefitJwtHandler>();
+            services.AddTransient<RefitJwtHandler>();
 
             services.AddScoped<ISubstitutionsService, SubstitutionsService>();
             services.AddScoped<IConfigHolidayService, ConfigHolidayService>();
@@ -42,6 +49,11 @@ namespace NorveLin.Configurations
             // as the DbContext.
             services.AddSingleton<IPermissionsCacheService, PermissionsCacheService>();
             services.AddScoped<IRolesService, RolesService>();
+
+            // Report layouts, as the report designer's host asks for them.
+            services.AddScoped<IDTOService, DTOService>();
+            services.AddScoped<ReportStorageWebExtension, DocumentReportStorage>();
+            services.AddScoped<IReportProviderAsync, DocumentReportProviderAsync>();
 
             return services;
         }

@@ -95,12 +95,11 @@ namespace NorveLin.Services
                     DeletedTranslations = new List<int>(),
                     UnitId = unitId,
                     Translations = nh.LeaveManagementNationalHolidayTranslations
-                        .Where(nht => nht.HolidayId == nh.Id)
                         .Select(nht => new GeneralTranslationDTO
                         {
                             Id = nht.Id,
                             LanguageId = nht.LanguageId,
-                            ParentId = nh.Id,
+                            ParentId = nht.HolidayId,
                             Translation = nht.Translation
                         })
                         .ToList()
