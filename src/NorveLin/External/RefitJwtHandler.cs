@@ -21,7 +21,7 @@ public class RefitJwtHandler : DelegatingHandler
         // is null and nothing is forwarded.
         var token = _httpContextAccessor.HttpContext?.Request.Headers["Authorization"].ToString();
         if (!string.IsNullOrEmpty(token))
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? token[7..] : token);
         return await base.SendAsync(request, cancellationToken);
     }
 }

@@ -145,7 +145,7 @@ namespace NorveLin.Services
 
             if (substitutionDTO.TransferTickets is true)
             {
-                List<int> substitutedEmployeeTicketIds = lastSubstitutionAction.LeaveManagementSubstitutionActionTickets
+                List<int> substitutedEmployeeTicketIds = substitution.LeaveManagementSubstitutionActions.SelectMany(a => a.LeaveManagementSubstitutionActionTickets)
                     .Select(a => a.TicketId)
                     .ToList();
                 await _ticketingApi.ReplaceAgentInTickets(lastSubstitutionAction.SubstituteEmployeeId.Value,
@@ -319,7 +319,40 @@ namespace NorveLin.Services
 
         public async Task ReturnSubstitutionActions()
         {
+            // Ended substitutions whose latest action still has the tickets assigned give them back
+            // to the substituted employee under a new unassigned action (status 1), so they are not
+            // returned twice.
+            var substitutions = await _context.LeaveManagementSubstitutions
+                .Include(x => x.LeaveManagementSubstitutionActions)
+                .ThenInclude(x => x.LeaveManagementSubstitutionActionTickets)
+                .Where(x => x.EndDate < DateTime.UtcNow)
+                .ToListAsync();
 
+            foreach (var substitution in substitutions)
+            {
+                var lastSubstitutionAction = substitution.LeaveManagementSubstitutionActions.OrderByDescending(x => x.CreationDate).FirstOrDefault();
+                if (lastSubstitutionAction?.StatusId != 2 || lastSubstitutionAction.TransferTickets is not true)
+                {
+                    continue;
+                }
+
+                List<int> ticketIds = substitution.LeaveManagementSubstitutionActions
+                    .SelectMany(a => a.LeaveManagementSubstitutionActionTickets)
+                    .Select(a => a.TicketId)
+                    .ToList();
+                await _ticketingApi.ReplaceAgentInTickets(lastSubstitutionAction.SubstituteEmployeeId.Value,
+                    substitution.SubstitutedEmployeeId.Value, ticketIds);
+
+                _context.LeaveManagementSubstitutionActions.Add(new LeaveManagementSubstitutionAction
+                {
+                    UnitId = substitution.UnitId,
+                    SubstitutionId = substitution.Id,
+                    CreationDate = DateTime.UtcNow,
+                    StatusId = 1
+                });
+            }
+
+            await _context.Instance.SaveChangesAsync();
         }
 
 

@@ -54,7 +54,7 @@ namespace NorveLin.DTOs.Substitutions
             {
                 // Actions are listed in Status order, not by creation time, and only those whose
                 // SubstitutionId matches this substitution are kept.
-                foreach (LeaveManagementSubstitutionAction substitutionAction in substitution.LeaveManagementSubstitutionActions.Where(x => x.SubstitutionId == substitution.Id).OrderBy(x => x.Status))
+                foreach (LeaveManagementSubstitutionAction substitutionAction in substitution.LeaveManagementSubstitutionActions.Where(x => x.SubstitutionId == substitution.Id).OrderBy(x => x.StatusId))
                 {
                     this.SubstitutionActions.Add(new SubstitutionActionDTO(substitutionAction));
                 }
