@@ -133,13 +133,38 @@ namespace NorveLin.Services
 
         public async Task<SpecialLeavesDTO> GetSpecialLeave(int workContractId, int specialLeaveId)
         {
-            return null;
+            return await SpecialLeaveActions(workContractId).Where(a => a.Id == specialLeaveId).Select(SpecialLeaveProjection).FirstOrDefaultAsync();
         }
 
         public async Task<IEnumerable<SpecialLeavesDTO>> GetSpecialLeaves(int workContractid, int unitId)
         {
-            return null;
+            return await SpecialLeaveActions(workContractid).Where(a => a.TimeOff.UnitId == unitId).Select(SpecialLeaveProjection).ToListAsync();
         }
+
+        /// <summary>
+        /// The special leaves (actions with a SpecialLeaveTypeId) of the employee who holds the work contract.
+        /// </summary>
+        private IQueryable<LeaveManagementTimeOffAction> SpecialLeaveActions(int workContractId)
+        {
+            return _dbContext.LeaveManagementTimeOffActions
+                .Where(a => a.SpecialLeaveTypeId != null && a.TimeOff.Employee.WorkContracts.Any(w => w.Id == workContractId));
+        }
+
+        private static readonly System.Linq.Expressions.Expression<Func<LeaveManagementTimeOffAction, SpecialLeavesDTO>> SpecialLeaveProjection = a => new SpecialLeavesDTO
+        {
+            Id = a.Id,
+            TypeId = a.SpecialLeaveTypeId ?? 0,
+            EmployeeId = a.TimeOff.EmployeeId,
+            TimeOffId = a.TimeOffId,
+            NoDays = a.BusinessDaysOff ?? 0,
+            TypeName = a.SpecialLeaveType.Name,
+            Name = a.TimeOff.Employee.NameEmployee + " " + a.TimeOff.Employee.SurnameEmployee,
+            FromDate = a.StartDate ?? default,
+            ToDate = a.EndDate ?? default,
+            Description = a.TimeOff.Description,
+            Observation = a.Observation,
+            TimeOffTypeId = a.TypeId ?? 0
+        };
 
         public async Task<List<UtilityDTO_Int>> GetSpecialLeaveTypesList()
         {
@@ -216,8 +241,8 @@ namespace NorveLin.Services
                 .Include(e => e.WorkContracts)
                     .ThenInclude(w => w.TimeOffs)
                         .ThenInclude(t => t.LeaveManagementTimeOffActions)
-                .Where(x => x.Id == employeeId).SelectMany(y => y.WorkContracts.SelectMany(z => z.TimeOffs.Select(
-                    i => new TimeOffDTO(i, i.LeaveManagementTimeOffActions.OrderByDescending(t => t.CreationDate).FirstOrDefault()))))
+                .Where(x => x.Id == employeeId).SelectMany(y => y.WorkContracts.SelectMany(z => z.TimeOffs)).Select(
+                    i => new TimeOffDTO(i, i.LeaveManagementTimeOffActions.OrderByDescending(t => t.CreationDate).FirstOrDefault()))
                     .ToListAsync();
 
         }

@@ -196,9 +196,26 @@ public partial class TimeOffService : ITimeOffService
         return timeOffDaysConfigDTO.Id;
     }
 
+    /// <summary>
+    /// Each employee's next-year row gets what was left of previousYear as DaysFromPreviousYear;
+    /// returns how many rows changed.
+    /// </summary>
     public async Task<int> UpdateEmployeesTimeOffDaysFromPreviousYear(int unitId, int previousYear)
     {
-        return 1;
+        var previousRows = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(x => x.UnitId == unitId && x.Year == previousYear).ToListAsync();
+        var changed = 0;
+        foreach (var previous in previousRows)
+        {
+            var next = await _dbContext.LeaveManagementEmployeeTimeOffDays.FirstOrDefaultAsync(x => x.UnitId == unitId && x.EmployeeId == previous.EmployeeId && x.Year == previousYear + 1);
+            var daysLeft = (previous.DaysFromPreviousYear ?? 0) + previous.Days - (previous.UsedDays ?? 0);
+            if (next != null && next.DaysFromPreviousYear != daysLeft)
+            {
+                next.DaysFromPreviousYear = daysLeft;
+                changed++;
+            }
+        }
+        await _dbContext.Instance.SaveChangesAsync();
+        return changed;
     }
 
     public async Task<int> UpdateOrCreateEmployeesTimeOffDays(EmployeeTimeOffDaysFromDataDTO employeeTimeOffDaysFromData, int unitId)
@@ -220,6 +237,7 @@ public partial class TimeOffService : ITimeOffService
                 EmployeeId = employeeTimeOffDaysFromData.EmployeeId,
                 EmployeeTimeOffTypeId = SetEmployeeTimeOffType(unitId)
             };
+            _dbContext.LeaveManagementEmployeeTimeOffDays.Add(employeesTimeOffDays);
         }
         else 
         {
@@ -250,6 +268,7 @@ public partial class TimeOffService : ITimeOffService
                 Year = employeeTimeOffDaysFromData.Year,
                 EmployeeId = employeeTimeOffDaysFromData.EmployeeId
             };
+            _dbContext.LeaveManagementEmployeeTimeOffDays.Add(employeeTimeOffDays);
         }
         else
         {
@@ -276,7 +295,7 @@ public partial class TimeOffService : ITimeOffService
             timeOff.StartDate = schedulerDTO.StartDate;
             timeOff.EndDate = schedulerDTO.EndDate;
             timeOff.UserId = userId;
-            _dbContext.LeaveManagementScheduleTimeOffs.Add(timeOff);
+            _dbContext.LeaveManagementScheduleTimeOffs.Update(timeOff);
             await _dbContext.Instance.SaveChangesAsync();
         }
         schedulerDTO.CreationDate = timeOff?.CreationDate;
@@ -290,7 +309,18 @@ public partial class TimeOffService : ITimeOffService
 
     public async Task<SpecialLeavesDTO> UpdateSpecialLeave(int workContractId, SpecialLeavesDTO specialLeavesDTO)
     {
-        return null;
+        var action = await SpecialLeaveActions(workContractId).FirstOrDefaultAsync(a => a.Id == specialLeavesDTO.Id);
+        if (action == null)
+        {
+            return null;
+        }
+        action.StartDate = specialLeavesDTO.FromDate;
+        action.EndDate = specialLeavesDTO.ToDate;
+        action.BusinessDaysOff = specialLeavesDTO.NoDays;
+        action.SpecialLeaveTypeId = specialLeavesDTO.TypeId;
+        action.Observation = specialLeavesDTO.Observation;
+        await _dbContext.Instance.SaveChangesAsync();
+        return await GetSpecialLeave(workContractId, action.Id);
     }
 
     /// <summary>

@@ -159,7 +159,7 @@ namespace NorveLin.Services
                         {
 
 
-                            foreach (var substitutionAction in substitution.LeaveManagementSubstitutionActions)
+                            foreach (var substitutionAction in substitution.LeaveManagementSubstitutionActions.ToList())
                             {
                                 _dbContext.LeaveManagementSubstitutionActionDocuments.RemoveRange(substitutionAction.LeaveManagementSubstitutionActionDocuments);
                                 _dbContext.LeaveManagementSubstitutionActionTickets.RemoveRange(substitutionAction.LeaveManagementSubstitutionActionTickets);
@@ -177,7 +177,7 @@ namespace NorveLin.Services
             //Update Used Days 
             var employeeUsedDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(x => x.EmployeeId == timeOffDTO.EmployeeId && x.UnitId == unitId && x.Year == timeOffDTO.StartDate.Value.Year).FirstOrDefaultAsync();
             var daysOff = (int)0;
-            if ((lastAction.BusinessDaysOff < timeOffDTO.BusinessDaysOff) && lastAction.BusinessDaysOff != null && timeOffDTO.BusinessDaysOff != null)
+            if ((lastAction.BusinessDaysOff < timeOffDTO.BusinessDaysOff) && lastAction.BusinessDaysOff != null && timeOffDTO.BusinessDaysOff != null && employeeUsedDays != null)
             {
                 daysOff = (int)(timeOffDTO.BusinessDaysOff - lastAction.BusinessDaysOff);
                 employeeUsedDays.UsedDays = employeeUsedDays.UsedDays + daysOff;
@@ -185,7 +185,7 @@ namespace NorveLin.Services
                 await _dbContext.Instance.SaveChangesAsync();
             }
 
-            if ((lastAction.BusinessDaysOff > timeOffDTO.BusinessDaysOff) && lastAction.BusinessDaysOff != null && timeOffDTO.BusinessDaysOff != null)
+            if ((lastAction.BusinessDaysOff > timeOffDTO.BusinessDaysOff) && lastAction.BusinessDaysOff != null && timeOffDTO.BusinessDaysOff != null && employeeUsedDays != null)
             {
                 daysOff = (int)(lastAction.BusinessDaysOff - timeOffDTO.BusinessDaysOff);
                 employeeUsedDays.UsedDays = employeeUsedDays.UsedDays - daysOff;
@@ -241,7 +241,7 @@ namespace NorveLin.Services
                     else
                         employeeUsedDays.UsedDays = timeOffFromData.BusinessDaysOff;
                 else
-                    employeeUsedDays.UsedDays = timeOffFromData.BusinessDaysOff;
+                { } // no balance row for the year: nothing to count
 
                 await _dbContext.Instance.SaveChangesAsync();
             }
@@ -279,9 +279,24 @@ namespace NorveLin.Services
             await _dbContext.Instance.SaveChangesAsync();
             return true;
         }
+        /// <summary>
+        /// Removes the special leave's action, and its time-off when nothing else is left on it.
+        /// </summary>
         public async Task<bool> DeleteSpecialLeave(int specialLeaveId)
         {
-            return false;
+            var action = await _dbContext.LeaveManagementTimeOffActions.Include(a => a.TimeOff).ThenInclude(t => t.LeaveManagementTimeOffActions)
+                .FirstOrDefaultAsync(a => a.Id == specialLeaveId && a.SpecialLeaveTypeId != null);
+            if (action == null)
+            {
+                return false;
+            }
+            _dbContext.LeaveManagementTimeOffActions.Remove(action);
+            if (action.TimeOff.LeaveManagementTimeOffActions.All(a => a.Id == action.Id))
+            {
+                _dbContext.LeaveManagementTimeOffs.Remove(action.TimeOff);
+            }
+            await _dbContext.Instance.SaveChangesAsync();
+            return true;
         }
         public async Task<bool> GenerateEmployeeTimeOffDays(int year, int unitId)
         {
@@ -351,8 +366,8 @@ namespace NorveLin.Services
                    .Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.Type)
                    .Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.SpecialLeaveType)
                    .Where(x => x.UnitId == unitId)
-                   .SelectMany(x => x.LeaveManagementTimeOffActions.TakeLast(1)
-                   .Select(a => new TimeOffDTO()
+                   .SelectMany(x => x.LeaveManagementTimeOffActions.Where(a => a.Id == a.TimeOff.LeaveManagementTimeOffActions.Max(l => l.Id)),
+                   (x, a) => new TimeOffDTO()
                    {
                        Selected = false,
                        Processed = false,
@@ -378,7 +393,7 @@ namespace NorveLin.Services
                            Id = action.Id,
                            TimeOffId = action.TimeOffId
                        }).ToList()
-                   })).OrderBy(x => x.EndDate).ToListAsync();
+                   }).OrderBy(x => x.EndDate).ToListAsync();
 
             return timeOffData;
         }
@@ -389,8 +404,8 @@ namespace NorveLin.Services
             {
                 var timeOffData = await _dbContext.LeaveManagementTimeOffs.Include(x => x.Employee).Include(x => x.LeaveManagementTimeOffActions).Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.Type).Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.SpecialLeaveType)
                     .Where(x => x.UnitId == unitId && x.LeaveManagementTimeOffActions.Any(x => x.TypeId == typeId))
-                    .SelectMany(x => x.LeaveManagementTimeOffActions.TakeLast(1)
-                    .Select(a => new TimeOffDTO()
+                    .SelectMany(x => x.LeaveManagementTimeOffActions.Where(a => a.Id == a.TimeOff.LeaveManagementTimeOffActions.Max(l => l.Id)),
+                    (x, a) => new TimeOffDTO()
                     {
                         Selected = false,
                         Processed = false,
@@ -416,7 +431,7 @@ namespace NorveLin.Services
                             Id = action.Id,
                             TimeOffId = action.TimeOffId
                         }).ToList()
-                    })).OrderBy(x => x.EndDate).ToListAsync();
+                    }).OrderBy(x => x.EndDate).ToListAsync();
 
                 return timeOffData;
             }
@@ -424,8 +439,8 @@ namespace NorveLin.Services
             {
                 var timeOffData = await _dbContext.LeaveManagementTimeOffs.Include(x => x.Employee).Include(x => x.LeaveManagementTimeOffActions).Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.Type).Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.SpecialLeaveType)
                    .Where(x => x.UnitId == unitId && x.LeaveManagementTimeOffActions.Any(x => x.TypeId != 1 && x.TypeId != 16 && x.TypeId != 19)) //Descanso semanal, feriado, semana mayor
-                   .SelectMany(x => x.LeaveManagementTimeOffActions.TakeLast(1)
-                   .Select(a => new TimeOffDTO()
+                   .SelectMany(x => x.LeaveManagementTimeOffActions.Where(a => a.Id == a.TimeOff.LeaveManagementTimeOffActions.Max(l => l.Id)),
+                   (x, a) => new TimeOffDTO()
                    {
                        Selected = false,
                        Processed = false,
@@ -451,7 +466,7 @@ namespace NorveLin.Services
                            Id = action.Id,
                            TimeOffId = action.TimeOffId
                        }).ToList()
-                   })).OrderBy(x => x.EndDate).ToListAsync();
+                   }).OrderBy(x => x.EndDate).ToListAsync();
 
                 return timeOffData;
             }
