@@ -22,8 +22,8 @@ namespace NorveLin.Services
             {
                 UnitId = unitId,
                 AddDocument = timeOffConfigurationDTO.AddDocument,
-                SupervisionId = timeOffConfigurationDTO.Supervision.Id <= 0 ? null : timeOffConfigurationDTO.Supervision.Id,
-                ArchiveIndexId = timeOffConfigurationDTO.ArchiveIndex.Id <= 0 ? null : timeOffConfigurationDTO.ArchiveIndex.Id,
+                SupervisionId = timeOffConfigurationDTO.Supervision?.Id <= 0 ? null : timeOffConfigurationDTO.Supervision?.Id,
+                ArchiveIndexId = timeOffConfigurationDTO.ArchiveIndex?.Id <= 0 ? null : timeOffConfigurationDTO.ArchiveIndex?.Id,
             };
 
             _DbContext.LeaveManagementTimeOffConfigurations.Add(timeOffConfiguration);

@@ -30,30 +30,22 @@ public class Result
 
     public bool IsSuccess { get; }
 
-    public bool IsFailure => !IsSuccess;
-
     public Error Error { get; }
 
     public static Result Success() => new(true, Error.None);
 
-    public static Result Failure(Error error) => new(false, error);
-
-    public static implicit operator Result(Error error) => Failure(error);
+    public static implicit operator Result(Error error) => new(false, error);
 }
 
-/// <summary>A Result with the value of a success; a value converts to a successful Result.</summary>
+/// <summary>A successful Result with its value; a value converts to it.</summary>
 public class Result<TValue> : Result
 {
-    private readonly TValue? _value;
-
-    private Result(TValue? value, bool isSuccess, Error error) : base(isSuccess, error)
+    private Result(TValue value) : base(true, Error.None)
     {
-        _value = value;
+        Value = value;
     }
 
-    public TValue Value => IsSuccess ? _value! : throw new InvalidOperationException("A failed result has no value.");
+    public TValue Value { get; }
 
-    public static implicit operator Result<TValue>(TValue value) => new(value, true, Error.None);
-
-    public static implicit operator Result<TValue>(Error error) => new(default, false, error);
+    public static implicit operator Result<TValue>(TValue value) => new(value);
 }

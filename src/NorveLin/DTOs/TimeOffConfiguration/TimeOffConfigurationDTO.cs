@@ -15,17 +15,17 @@ namespace NorveLin.DTOs.TimeOffConfiguration
         public TimeOffConfigurationDTO() { }
 
         /// <summary>
-        /// The supervision argument is dereferenced for the name, so it must not be null even when
-        /// the configuration itself is null.
+        /// The supervision argument is null when the unit has no supervisor; the name is then a
+        /// single space.
         /// </summary>
-        public TimeOffConfigurationDTO(LeaveManagementTimeOffConfiguration timeOffConfiguration, PersonsView supervision)
+        public TimeOffConfigurationDTO(LeaveManagementTimeOffConfiguration timeOffConfiguration, PersonsView? supervision)
         {
             Id = timeOffConfiguration?.Id ?? 0;
             AddDocument = timeOffConfiguration?.AddDocument ?? false;
 
             // The name is first and last joined by one space; a missing part leaves a leading or
             // trailing space.
-            Supervision = new UtilityDTO_Int { Id = timeOffConfiguration?.SupervisionId ?? 0, Name = supervision.FirstName + " " + supervision.LastName};
+            Supervision = new UtilityDTO_Int { Id = timeOffConfiguration?.SupervisionId ?? 0, Name = supervision?.FirstName + " " + supervision?.LastName};
             ArchiveIndex = new UtilityDTO_Int { Id = timeOffConfiguration?.ArchiveIndexId ?? 0 };
         }
     }
