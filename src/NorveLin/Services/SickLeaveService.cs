@@ -255,7 +255,7 @@ namespace NorveLin.Services
                 sickLeave.CertificateCodeId = sickLeaveDTO.CertificateCode.Id;
                 sickLeave.EmergencyCodeId = sickLeaveDTO.EmergencyCodeId == null ? null : sickLeaveDTO.EmergencyCodeId;
                 sickLeave.ContagiousDiseaseCodeId = sickLeaveDTO.ContagiousDiseaseCodeId == null || sickLeaveDTO.ContagiousDiseaseCodeId <= 0 ? null : sickLeaveDTO.ContagiousDiseaseCodeId;
-                sickLeave.PrescriptionPlaceId = Convert.ToInt32(sickLeaveDTO.PrescriptionPlaceId);
+                sickLeave.PrescriptionPlaceId = sickLeaveDTO.PrescriptionPlaceId == null ? null : Convert.ToInt32(sickLeaveDTO.PrescriptionPlaceId);
                 sickLeave.FromDate = Convert.ToDateTime(sickLeaveDTO.FromDate);
                 sickLeave.ToDate = Convert.ToDateTime(sickLeaveDTO.ToDate);
                 sickLeave.SpecializedDoctorOpinionNumber = sickLeaveDTO.SpecializedDoctorOpinionNumber;
