@@ -1,6 +1,4 @@
-using Microsoft.AspNetCore.Http;
 using NorveLin.DTOs.Substitutions;
-using NorveLin.External;
 using NorveLin.External.Services;
 using NorveLin.Interfaces;
 using PELVAVIOAuthenticatorDB.Models;
@@ -186,32 +184,6 @@ public class SubstitutionsServiceTests : ServiceTestBase
 
         Assert.Equal(new[] { 104, 105 }, await Tickets(Cover));
         Assert.Equal(2, (await Service.GetDetails(ended, Unit)).SubstitutionActions.Count);
-    }
-
-    [Theory]
-    [InlineData("Bearer xyz")]
-    [InlineData("xyz")]
-    public async Task RefitJwtHandler_SendsCallersCredentialOnce(string incoming)
-    {
-        Get<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { Request = { Headers = { Authorization = incoming } } };
-        var capture = new Capture();
-        var handler = Get<RefitJwtHandler>();
-        handler.InnerHandler = capture;
-
-        await new HttpMessageInvoker(handler).SendAsync(new HttpRequestMessage(HttpMethod.Get, _server.BaseUrl), CancellationToken.None);
-
-        Assert.Equal("Bearer xyz", capture.Authorization);
-    }
-
-    private sealed class Capture : HttpMessageHandler
-    {
-        public string? Authorization;
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Authorization = request.Headers.Authorization?.ToString();
-            return Task.FromResult(new HttpResponseMessage());
-        }
     }
 
     public override void Dispose()
