@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using System.Linq.Expressions;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.Interfaces;

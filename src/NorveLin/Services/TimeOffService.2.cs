@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PELVAVIOLeaveManagementDB.Models;
 using NorveLin.DTOs;
 using NorveLin.Interfaces;
 using NorveLin.DTOs.TimeOff;

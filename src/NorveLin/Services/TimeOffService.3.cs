@@ -1,7 +1,5 @@
 #nullable disable
-using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using PELVAVIOLeaveManagementDB.Models;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.DTOs;
 using NorveLin.DTOs.EmployeeTimeOffDays;

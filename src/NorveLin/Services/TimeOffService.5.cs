@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PELVAVIOLeaveManagementDB;
-using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.DTOs;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.Interfaces;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
-using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.DTOs;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.DTOs.TimeOff.TimeOffActions;

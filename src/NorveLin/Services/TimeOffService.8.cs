@@ -1,10 +1,6 @@
 using Microsoft.EntityFrameworkCore;
-using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
-using NorveLin.DTOs.Employee;
-using NorveLin.DTOs.EmployeeTimeOffDays;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.Interfaces;
-using System.Linq.Expressions;
 
 namespace NorveLin.Services;
 

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.Interfaces;
 using NorveLin.DTOs.EmployeeTimeOffDays;
 using System;
