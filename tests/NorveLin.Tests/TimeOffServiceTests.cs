@@ -54,15 +54,21 @@ public class TimeOffServiceTests : ServiceTestBase
         Assert.Equal(10, UsedDays(Ana));
         await Service.AddTimeoffStatus(Request(Ana, 1, Mar1, 7, statusId: 2, id: id), Unit, 1);
         Assert.Equal(8, UsedDays(Ana));
+        Assert.Equal(0, await Service.AddTimeoffStatus(Request(Ana, 1, Mar1, 9, statusId: 2, id: 999), Unit, 1));
+        Assert.Equal(8, UsedDays(Ana));
 
         var timeOff = await Service.GetTimeOff(id, Unit, 1);
         Assert.Equal((2, Mar1.AddDays(6)), (timeOff.StatusId!.Value, timeOff.EndDate!.Value));
         Assert.Equal(4, timeOff.BusinessDaysOff); // 1–7 March: Mon, Tue, Thu, Fri; the 3rd is a holiday
         var history = await Service.GetTimeOffHistory(id, 2);
-        Assert.Equal(("Ana Pop", "Ana Pop", 5, new TimeOnly(8, 0)), (history.Employee!.Name, history.User!.Name, history.BusinessDaysOff!.Value, history.StartHour!.Value));
+        Assert.Equal(("Ana Pop", "Ana Pop", 7, "Approved", (TimeOnly?)null), (history.Employee!.Name, history.User!.Name, history.BusinessDaysOff!.Value, history.Status!.Name, history.StartHour));
         Assert.Null(await Service.GetTimeOffHistory(999, 2));
+        await Service.Update(timeOff, Unit, Ana); // a full-day request, without hours, as GetTimeOff gives it back
         var actions = await Service.GetTimeOffActions(id, Unit, 2);
-        Assert.Equal(new[] { "În așteptare", "În așteptare", "Approved", "Approved" }, actions.Select(a => a.Status.Name));
+        Assert.Equal(new[] { "În așteptare", "În așteptare", "Approved", "Approved", "Approved" }, actions.Select(a => a.Status.Name));
+
+        Seed(new LeaveManagementEmployeeTimeOffDay { UnitId = Unit, EmployeeId = Ion, Year = DateTime.UtcNow.Year, Days = 25 });
+        Assert.Equal(25, (await Service.GetTimeOff(await Service.Create(Request(Ion, 2, Mar1, 1), Unit, Ion), Unit, 1)).PaidDaysOff);
         Assert.Empty(await Service.GetTimeOffActions(id, OtherUnit, 2));
     }
 
@@ -110,17 +116,20 @@ public class TimeOffServiceTests : ServiceTestBase
         var all = (await Service.GetAllTimeOffList(Unit)).ToList();
         Assert.Equal(new[] { medical, vacation, 900 }, all.Select(t => t.Id));
         var latest = all.Single(t => t.Id == vacation);
-        Assert.Equal(("Ana Pop", Mar1.AddDays(2), 2), (latest.EmployeeName, latest.EndDate!.Value, latest.Actions!.Count));
+        Assert.Equal(("Ana Pop", Mar1.AddDays(2), 2, 2), (latest.EmployeeName, latest.EndDate!.Value, latest.Actions!.Count, latest.StatusId!.Value));
+        Assert.Equal(3, (await Service.GetTimeOffDataSource(1, Unit)).Single(t => t.Id == vacation).BusinessDaysOff);
         Assert.Equal(new[] { vacation, 900 }, (await Service.GetTimeOffDataSource(1, Unit)).Select(t => t.Id));
         Assert.Equal(new[] { medical }, (await Service.GetTimeOffDataSource(2, Unit)).Select(t => t.Id));
-        Assert.Equal(2, (await Service.GetTimeOffList(Unit)).Single(t => t.Id == vacation).Status.Id);
+        var listed = (await Service.GetTimeOffList(Unit)).Single(t => t.Id == vacation);
+        Assert.Equal((2, "Concediu de odihnă"), (listed.Status.Id, listed.Type.Name));
         Assert.Equal(4, (await Service.GetTimeOffsAsync(Unit)).Count());
         Assert.Equal(3, (await Service.GetTimeOffsAsync(Unit, 1, Ana)).Count());
         var approved = (await Service.GetTimeOffSimplyeListByEmployee(Ana)).ToList();
         Assert.Equal(new[] { vacation, 900 }, approved.Select(t => t.Id));
         Assert.Equal($"CO: {Mar1.ToShortDateString()} - {Mar1.AddDays(2).ToShortDateString()}", approved[0].Name);
         Assert.Equal(new[] { 900 }, (await Service.GetTimeOffFromWorkContract(Ana)).Select(t => t.Id));
-        Assert.Equal(3, (await Service.GetSimpleApprovedList(Unit)).Count);
+        await Service.AddTimeoffStatus(Request(Ion, 2, Mar1, 1, statusId: 3, id: medical), Unit, 1);
+        Assert.Equal(new[] { vacation, 900 }, (await Service.GetSimpleApprovedList(Unit)).Select(t => t.Id).Order());
     }
 
     [Fact]
@@ -207,7 +216,8 @@ public class TimeOffServiceTests : ServiceTestBase
     [Fact]
     public async Task Dashboard_CountsTheUnitsLeaveInTheRange()
     {
-        await Service.Create(Request(Ana, 2, Mar1, 2), Unit, Ana);
+        var ana = await Service.Create(Request(Ana, 2, Mar1, 2), Unit, Ana);
+        await Service.AddTimeoffStatus(Request(Ana, 2, Mar1, 2, statusId: 2, id: ana), Unit, 1);
         await Service.Create(Request(Ion, 2, Mar1.AddDays(20), 2), Unit, Ion);
         await Service.Create(Request(Eva, 2, Mar1, 2), OtherUnit, Eva);
 

@@ -126,7 +126,7 @@ namespace NorveLin.Services
                 .Include(x => x.LeaveManagementTimeOffActions)
                 .ThenInclude(t => t.Status)
                 .ThenInclude(s => s.LeaveManagementTimeOffStatusTranslations)
-                .Where(x => x.UnitId == unitId)
+                .Where(x => x.UnitId == unitId && x.LeaveManagementTimeOffActions.OrderByDescending(a => a.Order).Select(a => a.StatusId).FirstOrDefault() == 2)
                 .Select(x => new SimpleApprovedTimeOffsDTO(x, 1)).ToListAsync();
         }
 
@@ -189,9 +189,8 @@ namespace NorveLin.Services
             var timeOff = await _dbContext.LeaveManagementTimeOffs
             .Include(x => x.LeaveManagementTimeOffActions)
             .FirstOrDefaultAsync(x => x.Id == id && x.UnitId == unitId);
-            // This filters on the time-off-days record Id and compares it with the employee id. A
-            // null timeOff throws here.
-            var employeeTmeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(e => e.Id == timeOff.EmployeeId).ToListAsync();
+            // The employee's time-off-days records. A null timeOff throws here.
+            var employeeTmeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(e => e.EmployeeId == timeOff.EmployeeId).ToListAsync();
             var timeOffFromData = new TimeOffFromDataDTO(timeOff, employeeTmeOffDays);
             // A missing start or end date falls back to tomorrow (UTC), so an open request counts
             // at most that one day.
@@ -320,6 +319,7 @@ namespace NorveLin.Services
                 .Include(x => x.LeaveManagementTimeOffActions)
                 .ThenInclude(t => t.Status)
                 .ThenInclude(s => s.LeaveManagementTimeOffStatusTranslations)
+                .Include(x => x.LeaveManagementTimeOffActions).ThenInclude(t => t.Type)
                 .Where(x => x.UnitId == unitId)
                 .Select(y => new TimeOffDTO(y, y.LeaveManagementTimeOffActions.OrderByDescending(z => z.Id).First()))
                 .ToListAsync();

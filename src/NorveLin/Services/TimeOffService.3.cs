@@ -167,12 +167,18 @@ public partial class TimeOffService : ITimeOffService
             StartDate = timeOffFromData.StartDate,
             EndDate = timeOffFromData.EndDate,
             BusinessDaysOff = timeOffFromData.BusinessDaysOff,
-            StartHour = TimeOnly.Parse(timeOffFromData.StartHour),
-            EndHour = TimeOnly.Parse(timeOffFromData.EndHour),
             BusinessHoursOff = timeOffFromData.BusinessHoursOff,
             Order = (timeOff.LeaveManagementTimeOffActions.Where(ta => ta.Order != null).Max(ta => ta.Order) ?? 0) + 1,
             Observation = timeOffFromData.Observation,
         };
+        if (!string.IsNullOrEmpty(timeOffFromData.StartHour))
+        {
+            action.StartHour = TimeOnly.Parse(timeOffFromData.StartHour);
+        }
+        if (!string.IsNullOrEmpty(timeOffFromData.EndHour))
+        {
+            action.EndHour = TimeOnly.Parse(timeOffFromData.EndHour);
+        }
         timeOff.LeaveManagementTimeOffActions.Add(action);
         await _dbContext.Instance.SaveChangesAsync();
         await UpdateDocument(timeOff.Id, unitId);
@@ -340,7 +346,7 @@ public partial class TimeOffService : ITimeOffService
 
         numberOfEmployeesWithTimeOffs = await _dbContext.LeaveManagementTimeOffActions
                                                 .Where(e => e.UnitId == unitId && e.StartDate != null && e.StartDate >= startDate && e.EndDate != null && e.EndDate <= endDate)
-                                                .CountAsync();
+                                                .Select(e => e.TimeOff.EmployeeId).Distinct().CountAsync();
 
         return numberOfEmployeesWithTimeOffs;
     }

@@ -134,7 +134,7 @@ namespace NorveLin.Services
                     StartDate = timeOffDTO.StartDate,
                     EndDate = timeOffDTO.EndDate,
                     BusinessDaysOff = timeOffDTO.BusinessDaysOff,
-                    Order = 0,
+                    Order = (timeOff.LeaveManagementTimeOffActions.Where(ta => ta.Order != null).Max(ta => ta.Order) ?? 0) + 1,
                     SpecialLeaveTypeId = timeOffDTO.SpecialLeaveTypeId,
                     Observation = timeOffDTO.Observation
                 };
@@ -173,6 +173,10 @@ namespace NorveLin.Services
                         }
                     }
                 }
+            }
+            else
+            {
+                return 0;
             }
             //Update Used Days 
             var employeeUsedDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(x => x.EmployeeId == timeOffDTO.EmployeeId && x.UnitId == unitId && x.Year == timeOffDTO.StartDate.Value.Year).FirstOrDefaultAsync();
