@@ -170,6 +170,7 @@ public class TimeOffServiceTests : ServiceTestBase
     public async Task GenerateEmployeeTimeOffDays_CarriesPreviousYearsDays_CountsSeniority()
     {
         Seed(new LeaveManagementEmployeeStatus { Id = 1 });
+        AddEmployee(104, Unit, "Ioana", "Bis", new DateTime(2016, 2, 29));
         var db = Db;
         foreach (var employee in db.LeaveManagementEmployees)
         {
@@ -181,13 +182,17 @@ public class TimeOffServiceTests : ServiceTestBase
 
         var rows = Db.LeaveManagementEmployeeTimeOffDays.Where(x => x.Year == 2028).OrderBy(x => x.EmployeeId)
             .Select(x => new { x.EmployeeId, x.Days, x.DaysFromPreviousYear }).ToList();
-        // Ana: 13 full years at 1 March 2028 → 21 + 2, and last year's 21 days; Ion: 4 years, no row in 2027.
-        Assert.Equal(new[] { new { EmployeeId = Ana, Days = 23, DaysFromPreviousYear = (int?)21 }, new { EmployeeId = Ion, Days = 21, DaysFromPreviousYear = (int?)0 } }, rows);
+        // Ana: 13 full years at 1 March 2028 → 21 + 2, and last year's 21 days; Ion: 4 years, no row in 2027;
+        // Ioana, hired 29 February 2016: 12 years, her period ending 28 February 2029.
+        Assert.Equal(new[] { new { EmployeeId = Ana, Days = 23, DaysFromPreviousYear = (int?)21 }, new { EmployeeId = Ion, Days = 21, DaysFromPreviousYear = (int?)0 },
+            new { EmployeeId = 104, Days = 23, DaysFromPreviousYear = (int?)0 } }, rows);
     }
 
     [Fact]
     public async Task PlannedLeave_ListAddUpdateDelete()
     {
+        AddEmployee(105, Unit, "Dan", "Fara");
+        Seed(new LeaveManagementWorkContract { Id = 503, EmployeeId = 105 }); // a contract without an area: not listed
         Assert.Equal(new[] { Ana, Ion }, (await Service.GetTimeOffSchedulerList(Unit)).Select(s => s.EmployeeId));
         var id = await Service.AddScheduler(new TimeOffSchedulerDTO { EmployeeId = Ana, StartDate = Mar1, EndDate = Mar1.AddDays(4) }, Unit, 1);
         Assert.Equal(4, Db.LeaveManagementScheduleTimeOffs.Single(s => s.Id == id).DaysOff);

@@ -331,7 +331,7 @@ namespace NorveLin.Services
             // CloseDate test compares that first contract's close date with the current year
             // number.
             return await _dbContext.LeaveManagementEmployees
-            .Where(x => x.WorkContracts.Any() && x.WorkContracts.Select(w => w.Area.Id).FirstOrDefault() != null && x.UnitId == unitId && x.WorkContracts.Select(w => w.CloseDate).FirstOrDefault() != DateTime.Now.Year)
+            .Where(x => x.WorkContracts.Any() && x.WorkContracts.Select(w => w.AreaId).FirstOrDefault() != null && x.UnitId == unitId && x.WorkContracts.Select(w => w.CloseDate).FirstOrDefault() != DateTime.Now.Year)
                 .Select(y => new TimeOffSchedulerDTO(y))
                 .ToListAsync();
         }

@@ -334,9 +334,9 @@ namespace NorveLin.Services
             foreach (var employee in employees)
             {
                 var timeOffDays = await _employeeService.GetVacationDaysByEmployee(employee.Id, 0/*no employee isn't created yet consumedDays=0*/, unitId, true,
-                    new DateOnly(year, employee.StartDate.Month, employee.StartDate.Day),
-                    new DateTime(year, employee.StartDate.Month, employee.StartDate.Day),
-                    new DateTime(year + 1, employee.StartDate.Month, employee.StartDate.Day),
+                    DateOnly.FromDateTime(employee.StartDate.AddYears(year - employee.StartDate.Year)),
+                    employee.StartDate.AddYears(year - employee.StartDate.Year),
+                    employee.StartDate.AddYears(year + 1 - employee.StartDate.Year),
                     employee.WeddingDate,
                     employee.StartDate,
                     employee.DateBirth,
