@@ -84,10 +84,19 @@ public class SubstitutionsServiceTests : ServiceTestBase
         Assert.Equal(new[] { 101, 102 }, await Tickets(Cover));
         Assert.Equal(new[] { 103, 105 }, await Tickets(Absent));
         Assert.Equal(new[] { 101, 102 }, Db.LeaveManagementSubstitutionActionTickets.Select(t => t.TicketId).OrderBy(x => x));
+        var document = new LeaveManagementSubstitutionActionDocument { SubstitutionActionId = Db.LeaveManagementSubstitutionActions.Single().Id };
+        Seed(document);
         var details = await Service.GetDetails(id, Unit);
         Assert.Equal((Cover, "Repartizata", Today.AddDays(10)), (details.SubstituteEmployeeId!.Value, details.Status, details.TimeOffStartDate!.Value));
-        Assert.Equal(id, Assert.Single(await Service.GetSubstitutions(Unit)).Id);
-        Assert.Equal(id, (await Service.GetSubstitutionByEmployee(details.TimeOffId, Unit)).Id);
+        var listed = Assert.Single(await Service.GetSubstitutions(Unit));
+        var byEmployee = await Service.GetSubstitutionByEmployee(details.TimeOffId, Unit);
+        Assert.Equal((id, id), (listed.Id, byEmployee.Id));
+        foreach (var action in new[] { details, listed, byEmployee }.Select(s => Assert.Single(s.SubstitutionActions)))
+        {
+            // The tickets and documents handed over in that step.
+            Assert.Equal(new[] { 101, 102 }, action.TicketingList.Select(t => t.Id).Order());
+            Assert.Equal(document.Id, Assert.Single(action.DocumentsList).Id);
+        }
         var none = await Service.GetSubstitutionByEmployee(TimeOff(Other, 3, 4), Unit);
         Assert.Equal((0, Other, Today.AddDays(3)), (none.Id, none.SubstitutedEmployeeId!.Value, none.TimeOffStartDate!.Value));
         Assert.Equal(new[] { "Nerepartizata", "Repartizata" }, (await Service.GetStatusList()).Select(s => s.Name));

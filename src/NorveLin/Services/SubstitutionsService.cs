@@ -211,6 +211,8 @@ namespace NorveLin.Services
                 .Include(x => x.TimeOff)
                 .Include(x => x.LeaveManagementSubstitutionActions)
                 .ThenInclude(x => x.Status)
+                .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionTickets)
+                .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionDocuments)
                 .FirstOrDefaultAsync(x => x.Id == id && x.UnitId == unitId);
 
             return obj is not null ? new SubstitutionDTO(obj) : null;
@@ -276,6 +278,8 @@ namespace NorveLin.Services
                 .ThenInclude(x => x.LeaveManagementTimeOffActions)
                 .Include(x => x.LeaveManagementSubstitutionActions)
                 .ThenInclude(x => x.Status)
+                .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionTickets)
+                .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionDocuments)
                 .FirstOrDefaultAsync(x => x.TimeOffId == timeoffId);
 
             if (obj != null)
@@ -311,6 +315,8 @@ namespace NorveLin.Services
                                                .Include(x => x.TimeOff)
                                                .Include(x => x.LeaveManagementSubstitutionActions)
                                                .ThenInclude(x => x.Status)
+                                               .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionTickets)
+                                               .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionDocuments)
                                                .Where(x => x.UnitId == unitId)
                                                .ToListAsync();
             var result = obj.Select(x => new SubstitutionDTO(x)).ToList();

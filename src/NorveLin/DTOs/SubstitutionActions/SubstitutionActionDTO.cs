@@ -52,7 +52,7 @@ namespace NorveLin.DTOs.SubstitutionActions
             {
                 foreach (LeaveManagementSubstitutionActionDocument document in substitutionActions.LeaveManagementSubstitutionActionDocuments.Where(x => x.SubstitutionActionId == substitutionActions.Id))
                 {
-                    
+                    this.DocumentsList.Add(new UtilityDTO_Int { Id = document.Id });
                 }
             }
 
@@ -61,7 +61,7 @@ namespace NorveLin.DTOs.SubstitutionActions
             {
                 foreach (LeaveManagementSubstitutionActionTicket ticket in substitutionActions.LeaveManagementSubstitutionActionTickets.Where(x => x.SubstitutionActionId == substitutionActions.Id))
                 {
-                    
+                    this.TicketingList.Add(new UtilityDTO_Int { Id = ticket.TicketId });
                 }
             }
         }
