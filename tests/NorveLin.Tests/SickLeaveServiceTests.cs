@@ -26,9 +26,9 @@ public class SickLeaveServiceTests : ServiceTestBase
 
     private ISickLeaveService Service => Get<ISickLeaveService>();
 
-    private int AddCode(string code) => Service.AddSickLeavesCertificateCodes(Unit, new SickLeavesCertificateCodesDTO
+    private int AddCode(string code, int leaveTypeId = 2) => Service.AddSickLeavesCertificateCodes(Unit, new SickLeavesCertificateCodesDTO
     {
-        Code = code, Name = "Cod " + code, DiseaseGroupId = 1, LeaveTypeId = 2, FromDate = new DateTime(2020, 1, 1), HasIncomeTax = true
+        Code = code, Name = "Cod " + code, DiseaseGroupId = 1, LeaveTypeId = leaveTypeId, FromDate = new DateTime(2020, 1, 1), HasIncomeTax = true
     }).GetAwaiter().GetResult();
 
     private static SickLeaveDTO Leave(int codeId, DateTime from, DateTime to, int? initialLeaveId = null, params MonthlyContributionDTO[] contributions) => new()
@@ -162,15 +162,24 @@ public class SickLeaveServiceTests : ServiceTestBase
         leave.DoctorName = "Dr. Ionescu";
         leave.PrescriptionPlaceId = null;
         leave.MonthlyContributions[0].MonthlyGrossIncome = 4000;
+        Seed(new LeaveManagementLeaveType { Id = 3, Name = "Accident de muncă", Code = "AM" });
+        leave.CertificateCode = new UtilityDTO_Ext<int> { Id = AddCode("02", 3) };
 
         await Service.UpdateSickLeave(leave, Unit, User);
 
         var stored = await Service.GetSickLeave(id);
         Assert.Equal((Monday.AddDays(4), 100, "Dr. Ionescu", 4000), (stored.ToDate, stored.Percentage, stored.DoctorName, stored.MonthlyContributions[0].MonthlyGrossIncome));
+        Assert.Equal(("02", 3), (stored.CertificateCode!.Code, stored.LeaveTypeId!.Value));
         Assert.Null(stored.PrescriptionPlaceId);
         var actions = Db.LeaveManagementTimeOffActions.Where(a => a.TimeOffId == leave.TimeOffId).OrderBy(a => a.Id).ToList();
         Assert.Equal(2, actions.Count);
-        Assert.Equal(("Modificare CM", 5, 2), (actions[1].Observation, actions[1].BusinessDaysOff, actions[1].StatusId));
+        Assert.Equal(("Modificare CM", 5, 2, 3), (actions[1].Observation, actions[1].BusinessDaysOff, actions[1].StatusId, actions[1].TypeId!.Value));
+
+        // An unknown sick leave changes nothing and comes back as given.
+        var unknown = Leave(AddCode("03"), Monday, Monday.AddDays(1));
+        unknown.Id = 999;
+        Assert.Same(unknown, await Service.UpdateSickLeave(unknown, Unit, User));
+        Assert.Equal(2, Db.LeaveManagementTimeOffActions.Count());
     }
 
     [Fact]

@@ -244,15 +244,15 @@ namespace NorveLin.Services
                 }
             }
 
-            var timeOffAction2 = await _dbContext.LeaveManagementTimeOffActions.Where(x => x.TimeOffId == sickLeave.TimeOff.Id).OrderByDescending(x => x.CreationDate).FirstOrDefaultAsync();
-
             if (sickLeave != null)
             {
+                var timeOffAction2 = await _dbContext.LeaveManagementTimeOffActions.Where(x => x.TimeOffId == sickLeave.TimeOffId).OrderByDescending(x => x.CreationDate).FirstOrDefaultAsync();
                 sickLeave.LeaveSeries = sickLeaveDTO.LeaveSeries;
                 sickLeave.LeaveNumber = Convert.ToInt32(sickLeaveDTO.LeaveNumber);
                 sickLeave.LeaveDate = Convert.ToDateTime(sickLeaveDTO.LeaveDate);
                 sickLeave.ParentId = sickLeaveDTO.InitialLeaveId == null || sickLeaveDTO.InitialLeaveId <= 0 ? null : Convert.ToInt32(sickLeaveDTO.InitialLeaveId);
                 sickLeave.CertificateCodeId = sickLeaveDTO.CertificateCode.Id;
+                sickLeave.LeaveTypeId = Convert.ToInt32(certificateCode.LeaveTypeId);
                 sickLeave.EmergencyCodeId = sickLeaveDTO.EmergencyCodeId == null ? null : sickLeaveDTO.EmergencyCodeId;
                 sickLeave.ContagiousDiseaseCodeId = sickLeaveDTO.ContagiousDiseaseCodeId == null || sickLeaveDTO.ContagiousDiseaseCodeId <= 0 ? null : sickLeaveDTO.ContagiousDiseaseCodeId;
                 sickLeave.PrescriptionPlaceId = sickLeaveDTO.PrescriptionPlaceId == null ? null : Convert.ToInt32(sickLeaveDTO.PrescriptionPlaceId);
