@@ -3,6 +3,7 @@ using NorveLin.DTOs.EmployeeTimeOffDays;
 using NorveLin.DTOs.TimeOff;
 using NorveLin.DTOs.TimeOffFromData;
 using NorveLin.Interfaces;
+using NorveLin.Services;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 
 namespace NorveLin.Tests;
@@ -63,6 +64,10 @@ public class TimeOffServiceTests : ServiceTestBase
         var history = await Service.GetTimeOffHistory(id, 2);
         Assert.Equal(("Ana Pop", "Ana Pop", 7, "Approved", (TimeOnly?)null), (history.Employee!.Name, history.User!.Name, history.BusinessDaysOff!.Value, history.Status!.Name, history.StartHour));
         Assert.Null(await Service.GetTimeOffHistory(999, 2));
+        Assert.Null(await Service.GetTimeOff(999, Unit, 1));
+        Seed(new LeaveManagementTimeOff { Id = 901, UnitId = Unit, EmployeeId = Ion, UserId = Ion }); // a request with no action yet
+        var empty = await Service.GetTimeOff(901, Unit, 1);
+        Assert.Equal((1, (string?)null), (empty.StatusId!.Value, empty.StartHour));
         await Service.Update(timeOff, Unit, Ana); // a full-day request, without hours, as GetTimeOff gives it back
         var actions = await Service.GetTimeOffActions(id, Unit, 2);
         Assert.Equal(new[] { "În așteptare", "În așteptare", "Approved", "Approved", "Approved" }, actions.Select(a => a.Status.Name));
@@ -107,7 +112,7 @@ public class TimeOffServiceTests : ServiceTestBase
     public async Task Lists_ShowTheUnitsRequestsByTheirLatestAction()
     {
         var vacation = await Service.Create(Request(Ana, 1, Mar1, 2), Unit, Ana);
-        await Service.AddTimeoffStatus(Request(Ana, 1, Mar1, 3, statusId: 2, id: vacation), Unit, 1);
+        await Service.AddTimeoffStatus(Request(Ana, 1, Mar1, 3, statusId: 2, id: vacation), Unit, Ion);
         var medical = await Service.Create(Request(Ion, 2, Mar1, 1), Unit, Ion);
         await Service.Create(Request(Eva, 2, Mar1, 1), OtherUnit, Eva);
         Seed(new LeaveManagementTimeOff { Id = 900, UnitId = Unit, EmployeeId = Ana, UserId = 1, WorkContractId = 501,
@@ -123,6 +128,8 @@ public class TimeOffServiceTests : ServiceTestBase
         var listed = (await Service.GetTimeOffList(Unit)).Single(t => t.Id == vacation);
         Assert.Equal((2, "Concediu de odihnă"), (listed.Status.Id, listed.Type.Name));
         Assert.Equal(4, (await Service.GetTimeOffsAsync(Unit)).Count());
+        var pending = (await ((TimeOffService)Service).GetTimeOffsAsync(Unit, 2)).Single();
+        Assert.Equal((medical, 2, 1), (pending.Id, pending.Type.Id, pending.Status.Id));
         Assert.Equal(3, (await Service.GetTimeOffsAsync(Unit, 1, Ana)).Count());
         var approved = (await Service.GetTimeOffSimplyeListByEmployee(Ana)).ToList();
         Assert.Equal(new[] { vacation, 900 }, approved.Select(t => t.Id));
@@ -130,6 +137,7 @@ public class TimeOffServiceTests : ServiceTestBase
         Assert.Equal(new[] { 900 }, (await Service.GetTimeOffFromWorkContract(Ana)).Select(t => t.Id));
         await Service.AddTimeoffStatus(Request(Ion, 2, Mar1, 1, statusId: 3, id: medical), Unit, 1);
         Assert.Equal(new[] { vacation, 900 }, (await Service.GetSimpleApprovedList(Unit)).Select(t => t.Id).Order());
+        Assert.Equal(new[] { vacation }, (await ((TimeOffService)Service).GetSubtitutedApprovedTimeOffsForUserAsync(Unit)).Select(t => t.Id));
     }
 
     [Fact]
@@ -169,7 +177,8 @@ public class TimeOffServiceTests : ServiceTestBase
     [Fact]
     public async Task GenerateEmployeeTimeOffDays_CarriesPreviousYearsDays_CountsSeniority()
     {
-        Seed(new LeaveManagementEmployeeStatus { Id = 1 });
+        Seed(new LeaveManagementEmployeeStatus { Id = 1 },
+            new LeaveManagementEmployeeTimeOffDay { UnitId = Unit, EmployeeId = Ana, Year = 2027, Days = 21 }); // a second 2027 row for Ana
         AddEmployee(104, Unit, "Ioana", "Bis", new DateTime(2016, 2, 29));
         var db = Db;
         foreach (var employee in db.LeaveManagementEmployees)

@@ -55,16 +55,17 @@ namespace NorveLin.Services
                 events = events.Where(x => x.EmployeeId == employeeId).ToList();
             }
 
-            // Loads every person, not just those in the result. An EmployeeId missing from
-            // PersonsViews makes the indexer throw KeyNotFoundException.
-            var dictPersonGeneral = await _generalContext.PersonsViews.ToDictionaryAsync(k => k.Id, v => v);
+            // Loads every user's person, not just those in the result, keyed by user id as EmployeeId
+            // is. An EmployeeId with no user or person gets an empty name.
+            var dictPersonGeneral = await _generalContext.UsersViews.Join(_generalContext.PersonsViews, user => user.PersonId, person => person.Id, (user, person) => new { user.Id, person })
+                .ToDictionaryAsync(k => k.Id, v => v.person);
             // The ordering is deferred and runs when the caller enumerates. Rows with a null
             // EmployeeId get an empty name and sort first.
             return events?.Select(x => new TimeOffDTO
             {
                 Id = x.Id,
                 EmployeeId = x.EmployeeId,
-                EmployeeName = x.EmployeeId == null ? string.Empty : $"{dictPersonGeneral[x.EmployeeId ?? 0].FirstName ?? string.Empty} {dictPersonGeneral[x.EmployeeId ?? 0].LastName ?? string.Empty}".Trim(),
+                EmployeeName = x.EmployeeId == null ? string.Empty : $"{dictPersonGeneral.GetValueOrDefault(x.EmployeeId ?? 0)?.FirstName ?? string.Empty} {dictPersonGeneral.GetValueOrDefault(x.EmployeeId ?? 0)?.LastName ?? string.Empty}".Trim(),
                 StartDate = x.StartDate,
                 EndDate = x.EndDate,
                 Type = x.Type,

@@ -189,7 +189,12 @@ namespace NorveLin.Services
             var timeOff = await _dbContext.LeaveManagementTimeOffs
             .Include(x => x.LeaveManagementTimeOffActions)
             .FirstOrDefaultAsync(x => x.Id == id && x.UnitId == unitId);
-            // The employee's time-off-days records. A null timeOff throws here.
+            // An unknown id, or one of another unit, gives null.
+            if (timeOff == null)
+            {
+                return null;
+            }
+            // The employee's time-off-days records.
             var employeeTmeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(e => e.EmployeeId == timeOff.EmployeeId).ToListAsync();
             var timeOffFromData = new TimeOffFromDataDTO(timeOff, employeeTmeOffDays);
             // A missing start or end date falls back to tomorrow (UTC), so an open request counts
@@ -252,6 +257,7 @@ namespace NorveLin.Services
         private async Task<int?> GetUsedDays(int employeeId, int year)
         {
             var timeOffs = await _dbContext.LeaveManagementTimeOffs
+            .Include(t => t.LeaveManagementTimeOffActions.OrderBy(x => x.Id))
             .Where(t =>
                 t.EmployeeId == employeeId &&
                 ((t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().StartDate.Value.Year == year || t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().EndDate.Value.Year == year)) &&

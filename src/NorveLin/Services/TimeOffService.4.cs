@@ -51,7 +51,7 @@ public partial class TimeOffService(IConfiguration configuration)
                 (userId > 0 && onlyActives && (t.LeaveManagementTimeOffActions!.Any(x => x.StartDate <= DateTime.Now && x.EndDate >= DateTime.Now)
                     && t.IsActive && (t.UserId == userId || t.EmployeeId == userId))) || !onlyActives),
             includeProperties:
-                $"{nameof(LeaveManagementTimeOff.LeaveManagementTimeOffActions)},{nameof(LeaveManagementTimeOff.TimeOffType.LeaveManagementAuths)}")
+                $"{nameof(LeaveManagementTimeOff.LeaveManagementTimeOffActions)},{nameof(LeaveManagementTimeOff.TimeOffType)}.{nameof(LeaveManagementTimeOff.TimeOffType.LeaveManagementAuths)}")
             .ToListAsync();
 
         List<int> userIds =
@@ -90,9 +90,8 @@ public partial class TimeOffService(IConfiguration configuration)
 
         var results = timeOffs.Select(timeOff => new TimeOffDTO(timeOff, userData[timeOff.UserId], userData[timeOff.EmployeeId]));
 
-        // When no type is given, results are also limited to StartDate >= startDate. If startDate
-        // is null, the lifted comparison is false for every row and the result is empty.
-        return noEmployeeId ? results.Where(x => x.StartDate >= startDate) : results;
+        // When no type is given, results are also limited to StartDate >= startDate, if one is given.
+        return noEmployeeId ? results.Where(x => !startDate.HasValue || x.StartDate >= startDate) : results;
     }
 
     public async Task<IEnumerable<TimeOffDTO>> GetFilteredDTOAsync(int unitId, int? typeId, int? employeeId, bool onlyActives)
@@ -144,12 +143,12 @@ public partial class TimeOffService(IConfiguration configuration)
         var timeOffs = await _unitOfWork.LeaveManagementTimeOff.Get(
             (t =>
                 t.UnitId == unitId &&
-                t.LeaveManagementTimeOffActions!.First().StartDate <= endDate &&
-                t.LeaveManagementTimeOffActions!.First().EndDate >= startDate &&
+                t.LeaveManagementTimeOffActions!.OrderByDescending(y => y.CreationDate).First().StartDate <= endDate &&
+                t.LeaveManagementTimeOffActions!.OrderByDescending(y => y.CreationDate).First().EndDate >= startDate &&
                 t.IsActive &&
                 (userId == null || t.UserId == userId)
             ),
-            includeProperties: $"{nameof(LeaveManagementTimeOff.LeaveManagementTimeOffActions)},{nameof(LeaveManagementTimeOff.TimeOffType.LeaveManagementAuths)}")
+            includeProperties: $"{nameof(LeaveManagementTimeOff.LeaveManagementTimeOffActions)},{nameof(LeaveManagementTimeOff.TimeOffType)}.{nameof(LeaveManagementTimeOff.TimeOffType.LeaveManagementAuths)}")
             .ToListAsync();
 
         // The employee and requester lookups are made separately, without a unit, and then merged.
@@ -214,7 +213,7 @@ public partial class TimeOffService(IConfiguration configuration)
             (startDate >= y.StartDate && startDate <= y.EndDate) ||
             (endDate >= y.StartDate && endDate <= y.EndDate)))
             && t.IsActive
-            && t.LeaveManagementTimeOffActions!.Any(y => y.StatusId != (int?)TimeOffStatusEnum.Rejected)
+            && t.LeaveManagementTimeOffActions!.OrderByDescending(y => y.CreationDate).First().StatusId != (int?)TimeOffStatusEnum.Rejected
             && (userIds.Contains(t.UserId) || userIds.Contains(t.EmployeeId)),
             includeProperties: $"{nameof(LeaveManagementTimeOff.LeaveManagementTimeOffActions)},{nameof(LeaveManagementTimeOff.TimeOffType)}")
             .ToListAsync();
@@ -278,10 +277,11 @@ public partial class TimeOffService(IConfiguration configuration)
             return new DateTime(retVal.Year, 1, 1);
         }
 
-        DateTime minDate = minAndMax(calcDaysDate);
-        // Shifts today by the gap between the requested year and minDate's year before clamping.
-        // With minDate in 2024 and year 2025, today moves one year ahead, giving 2025-01-01.
-        DateTime maxDate = minAndMax(calcDaysDate.AddYears(year - minDate.Year));
+        // The history starts at 1 January of the hire year.
+        DateTime minDate = minAndMax(userHireDate!.Value);
+        // Shifts today into the requested year before clamping. With today in 2024 and year 2025,
+        // today moves one year ahead, giving 2025-01-01.
+        DateTime maxDate = minAndMax(calcDaysDate.AddYears(year - calcDaysDate.Year));
 
         var lastCalcRow = await _unitOfWork.LeaveManagementTimeOff.Get(
             x =>
@@ -316,15 +316,14 @@ public partial class TimeOffService(IConfiguration configuration)
                         TimeOffTypeName = timeOffTypeNames[old.TimeOffTypeId],
                         old.EmployeeId,
                         old.TimeOffTypeId,
-                        NewTimeOffPeriod = (double)userCalcHistory.Where(prev => prev.TimeOffTypeId == old.TimeOffTypeId && prev.Year <= old.Year).Sum(x => x.TimeOffPeriodAdded) - (old.UsedDays ?? 0),
+                        NewTimeOffPeriod = (double)old.TimeOffPeriodAdded - (old.UsedDays ?? 0),
                     }));
 
         var daysOfVacation = 0;
 
         // Every per-year entry of every type is visited, but only Vacation entries are added. Each
-        // entry is already a running total, so a type with several years counts its earlier
-        // accruals more than once. With 22 added in 2023 and 5 used, then 23 added in 2024 and 5
-        // used, the entries are 17 and 40, and the result is 57.
+        // entry is that year's accrual less its used days. With 22 added in 2023 and 5 used, then
+        // 23 added in 2024 and 5 used, the entries are 17 and 18, and the result is 35.
         userCalcHistoryGroupedByTypes.ToList().ForEach(
             x => x.ToList().ForEach(
                 y =>

@@ -44,17 +44,18 @@ namespace NorveLin.Services
             return res;
         }
         /// <summary>
-        /// Builds one entry per action whose time-off has no substitution row. The unitId argument
-        /// is copied onto each entry.
+        /// Builds one entry per approved time-off of the unit (its latest action has status 2) that
+        /// has no substitution row.
         /// </summary>
         public async Task<List<SimpleApprovedTimeOffsDTO>> GetSubtitutedApprovedTimeOffsForUserAsync(int unitId)
         {
-            // The same projection as the single-time-off query, but with no time-off or unit
-            // condition. Every action that survives the joins is loaded.
+            // The same projection as the single-time-off query, on each of the unit's latest
+            // actions that is an approval.
             var resActions = await _dbContext.LeaveManagementTimeOffActions
                             .Include(e => e.TimeOff)
                             .Include(e => e.Type).ThenInclude(e => e.LeaveManagementLeaveTypeTranslations)
                             .Include(e => e.Status).ThenInclude(e => e.LeaveManagementTimeOffStatusTranslations)
+                            .Where(t => t.UnitId == unitId && t.StatusId == 2 && t.Order == t.TimeOff.LeaveManagementTimeOffActions.Max(a => a.Order))
                             .Join(
                                 _dbContext.UsersViews,
                                 timeOffAction => timeOffAction.UserId,

@@ -320,7 +320,7 @@ namespace NorveLin.Services
 
             var employeesTimeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(x => x.UnitId == unitId && x.Year == year - 1).ToListAsync();
 
-            var employeesTimeOffsDaysDict = employeesTimeOffDays.ToDictionary(e => e.EmployeeId, e => e.Days);
+            var employeesTimeOffsDaysDict = employeesTimeOffDays.DistinctBy(e => e.EmployeeId).ToDictionary(e => e.EmployeeId, e => e.Days);
 
             var configHolidays = await _configHolidayService.GetHolidayConfig(unitId);
 

@@ -52,9 +52,9 @@ public class TimeOffDTO
         EmployeeId = x.EmployeeId;
         Employee = new UtilityDTO_Int() { Id = x.EmployeeId, Name = employee.LastName +" " + employee.FirstName  };
         Description = x.Description;
-        Type = new TimeOffTypeDTO() {Id = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Id ?? 0, Name = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Type?.Name };
+        Type = new TimeOffTypeDTO() {Id = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.TypeId ?? 0, Name = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Type?.Name };
         Status = new TimeOffStatusDTO()
-            { Id = x.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.Id ?? 0 ,Name = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Status?.Name};
+            { Id = x.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.StatusId ?? 0 ,Name = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Status?.Name};
         StartDate = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.StartDate;
         EndDate = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.EndDate;
         Observation = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Observation;

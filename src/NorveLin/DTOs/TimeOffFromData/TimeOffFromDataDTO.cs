@@ -43,9 +43,8 @@ namespace NorveLin.DTOs.TimeOffFromData
         public TimeOffFromDataDTO() { }
 
         /// <summary>
-        /// The action collection must hold at least one entry: StartHour, EndHour and
-        /// SpecialLeaveTypeId read the latest action without a null check, so an empty list throws
-        /// here.
+        /// Values come from the latest action; with no action StartHour, EndHour and
+        /// SpecialLeaveTypeId stay null.
         /// </summary>
         public TimeOffFromDataDTO(LeaveManagementTimeOff timeOff, List<LeaveManagementEmployeeTimeOffDay> employeeTimeOffDays)
         {
@@ -60,10 +59,10 @@ namespace NorveLin.DTOs.TimeOffFromData
             this.EndDate = timeOff?.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id)?.FirstOrDefault()?.EndDate ?? DateTime.UtcNow.Date.AddDays(1).Date;
             this.BusinessDaysOff = timeOff.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id)?.FirstOrDefault()?.BusinessDaysOff;
             LeaveManagementTimeOffAction timeOffAction = timeOff.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id)?.FirstOrDefault();
-            this.StartHour = timeOffAction.StartHour.ToString();
-            this.EndHour = timeOffAction.EndHour.ToString();
+            this.StartHour = timeOffAction?.StartHour.ToString();
+            this.EndHour = timeOffAction?.EndHour.ToString();
             this.BusinessHoursOff = timeOff.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id)?.FirstOrDefault()?.BusinessHoursOff ?? 1;
-            this.SpecialLeaveTypeId = timeOffAction.SpecialLeaveTypeId;
+            this.SpecialLeaveTypeId = timeOffAction?.SpecialLeaveTypeId;
             this.Description = timeOff.Description;
             this.Observation = timeOff.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id)?.FirstOrDefault()?.Observation;
             // Only the row whose Year matches the current UTC year counts; with no such row both
