@@ -71,16 +71,20 @@ public partial class TimeOffService : ITimeOffService
         var person = new PersonsView();
         PersonsView? reviewer = null;
         var timeOffDto = new TimeOffHistoryDTO();
-        // When no request has this id, timeOff is null and the reads below throw. The same happens
-        // when a request has no actions, because FirstOrDefault and LastOrDefault return null.
+        // When no request has this id, or the request has no actions, the empty DTO is returned.
         var timeOff = await _leaveContext.LeaveManagementTimeOffs
             .Include(e => e.LeaveManagementTimeOffActions)
             .ThenInclude(y => y.Type)
             .ThenInclude(y => y.LeaveManagementTimeOffActions)
             .ThenInclude(e => e.Status)
             .Where(e => e.Id == id).FirstOrDefaultAsync();
+        if (timeOff == null || !timeOff.LeaveManagementTimeOffActions.Any())
+        {
+            return timeOffDto;
+        }
 
-        person = await _leaveContext.PersonsViews.Where(x => x.Id == timeOff.EmployeeId).FirstOrDefaultAsync();
+        // The employee id is a user id; its person comes through the users view.
+        person = await _leaveContext.UsersViews.Where(x => x.Id == timeOff.EmployeeId).Join(_leaveContext.PersonsViews, user => user.PersonId, p => p.Id, (user, p) => p).FirstOrDefaultAsync();
         // The reviewer is looked up from the first action's creator, and that id is matched
         // against person ids.
         if (timeOff.LeaveManagementTimeOffActions.FirstOrDefault().CreatedByUserId is not null)

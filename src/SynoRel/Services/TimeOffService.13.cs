@@ -15,11 +15,11 @@ namespace SynoRel.Services
         /// </summary>
         public async Task<IEnumerable<TimeOffSchedulerDTO>> GetTimeOffScheduleInformationAsync(int unitId)
         {
-            // Inner joins drop any entry whose user, or that user's person record, is missing, so
-            // such entries never appear.
+            // The name is the employee's. Inner joins drop any entry whose employee has no user, or
+            // that user no person record, so such entries never appear.
             return await _context.LeaveManagementScheduleTimeOffs
                 .Where(x => x.UnitId == unitId)
-                .Join(_context.UsersViews, scheduleTimeOff => scheduleTimeOff.UserId
+                .Join(_context.UsersViews, scheduleTimeOff => scheduleTimeOff.EmployeeId
                 , user => user.Id, (scheduleTimeOff, user) => new { scheduleTimeOff, user })
                 .Join(_context.PersonsViews, x => x.user.PersonId, person => person.Id, (x, person) => new TimeOffSchedulerDTO
                 {

@@ -190,8 +190,8 @@ namespace SynoRel.Services
 		}
 		public async Task<IEnumerable<EmployeeTimeOffDaysDTO>> GetEmployeesTimeOff(int year, int unitId)
 		{
-			// Filters on the year only. The unitId argument is not used in this query.
-			var employeeDTOs = await _context.LeaveManagementEmployeeTimeOffDays
+			// Filters on the unit and the year.
+			var employeeDTOs = await _context.LeaveManagementEmployeeTimeOffDays.Where(x => x.UnitId == unitId)
 				.Select(x => new EmployeeTimeOffDaysDTO
 				{
 					Id = x.Id,
@@ -318,8 +318,8 @@ namespace SynoRel.Services
 			var timeOff = await _context.LeaveManagementTimeOffs.Include(x => x.LeaveManagementTimeOffActions).FirstOrDefaultAsync(x => x.Id == id && x.UnitId == unitId);
 
 
-			// Time-off day rows are matched by their own Id against the request's EmployeeId.
-			var employeeTimeOffDays = await _context.LeaveManagementEmployeeTimeOffDays.Where(e => e.Id == timeOff.EmployeeId).ToListAsync();
+			// The employee's time-off day rows.
+			var employeeTimeOffDays = await _context.LeaveManagementEmployeeTimeOffDays.Where(e => e.EmployeeId == timeOff.EmployeeId).ToListAsync();
 
 			var timeOffFromData = new TimeOffFromDataDTO(timeOff, employeeTimeOffDays);
 
@@ -409,7 +409,7 @@ namespace SynoRel.Services
 		{
 			var currentYear = DateTime.Now.Year;
 
-			var timeOffList = await _context.LeaveManagementTimeOffs.Where(t => t.EmployeeId == employeeId).ToListAsync();
+			var timeOffList = await _context.LeaveManagementTimeOffs.Include(t => t.LeaveManagementTimeOffActions).Where(t => t.EmployeeId == employeeId).ToListAsync();
 			timeOffList = timeOffList.Where(x => x.LeaveManagementTimeOffActions
 			.OrderByDescending(s => s.Id).FirstOrDefault().StartDate.Value.Year == currentYear || x.LeaveManagementTimeOffActions
 			.OrderByDescending(s => s.Id).FirstOrDefault().EndDate.Value.Year == currentYear)
@@ -444,7 +444,7 @@ namespace SynoRel.Services
 		{
 			// The year and status test use the action with the highest Id. The leave-type test
 			// uses the action with the latest StartDate instead.
-			var timeOffs = await _context.LeaveManagementTimeOffs.Where(t => t.EmployeeId == employeeId && (t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().StartDate.Value.Year == year ||
+			var timeOffs = await _context.LeaveManagementTimeOffs.Include(t => t.LeaveManagementTimeOffActions).Where(t => t.EmployeeId == employeeId && (t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().StartDate.Value.Year == year ||
 				t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().EndDate.Value.Year == year) &&
 				t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().StatusId == (int)TimeOffStatus.approved && t.LeaveManagementTimeOffActions.OrderByDescending(x => x.StartDate).FirstOrDefault().Type.Code == TimeOffType.CO.ToString()).ToListAsync();
 

@@ -120,8 +120,8 @@ namespace SynoRel.Services
                 StartDate = timeOffFromData.StartDate,
                 EndDate = timeOffFromData.EndDate,
                 BusinessDaysOff = timeOffFromData.BusinessDaysOff,
-                StartHour = TimeOnly.Parse(timeOffFromData.StartHour),
-                EndHour = TimeOnly.Parse(timeOffFromData.EndHour),
+                StartHour = string.IsNullOrEmpty(timeOffFromData.StartHour) ? null : TimeOnly.Parse(timeOffFromData.StartHour),
+                EndHour = string.IsNullOrEmpty(timeOffFromData.EndHour) ? null : TimeOnly.Parse(timeOffFromData.EndHour),
                 BusinessHoursOff = timeOffFromData.BusinessHoursOff
             };
 
@@ -170,6 +170,9 @@ namespace SynoRel.Services
             // The name joins the first name to the last name with no space between them. It is
             // used only in the log text.
             var users = PELVAVIOCommunicationServices.GetPersonsView().Where(u => u.UnitId == unitId && u.AccountState.Id == 1).Select(x => new { Id = x.Person.Id, Name = (x.Person.Name ?? "") + " " + (x.Person.FirstName ?? "") + (x.Person.LastName ?? "") }).ToList();
+
+            // Each employee's used days in previousYear, added up over that employee's requests.
+            var usedDaysByEmployee = new Dictionary<int, double>();
 
             foreach (LeaveManagementTimeOff timeOff in anualTimeOffs)
             {
@@ -262,19 +265,23 @@ namespace SynoRel.Services
                     timeOffAction.Observation = "";
 
 
-                // Days and DaysFromPreviousYear are sent as 0 and overwrite the stored values for
-                // previousYear. A half day is truncated to 0 by the int cast.
+                // Days and DaysFromPreviousYear keep the stored values for previousYear (0 for a new
+                // row). UsedDays is the employee's running total; the int cast truncates a half day
+                // left in that total.
+                var storedDays = await la.LeaveManagementEmployeeTimeOffDays
+                    .FirstOrDefaultAsync(d => d.EmployeeId == timeOff.EmployeeId && d.UnitId == timeOff.UnitId && d.Year == previousYear);
+                usedDaysByEmployee[timeOff.EmployeeId] = usedDaysByEmployee.GetValueOrDefault(timeOff.EmployeeId) + daysBetween;
                 EmployeeTimeOffDaysFromDataDTO employeeTimeOffDaysFromData = new()
                 {
                     EmployeeId = timeOff.EmployeeId,
-                    Days = 0,
-                    DaysFromPreviousYear = 0,
-                    UsedDays = (int)daysBetween,
+                    Days = storedDays?.Days ?? 0,
+                    DaysFromPreviousYear = storedDays?.DaysFromPreviousYear ?? 0,
+                    UsedDays = (int)usedDaysByEmployee[timeOff.EmployeeId],
                     Year = previousYear
                 };
 
-                // This is called once per request, so when an employee has several requests the
-                // last one processed decides UsedDays.
+                // This is called once per request with the running total, so after the employee's
+                // last request UsedDays holds the sum of all of them.
                 await UpdateOrCreateEmployeeTimeOffDays(employeeTimeOffDaysFromData, timeOff.UnitId);
 
                 if(timeOff.StartHour == null)
@@ -301,8 +308,8 @@ namespace SynoRel.Services
 
         public async Task<int?> UpdateOrCreateEmployeeTimeOffDays(EmployeeTimeOffDaysFromDataDTO employeeTimeOffDaysFromData, int unitId)
         {
-            // The balance row is keyed by employee, unit and year. A new row is built but never
-            // added to the set, so the save below does not insert it.
+            // The balance row is keyed by employee, unit and year. A new row is built and added to
+            // the set, so the save below inserts it.
             LeaveManagementEmployeeTimeOffDay employeeTimeOffDays = await la.LeaveManagementEmployeeTimeOffDays
                 .FirstOrDefaultAsync(d => (d.EmployeeId == employeeTimeOffDaysFromData.EmployeeId) && d.UnitId == unitId && d.Year == employeeTimeOffDaysFromData.Year);
 
@@ -317,6 +324,7 @@ namespace SynoRel.Services
                     Year = employeeTimeOffDaysFromData.Year,
                     EmployeeId = employeeTimeOffDaysFromData.EmployeeId
                 };
+                la.LeaveManagementEmployeeTimeOffDays.Add(employeeTimeOffDays);
             }
             else
             {
@@ -347,9 +355,9 @@ namespace SynoRel.Services
                 timeOff.EndDate = schedulerDTO.EndDate;
                 timeOff.UserId = userId;
 
-                // The entity was loaded through this context and is already tracked, so Add does
-                // not insert a copy.
-                la.LeaveManagementScheduleTimeOffs.Add(timeOff);
+                // The entity was loaded through this context and is already tracked; Update saves
+                // the changes to its existing row.
+                la.LeaveManagementScheduleTimeOffs.Update(timeOff);
 
                 await la.Instance.SaveChangesAsync();
             }
@@ -390,9 +398,9 @@ namespace SynoRel.Services
         {
             
                 #nullable disable
-                // This counts action rows, not distinct employees or requests, that lie fully
-                // inside the range. A request with several actions is counted several times.
-                int count = await la.LeaveManagementTimeOffActions.Where(e => (e.UnitId == unitId) && e.StartDate != null && e.StartDate >= startDate && e.EndDate != null && e.EndDate <= endDate).CountAsync();
+                // This counts distinct employees with an action that lies fully inside the range,
+                // each once whatever the number of their actions or requests.
+                int count = await la.LeaveManagementTimeOffActions.Where(e => (e.UnitId == unitId) && e.StartDate != null && e.StartDate >= startDate && e.EndDate != null && e.EndDate <= endDate).Select(e => e.TimeOff.EmployeeId).Distinct().CountAsync();
                 
                 #nullable restore
  

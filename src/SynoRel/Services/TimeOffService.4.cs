@@ -133,10 +133,10 @@ namespace SynoRel.Services
                     .Select(x => new { x.user.Id, Person = x.person })
                     .ToDictionaryAsync(x => x.Id, x => x.Person);
 
-                // Remaining days, for example 20 total minus 7 used gives 13. If no balance is
-                // found, or either value is null, the result is null. The same value is set on
-                // every request of the employee.
-                var days = timeOffBalance?.TotalDays - timeOffBalance?.TotalDaysUsed;
+                // Used days, for example 7 of a 20-day total. If no balance is found, or the value
+                // is null, the result is null. The same value is set on every request of the
+                // employee.
+                var days = timeOffBalance?.TotalDaysUsed;
 
                 // The sequence is lazy: the projection runs when the caller enumerates it, after
                 // the try/catch has exited and the context has been disposed. Any failure inside

@@ -36,9 +36,9 @@ namespace SynoRel.Services
 
         public async Task <List<SimpleApprovedTimeOffsDTO>>GetInSubstitutionsTimeOffSolicitations(int unitId)
         {
-            // Inner joins drop actions whose user or person row is missing; the query runs only
-            // when awaited below.
-            var approvedAction = la.LeaveManagementTimeOffActions.Include(a=>a.TimeOff).Include(a=>a.Type).ThenInclude(a=>a.LeaveManagementLeaveTypeTranslations).Include(a=>a.Status).ThenInclude(a=>a.LeaveManagementTimeOffStatusTranslations).Join(la.UsersViews,timeOffAction=> timeOffAction.UserId,user=>user.Id, (timeOffAction, user)=>new {timeOffAction, user}).Join(la.PersonsViews,x=> x.user.PersonId, person => person.Id, (x, person)=>new TimeOffActionJoin
+            // Only the unit's approved actions. Inner joins drop actions whose user or person row
+            // is missing; the query runs only when awaited below.
+            var approvedAction = la.LeaveManagementTimeOffActions.Include(a=>a.TimeOff).Include(a=>a.Type).ThenInclude(a=>a.LeaveManagementLeaveTypeTranslations).Include(a=>a.Status).ThenInclude(a=>a.LeaveManagementTimeOffStatusTranslations).Where(a=>a.TimeOff.UnitId == unitId && a.StatusId == 2).Join(la.UsersViews,timeOffAction=> timeOffAction.UserId,user=>user.Id, (timeOffAction, user)=>new {timeOffAction, user}).Join(la.PersonsViews,x=> x.user.PersonId, person => person.Id, (x, person)=>new TimeOffActionJoin
             {
                 TimeOffAction = x.timeOffAction,
                 Person = person,

@@ -44,12 +44,12 @@ namespace SynoRel.Services
 
             // May be null; the used-days value below then falls back to 0.
             var employeeOwnTimeOff = await _context.LeaveManagementEmployeeTimeOffDays
-                .FirstOrDefaultAsync(x => x.Id == employeeId);
+                .FirstOrDefaultAsync(x => x.EmployeeId == employeeId);
 
             var timeOffs = unitsTimeOff.Select(x => TimeOffMapper.ToDTO(x, employeeOwnTimeOff?.UsedTimeOff ?? 0)).ToList();
             if (employeeOwnTimeOff != null)
             {
-                timeOffs.AddRange(unitsTimeOff.Select(x => TimeOffMapper.ToDTO(x, employeeOwnTimeOff.UsedTimeOff)));
+                timeOffs = unitsTimeOff.Select(x => TimeOffMapper.ToDTO(x, employeeOwnTimeOff.UsedTimeOff)).ToList();
             }
 
             int? personId = null;
@@ -65,13 +65,15 @@ namespace SynoRel.Services
 
             // Distinct so each id is queried once; a null personId adds nothing.
             var employeeIds = timeOffs.Select(t => t.employeeId)
-                .Concat(personId == null ? new int[0] : new[] { personId.Value })
+                .Concat(personId == null ? new int[0] : new[] { employeeOwnTimeOff.EmployeeId })
                 .Distinct()
                 .ToList();
 
-            var people = await _context.PersonsViews
-                .Where(p => employeeIds.Contains(p.Id))
-                .ToDictionaryAsync(p => p.Id);
+            // People are keyed by user id, the id the requests carry, through the users view.
+            var people = await _context.UsersViews
+                .Where(u => employeeIds.Contains(u.Id))
+                .Join(_context.PersonsViews, user => user.PersonId, person => person.Id, (user, person) => new { user.Id, person })
+                .ToDictionaryAsync(x => x.Id, x => x.person);
 
             foreach (var timeOff in timeOffs)
             {

@@ -31,7 +31,7 @@ namespace SynoRel.Services
         }
         public async Task<int> AddEmployeesTimeOffDays(EmployeeTimeOffDaysDTO employeeTimeOffDaysDTO, int unitId, int userId)
         {
-            var timeOffDays = await _context.LeaveManagementEmployeeTimeOffDays.Where(x=>x.EmployeeId==employeeTimeOffDaysDTO.EmployeeId && x.UnitId==employeeTimeOffDaysDTO.UnitId && x.Year==employeeTimeOffDaysDTO.Year).FirstOrDefaultAsync();
+            var timeOffDays = await _context.LeaveManagementEmployeeTimeOffDays.Where(x=>x.EmployeeId==employeeTimeOffDaysDTO.EmployeeId && x.UnitId==unitId && x.Year==employeeTimeOffDaysDTO.Year).FirstOrDefaultAsync();
             int employeeTimeOffDaysId=0;
 
             if (timeOffDays!=null)
@@ -161,7 +161,7 @@ namespace SynoRel.Services
 
                     if (substitution != null && substitution.StartDate >= DateTime.UtcNow)
                     {
-                        foreach (var substitutionAction in substitution.LeaveManagementSubstitutionActions)
+                        foreach (var substitutionAction in substitution.LeaveManagementSubstitutionActions.ToList())
                         {
                             _context.LeaveManagementSubstitutionActionDocuments.RemoveRange(substitutionAction.LeaveManagementSubstitutionActionDocuments);
                             _context.LeaveManagementSubstitutionActionTickets.RemoveRange(substitutionAction.LeaveManagementSubstitutionActionTickets);
@@ -176,11 +176,15 @@ namespace SynoRel.Services
                     }
                 }
             }
+            else
+            {
+                return 0;
+            }
 
             var employeeUsedDays = await _context.LeaveManagementEmployeeTimeOffDays
                 .Where(x => x.EmployeeId == timeOffDTO.EmployeeId && x.UnitId == unitId && x.Year == timeOffDTO.StartDate.Value.Year).FirstOrDefaultAsync();
             int days = 0;
-            if(lastAction.BusinessDaysOff<timeOffDTO.BusinessDaysOff)
+            if(lastAction?.BusinessDaysOff<timeOffDTO.BusinessDaysOff && employeeUsedDays != null)
             {
                 days = (int)timeOffDTO.BusinessDaysOff - (int)lastAction.BusinessDaysOff;
                 employeeUsedDays.UsedDays = employeeUsedDays.UsedDays + days;
@@ -188,7 +192,7 @@ namespace SynoRel.Services
                 await _context.Instance.SaveChangesAsync();
                 
             }
-            if(lastAction.BusinessDaysOff>timeOffDTO.BusinessDaysOff)
+            if(lastAction?.BusinessDaysOff>timeOffDTO.BusinessDaysOff && employeeUsedDays != null)
             {
                 days = (int)lastAction.BusinessDaysOff- (int)timeOffDTO.BusinessDaysOff;
                 employeeUsedDays.UsedDays = employeeUsedDays.UsedDays - days;
@@ -239,7 +243,8 @@ namespace SynoRel.Services
             {
                 var employeeUsedDays = await _context.LeaveManagementEmployeeTimeOffDays
                     .Where(x => x.EmployeeId == timeOffFromData.EmployeeId && x.UnitId == unitId && x.Year == timeOffFromData.StartDate.Value.Year).FirstOrDefaultAsync();
-                employeeUsedDays.UsedDays = employeeUsedDays?.UsedDays == null ?  timeOffFromData.BusinessDaysOff: employeeUsedDays.UsedDays + timeOffFromData.BusinessDaysOff;
+                if (employeeUsedDays != null) // no balance row for the year: nothing to count
+                    employeeUsedDays.UsedDays = employeeUsedDays?.UsedDays == null ?  timeOffFromData.BusinessDaysOff: employeeUsedDays.UsedDays + timeOffFromData.BusinessDaysOff;
                 await _context.Instance.SaveChangesAsync();
             }
 
