@@ -162,6 +162,7 @@ public class SickLeaveServiceTests : ServiceTestBase
         leave.DoctorName = "Dr. Ionescu";
         leave.PrescriptionPlaceId = null;
         leave.MonthlyContributions[0].MonthlyGrossIncome = 4000;
+        leave.MonthlyContributions.Add(Month(1, 22, 2200));
         Seed(new LeaveManagementLeaveType { Id = 3, Name = "Accident de muncă", Code = "AM" });
         leave.CertificateCode = new UtilityDTO_Ext<int> { Id = AddCode("02", 3) };
 
@@ -169,6 +170,7 @@ public class SickLeaveServiceTests : ServiceTestBase
 
         var stored = await Service.GetSickLeave(id);
         Assert.Equal((Monday.AddDays(4), 100, "Dr. Ionescu", 4000), (stored.ToDate, stored.Percentage, stored.DoctorName, stored.MonthlyContributions[0].MonthlyGrossIncome));
+        Assert.Equal(new int?[] { 4000, 2200 }, stored.MonthlyContributions.Select(m => m.MonthlyGrossIncome));
         Assert.Equal(("02", 3), (stored.CertificateCode!.Code, stored.LeaveTypeId!.Value));
         Assert.Null(stored.PrescriptionPlaceId);
         var actions = Db.LeaveManagementTimeOffActions.Where(a => a.TimeOffId == leave.TimeOffId).OrderBy(a => a.Id).ToList();

@@ -235,6 +235,12 @@ namespace NorveLin.Services
                 foreach (var item in sickLeaveDTO.MonthlyContributions)
                 {
                     var leaveManagementSickLeaveMonthlyContribution = await _dbContext.LeaveManagementSickLeaveMonthlyContributions.FirstOrDefaultAsync(x => x.Id == item.Id && x.SickLeaveId == sickLeaveDTO.Id);
+                    if (leaveManagementSickLeaveMonthlyContribution == null)
+                    {
+                        // A contribution not stored yet is added to the sick leave.
+                        leaveManagementSickLeaveMonthlyContribution = new LeaveManagementSickLeaveMonthlyContribution { SickLeaveId = sickLeave.Id };
+                        _dbContext.LeaveManagementSickLeaveMonthlyContributions.Add(leaveManagementSickLeaveMonthlyContribution);
+                    }
                     leaveManagementSickLeaveMonthlyContribution.Year = item.Year;
                     leaveManagementSickLeaveMonthlyContribution.Month = item.Month;
                     leaveManagementSickLeaveMonthlyContribution.BusinessDays = item.BusinessDays;
