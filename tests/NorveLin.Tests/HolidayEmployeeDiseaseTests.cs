@@ -84,14 +84,17 @@ public class HolidayEmployeeDiseaseTests : ServiceTestBase
         var lastYear = Holiday(Unit, new DateTime(year - 1, 12, 25), "Crăciun");
         var older = Holiday(Unit, new DateTime(year - 2, 12, 25), "Crăciun");
         var otherUnit = Holiday(6, new DateTime(year - 1, 12, 25), "Crăciun");
-        Seed(lastYear, older, otherUnit);
+        // Last year's 29 February row (the date of the latest leap year, whose month and day are what moves).
+        var leapDay = new LeaveManagementNationalHoliday { UnitId = Unit, Year = year - 1, Date = new DateTime(year - 1 - (year - 1) % 4, 2, 29), Name = "Bisect" };
+        Seed(lastYear, older, otherUnit, leapDay);
 
         Assert.True(await Get<IConfigHolidayService>().UpdateLastYearsHolidays(Unit));
         Assert.True(await Get<IConfigHolidayService>().UpdateLastYearsHolidays(Unit));
 
         var rows = await Db.Instance.Set<LeaveManagementNationalHoliday>().OrderBy(h => h.Id).Select(h => new { h.Year, h.Date }).ToListAsync();
-        Assert.Equal(new[] { year, year - 2, year - 1 }, rows.Select(r => r.Year!.Value));
+        Assert.Equal(new[] { year, year - 2, year - 1, year }, rows.Select(r => r.Year!.Value));
         Assert.Equal(new DateTime(year, 12, 25), rows[0].Date);
+        Assert.Equal(new DateTime(year, 2, DateTime.DaysInMonth(year, 2)), rows[3].Date);
     }
 
     [Fact]

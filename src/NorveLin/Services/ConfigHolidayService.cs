@@ -321,8 +321,8 @@ namespace NorveLin.Services
                 // later run matches only rows whose Year is the previous year.
                 year.Year = year.Year + 1;
                 // Keeps month and day and moves only the year. For example, 25 December of last
-                // year becomes 25 December of this year.
-                year.Date = new DateTime((int)year.Year, month, day);
+                // year becomes 25 December of this year; 29 February becomes 28 February in a common year.
+                year.Date = new DateTime((int)year.Year, month, Math.Min(day, DateTime.DaysInMonth((int)year.Year, month)));
 
                 _dbContext.LeaveManagementNationalHolidays.Update(year);
             }
