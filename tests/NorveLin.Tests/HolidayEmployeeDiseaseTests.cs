@@ -115,6 +115,8 @@ public class HolidayEmployeeDiseaseTests : ServiceTestBase
         var employee = await Get<IEmployeeService>().GetByIdAsync(10);
         Assert.Equal(("Ana", "Pop", "Ana@unit5", true), (employee.Person!.FirstName, employee.Person.LastName, employee.EmailAddress, employee.IsActive));
         Assert.Null(await Get<IEmployeeService>().GetByIdAsync(99));
+        Seed(new PersonsView { Id = 20, FirstName = "Eva" }, new UsersView { Id = 13, PersonId = 20, UnitId = 6 });
+        Assert.Equal(20, (await Get<IEmployeeService>().GetByIdAsync(13)).Person!.Id);
 
         Assert.Equal(7, await Get<IEmployeeService>().GetUsedPaidDaysOff(Unit, 10, 2026));
         Assert.Equal(0, await Get<IEmployeeService>().GetUsedPaidDaysOff(Unit, 10, 2025));

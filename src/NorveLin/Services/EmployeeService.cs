@@ -78,7 +78,7 @@ namespace NorveLin.Services
                 UnitId = e.User.UnitId,
                 Person = new PersonDTO()
                 {
-                    Id = e.User.Id,
+                    Id = e.Person.Id,
                     FirstName = e.Person.FirstName,
                     LastName = e.Person.LastName,
                     PersonalIdentificationNumber = e.Person.PersonalIdentificationNumber,
