@@ -132,6 +132,8 @@ public class HolidayEmployeeDiseaseTests : ServiceTestBase
         Assert.Equal("Rujeolă", (await Get<IContagiousDiseasesService>().GetContagiousDisease(id)).Name);
         await Get<IContagiousDiseasesService>().UpdateContagiousDisease(new UtilityDTO_Int(id, "Rujeola"));
         Assert.Equal(new[] { "Rujeola", "Varicelă" }, (await Get<IContagiousDiseasesService>().GetContagiousDiseases()).Select(d => d.Name));
+        Assert.Null(await Get<IContagiousDiseasesService>().GetContagiousDisease(999));
+        Assert.Null(await Get<IContagiousDiseasesService>().UpdateContagiousDisease(new UtilityDTO_Int(999, "Necunoscută")));
 
         // Only the disease a sick leave cites is on the isolation list.
         Seed(new LeaveManagementSickLeaveCertificateCode { Id = 1, Code = "01", LeaveTypeId = 1 },

@@ -51,7 +51,8 @@ namespace NorveLin.Services
         {
             var result = await _dbContext.LeaveManagementContagiousDiseases.Where(x => x.Id == id).SingleOrDefaultAsync();
 
-            // When no row matches, result is null and this line throws a NullReferenceException.
+            // When no row matches, null reports it not found.
+            if (result == null) return null;
             return new UtilityDTO_Int(result.Id, result.Name);
         }
 
@@ -78,8 +79,8 @@ namespace NorveLin.Services
         {
             var contagiousDisease = await _dbContext.LeaveManagementContagiousDiseases.Where(x => x.Id == contagiousDiseaseDTO.Id).SingleOrDefaultAsync();
 
-            // A missing Id leaves contagiousDisease null and this assignment throws before
-            // anything is saved.
+            // A missing Id saves nothing and gives null, as not found.
+            if (contagiousDisease == null) return null;
             contagiousDisease.Name = contagiousDiseaseDTO.Name;
             _dbContext.Instance.Entry(contagiousDisease).State = EntityState.Modified;
 
