@@ -239,9 +239,10 @@ namespace NorveLin.Services
 
                         if (exists != null)
                         {
-                            // Year is not recomputed here, so a date moved into another year keeps
-                            // its old Year value.
+                            // Year follows Date, as for new rows, so a date moved into another
+                            // year is found under that year.
                             exists.Date = holiday.Date;
+                            exists.Year = holiday.Date.Year;
                             exists.Name = holiday.Name;
                             exists.Comments = holiday.Description;
 
