@@ -374,15 +374,6 @@ namespace NorveLin.Services.Common.Roles
                 // The old permission rows are deleted in their own save, before the new rows are
                 // added. A failure between the two saves leaves the role with no permissions.
                 await _dbContext.Instance.SaveChangesAsync();
-
-                var affectedUsers = await _dbContext.LeaveManagementUserRoles
-                    .Where(ur => ur.RoleId == rolePermissions.Role.Id)
-                    .Select(ur => ur.UserId)
-                    .ToListAsync();
-                foreach (var userId in affectedUsers)
-                {
-                    _permissionsCacheService.InvalidateUserPermissions(userId);
-                }
             }
 
             // Add new permissions.
@@ -400,6 +391,15 @@ namespace NorveLin.Services.Common.Roles
 
                 await _dbContext.LeaveManagementRolePermissions.AddRangeAsync(newPermissions);
                 await _dbContext.Instance.SaveChangesAsync();
+            }
+
+            var affectedUsers = await _dbContext.LeaveManagementUserRoles
+                .Where(ur => ur.RoleId == rolePermissions.Role.Id)
+                .Select(ur => ur.UserId)
+                .ToListAsync();
+            foreach (var userId in affectedUsers)
+            {
+                _permissionsCacheService.InvalidateUserPermissions(userId);
             }
 
             return existingRole.Id;
