@@ -119,6 +119,8 @@ public class SubstitutionsServiceTests : ServiceTestBase
         Assert.Empty(await Tickets(Cover));
         var details = await Service.GetDetails(id, Unit);
         Assert.Equal((6, 3), (details.SubstituteEmployeeId!.Value, details.SubstitutionActions.Count));
+        // Each hand-over keeps the tickets it moved.
+        Assert.All(details.SubstitutionActions, a => Assert.Equal(new[] { 101, 102 }, a.TicketingList.Select(t => t.Id).Order()));
     }
 
     [Fact]

@@ -145,11 +145,14 @@ namespace NorveLin.Services
 
             if (substitutionDTO.TransferTickets is true)
             {
-                List<int> substitutedEmployeeTicketIds = substitution.LeaveManagementSubstitutionActions.SelectMany(a => a.LeaveManagementSubstitutionActionTickets)
+                List<int> substitutedEmployeeTicketIds = lastSubstitutionAction.LeaveManagementSubstitutionActionTickets
                     .Select(a => a.TicketId)
                     .ToList();
                 await _ticketingApi.ReplaceAgentInTickets(lastSubstitutionAction.SubstituteEmployeeId.Value,
                     substitutionDTO.SubstituteEmployeeId, substitutedEmployeeTicketIds);
+                // The new action keeps the tickets it hands over, where the next update finds them.
+                _context.LeaveManagementSubstitutionActionTickets.AddRange(substitutedEmployeeTicketIds
+                    .Select(s => new LeaveManagementSubstitutionActionTicket { TicketId = s, SubstitutionAction = substitutionAction }));
 
             }
 
@@ -342,8 +345,7 @@ namespace NorveLin.Services
                     continue;
                 }
 
-                List<int> ticketIds = substitution.LeaveManagementSubstitutionActions
-                    .SelectMany(a => a.LeaveManagementSubstitutionActionTickets)
+                List<int> ticketIds = lastSubstitutionAction.LeaveManagementSubstitutionActionTickets
                     .Select(a => a.TicketId)
                     .ToList();
                 await _ticketingApi.ReplaceAgentInTickets(lastSubstitutionAction.SubstituteEmployeeId.Value,
