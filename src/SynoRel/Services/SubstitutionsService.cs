@@ -97,8 +97,8 @@ namespace SynoRel.Services
                 return false;
             }
 
-            substitution.StartDate = substitutionDTO.StartDate;
-            substitution.EndDate = substitutionDTO.EndDate;
+            substitution.StartDate = substitutionDTO.TimeOffStartDate;
+            substitution.EndDate = substitutionDTO.TimeOffEndDate;
 
             var pastAction = substitution.LeaveManagementSubstitutionActions.OrderByDescending(x => x.CreationDate).First();
 
@@ -123,7 +123,7 @@ namespace SynoRel.Services
 
             if (substitutionDTO.TransferTickets)
             {
-                var ticketIds = pastAction.LeaveManagementSubstitutionActionTickets
+                var ticketIds = substitution.LeaveManagementSubstitutionActions.SelectMany(a => a.LeaveManagementSubstitutionActionTickets)
                     .Select(a => a.TicketId)
                     .ToList();
 
@@ -294,7 +294,7 @@ namespace SynoRel.Services
         {
             var timeOff = await _dbContext.LeaveManagementTimeOffs
                 .Include(x => x.LeaveManagementTimeOffActions)
-                .FirstOrDefaultAsync(x => x.Id == timeOffId);
+                .FirstOrDefaultAsync(x => x.Id == timeOffId && x.UnitId == unitId);
 
             if (timeOff == null)
             {
