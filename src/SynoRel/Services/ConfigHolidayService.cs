@@ -166,6 +166,7 @@ namespace SynoRel.Services
                         if (currentHoliday is not null)
                         {
                             currentHoliday.Date = holiday.Date;
+                            currentHoliday.Year = holiday.Date.Year;
                             currentHoliday.Name = holiday.Name;
                             currentHoliday.Comments = holiday.Description;
                             //delete those which are on the deleted translations
@@ -231,7 +232,8 @@ namespace SynoRel.Services
             {
 
                 elem.Year = elem.Year + 1;
-                elem.Date = new DateTime((int)elem.Year, elem.Date.Month, elem.Date.Day);
+                // A 29 February falls on 28 February in a year that has no leap day.
+                elem.Date = new DateTime((int)elem.Year, elem.Date.Month, Math.Min(elem.Date.Day, DateTime.DaysInMonth((int)elem.Year, elem.Date.Month)));
 
                 // Update marks every column of the row as modified.
                 _context.LeaveManagementNationalHolidays.Update(elem);

@@ -47,7 +47,7 @@ namespace SynoRel.Services
         public async Task<UtilityDTO_Int> GetContagiousDisease(int id)
         {
             LeaveManagementContagiousDisease contagiousDisease = await _context.LeaveManagementContagiousDiseases.Where(x => x.Id == id).SingleOrDefaultAsync();
-            return new UtilityDTO_Int(contagiousDisease.Id, contagiousDisease.Name);
+            return contagiousDisease != null ? new UtilityDTO_Int(contagiousDisease.Id, contagiousDisease.Name) : null;
         }
 
         public async Task<IEnumerable<UtilityDTO_Int>> GetContagiousDiseases()
@@ -65,6 +65,8 @@ namespace SynoRel.Services
         public async Task<UtilityDTO_Int> UpdateContagiousDisease(UtilityDTO_Int contagiousDiseaseDTO)
         {
             LeaveManagementContagiousDisease contagiousDisease = await _context.LeaveManagementContagiousDiseases.Where(x => x.Id == contagiousDiseaseDTO.Id).SingleOrDefaultAsync();
+            if (contagiousDisease == null)
+                return null;
             contagiousDisease.Name = contagiousDiseaseDTO.Name;
             // The Modified state writes every column of the row, not just Name.
             _context.Instance.Entry(contagiousDisease).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
