@@ -237,6 +237,11 @@ namespace SynoRel.Services
                 {
                     var mc = await _db.LeaveManagementSickLeaveMonthlyContributions
                                     .FirstOrDefaultAsync(x => x.Id == item.Id && x.SickLeaveId == sickLeaveDTO.Id);
+                    if (mc is null)
+                    {
+                        mc = new LeaveManagementSickLeaveMonthlyContribution() { SickLeaveId = sickLeave.Id };
+                        _db.LeaveManagementSickLeaveMonthlyContributions.Add(mc);
+                    }
                     mc.Year = item.Year;
                     mc.Month = item.Month;
                     mc.BusinessDays = item.BusinessDays;
@@ -245,8 +250,8 @@ namespace SynoRel.Services
                     await _db.Instance.SaveChangesAsync();
                 }
             }
-            var lastTimeOffAction = await _db.LeaveManagementTimeOffActions
-                                        .Where(x => x.TimeOffId == sickLeave.TimeOff.Id)
+            var lastTimeOffAction = sickLeave is null ? null : await _db.LeaveManagementTimeOffActions
+                                        .Where(x => x.TimeOffId == sickLeave.TimeOffId)
                                         .OrderByDescending(x => x.CreationDate)
                                         .FirstOrDefaultAsync();
             if (sickLeave is not null)
@@ -256,9 +261,10 @@ namespace SynoRel.Services
                 sickLeave.LeaveDate = Convert.ToDateTime(sickLeaveDTO.LeaveDate);
                 sickLeave.ParentId = sickLeaveDTO.InitialLeaveId == null || sickLeaveDTO.InitialLeaveId <= 0 ? null : Convert.ToInt32(sickLeaveDTO.InitialLeaveId);
                 sickLeave.CertificateCodeId = sickLeaveDTO.CertificateCode.Id;
+                sickLeave.LeaveTypeId = Convert.ToInt32(certificateCode.LeaveTypeId);
                 sickLeave.EmergencyCodeId = sickLeaveDTO.EmergencyCodeId == null ? null :  sickLeaveDTO.EmergencyCodeId;
                 sickLeave.ContagiousDiseaseCodeId = sickLeaveDTO.ContagiousDiseaseCodeId == null || sickLeaveDTO.ContagiousDiseaseCodeId <= 0 ? null : sickLeaveDTO.ContagiousDiseaseCodeId;
-                sickLeave.PrescriptionPlaceId = Convert.ToInt32(sickLeaveDTO.PrescriptionPlaceId);
+                sickLeave.PrescriptionPlaceId = sickLeaveDTO.PrescriptionPlaceId == null ? null : Convert.ToInt32(sickLeaveDTO.PrescriptionPlaceId);
                 sickLeave.FromDate = Convert.ToDateTime(sickLeaveDTO.FromDate);
                 sickLeave.ToDate = Convert.ToDateTime(sickLeaveDTO.ToDate);
                 sickLeave.SpecializedDoctorOpinionNumber = sickLeaveDTO.SpecializedDoctorOpinionNumber;
@@ -562,7 +568,7 @@ namespace SynoRel.Services
                     }
                     else
                     {
-                        sickLeave.AccidentFundDays = sickLeave.SickLeaveBusinessDays;
+                        sickLeave.UnitDays = sickLeave.SickLeaveBusinessDays;
                     }
                 }
                 
