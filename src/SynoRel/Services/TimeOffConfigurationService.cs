@@ -24,8 +24,8 @@ namespace SynoRel.Services
             {
                 UnitId = unitId,
                 AddDocument = timeOffConfigurationDTO.AddDocument,
-                SupervisionId = timeOffConfigurationDTO.Supervision.Id <= 0 ? null : timeOffConfigurationDTO.Supervision.Id,
-                ArchiveIndexId = timeOffConfigurationDTO.ArchiveIndex.Id <= 0 ? null : timeOffConfigurationDTO.ArchiveIndex.Id,
+                SupervisionId = timeOffConfigurationDTO.Supervision?.Id <= 0 ? null : timeOffConfigurationDTO.Supervision?.Id,
+                ArchiveIndexId = timeOffConfigurationDTO.ArchiveIndex?.Id <= 0 ? null : timeOffConfigurationDTO.ArchiveIndex?.Id,
             };
 
             _ = dbContext.LeaveManagementTimeOffConfigurations.Add(timeOffConfiguration);
@@ -77,9 +77,10 @@ namespace SynoRel.Services
                     FirstOrDefaultAsync(tc => tc.UnitId == unitId);
             }
 
-            // SingleAsync throws if no person, or more than one, matches the supervision id.
-            PersonsView supervision = await dbContext.PersonsViews
-                .SingleAsync(e => e.Id == timeOffConfiguration.SupervisionId);
+            // No supervision gives a null person; SingleOrDefaultAsync throws if more than one
+            // matches the supervision id.
+            PersonsView? supervision = await dbContext.PersonsViews
+                .SingleOrDefaultAsync(e => e.Id == timeOffConfiguration.SupervisionId);
 
             return timeOffConfiguration != null ? new TimeOffConfigurationDTO(timeOffConfiguration, supervision) : new TimeOffConfigurationDTO();
         }
@@ -95,10 +96,9 @@ namespace SynoRel.Services
             if (timeOffConfiguration is not null)
             {
                 timeOffConfiguration.AddDocument = timeOffConfigurationDTO.AddDocument;
-                // Unlike create, a missing supervision or archive index is stored here as 0, not
-                // null.
-                timeOffConfiguration.SupervisionId = timeOffConfigurationDTO?.Supervision?.Id ?? 0;
-                timeOffConfiguration.ArchiveIndexId = timeOffConfigurationDTO?.ArchiveIndex?.Id ?? 0;
+                // As in create, a missing supervision or archive index is stored as null.
+                timeOffConfiguration.SupervisionId = timeOffConfigurationDTO?.Supervision?.Id <= 0 ? null : timeOffConfigurationDTO?.Supervision?.Id;
+                timeOffConfiguration.ArchiveIndexId = timeOffConfigurationDTO?.ArchiveIndex?.Id <= 0 ? null : timeOffConfigurationDTO?.ArchiveIndex?.Id;
 
                 await dbContext.Instance.SaveChangesAsync();
             }
