@@ -36,7 +36,7 @@ namespace SynoRel.Services.Common.Reports
             // The signed-in user is read from the request items under the key "User".
             _httpContextAccessor.HttpContext.Items.TryGetValue("User", out var userClaim);
             UserDTO user = userClaim as UserDTO;
-            int unitId = user.UnitId.Value;
+            int unitId = user.UnitId ?? 0;
             
             int userId = user.Id;
             int languageId = await _authUserService.GetUserLanguageIdAsync(userId);

@@ -102,7 +102,7 @@ namespace SynoRel.Services.Common.Reports
                     // Journal layouts are loaded and re-saved so the "lblTitle" label can carry a
                     // title chosen by journal kind. If neither kind matches, or the label is
                     // absent, the layout is returned as re-serialised XML without changes.
-                    if (typeName.Contains("JournalReport"))
+                    if (typeName.Contains("JournalReport") && layoutData != null)
                     {
                         using (MemoryStream ms = new MemoryStream(layoutData))
                         {
@@ -134,12 +134,12 @@ namespace SynoRel.Services.Common.Reports
 
             }
             
-            // Empty-report layout used when no stored layout applies. GetBuffer can return
-            // trailing unused bytes beyond the written length.
+            // Empty-report layout used when no stored layout applies. ToArray gives only the
+            // written XML.
             using (MemoryStream ms = new MemoryStream())
             {
                 new XtraReport().SaveLayoutToXml(ms);
-                return ms.GetBuffer();
+                return ms.ToArray();
             }
         }
 
@@ -220,8 +220,8 @@ namespace SynoRel.Services.Common.Reports
                     using (MemoryStream ms = new MemoryStream())
                     {
                         report.SaveLayoutToXml(ms);
-                        // The buffer may include unused capacity past the written XML.
-                        rpReport.LayoutData = ms.GetBuffer();
+                        // ToArray stores exactly the written XML.
+                        rpReport.LayoutData = ms.ToArray();
                     }
                     _authDb.Instance.Entry(rpReport).State = EntityState.Modified;
                     await _authDb.Instance.SaveChangesAsync();
@@ -237,7 +237,7 @@ namespace SynoRel.Services.Common.Reports
                         using (MemoryStream ms = new MemoryStream())
                         {
                             report.SaveLayoutToXml(ms);
-                            rpReport.LayoutData = ms.GetBuffer();
+                            rpReport.LayoutData = ms.ToArray();
                         }
                     _authDb.Instance.Entry(rpReport).State = EntityState.Added;
                     await _authDb.Instance.SaveChangesAsync();
