@@ -162,7 +162,9 @@ namespace SynoRel.Services.Common.Reports
 
         public int GetReportTypeFromUrl(string type)
         {
-            throw new ArgumentException("Report type not present in DocumentReportStorage");
+            // The id of the report type whose ResourceName is the name in the url (as GetUrls writes it).
+            return _authDb.AuthDynamicReportTypes.Where(x => x.ResourceName == type).Select(x => (int?)x.Id).FirstOrDefault()
+                ?? throw new ArgumentException("Report type not present in DocumentReportStorage");
         }
         public override bool IsValidUrl(string url)
         {
