@@ -160,6 +160,7 @@ public class SickLeaveServiceTests : ServiceTestBase
         leave.ToDate = Monday.AddDays(4);
         leave.Percentage = 100;
         leave.DoctorName = "Dr. Ionescu";
+        leave.DailyAllowance = 187.5m;
         leave.PrescriptionPlaceId = null;
         leave.MonthlyContributions[0].MonthlyGrossIncome = 4000;
         leave.MonthlyContributions.Add(Month(1, 22, 2200));
@@ -173,6 +174,7 @@ public class SickLeaveServiceTests : ServiceTestBase
         Assert.Equal(new int?[] { 4000, 2200 }, stored.MonthlyContributions.Select(m => m.MonthlyGrossIncome));
         Assert.Equal(("02", 3), (stored.CertificateCode!.Code, stored.LeaveTypeId!.Value));
         Assert.Null(stored.PrescriptionPlaceId);
+        Assert.Equal(187.5m, stored.DailyAllowance);
         var actions = Db.LeaveManagementTimeOffActions.Where(a => a.TimeOffId == leave.TimeOffId).OrderBy(a => a.Id).ToList();
         Assert.Equal(2, actions.Count);
         Assert.Equal(("Modificare CM", 5, 2, 3), (actions[1].Observation, actions[1].BusinessDaysOff, actions[1].StatusId, actions[1].TypeId!.Value));

@@ -140,7 +140,7 @@ namespace NorveLin.Services
                 SickLeaveBusinessDays = Convert.ToInt32(sickLeaveDTO.SickLeaveBusinessDays),
                 TotalGrossIncome = Convert.ToInt32(sickLeaveDTO.TotalGrossIncome),
                 TotalContributionDays = Convert.ToInt32(sickLeaveDTO.TotalContributionDays),
-                DailyAllowance = Convert.ToInt32(sickLeaveDTO.DailyAllowance),
+                DailyAllowance = Convert.ToDecimal(sickLeaveDTO.DailyAllowance),
                 UnitDays = Convert.ToInt32(sickLeaveDTO.UnitDays),
                 HealthFundDays = Convert.ToInt32(sickLeaveDTO.HealthFundDays),
                 AccidentFundDays = Convert.ToInt32(sickLeaveDTO.AccidentFundDays),
@@ -275,7 +275,7 @@ namespace NorveLin.Services
                 sickLeave.SickLeaveBusinessDays = Convert.ToInt32(sickLeaveDTO.SickLeaveBusinessDays);
                 sickLeave.TotalGrossIncome = Convert.ToInt32(sickLeaveDTO.TotalGrossIncome);
                 sickLeave.TotalContributionDays = Convert.ToInt32(sickLeaveDTO.TotalContributionDays);
-                sickLeave.DailyAllowance = Convert.ToInt32(sickLeaveDTO.DailyAllowance);
+                sickLeave.DailyAllowance = Convert.ToDecimal(sickLeaveDTO.DailyAllowance);
                 sickLeave.UnitDays = Convert.ToInt32(sickLeaveDTO.UnitDays);
                 sickLeave.HealthFundDays = Convert.ToInt32(sickLeaveDTO.HealthFundDays);
                 sickLeave.AccidentFundDays = Convert.ToInt32(sickLeaveDTO.AccidentFundDays);
