@@ -47,6 +47,7 @@ public class ConfigurationAndRolesTests : ServiceTestBase
 
         Assert.True(first.Id > 0);
         Assert.Equal((first.Id, false, 0, 0), (second.Id, second.AddDocument, second.Supervision.Id, second.ArchiveIndex.Id));
+        await Get<ITimeOffConfigurationService>().UpdateAsync(second, Unit); // still without supervision or archive index
         var row = await Db.LeaveManagementTimeOffConfigurations.SingleAsync();
         Assert.Equal((Unit, (int?)null, (int?)null), (row.UnitId, row.SupervisionId, row.ArchiveIndexId));
     }

@@ -32,7 +32,8 @@ public class DocumentsAndReportsTests : ServiceTestBase
         var db = Get<AuthApplicationDbContext>();
         var timeOff = new AuthDynamicReportType { Name = "Time off", ResourceName = "HrTimeOff" };
         var request = new AuthDynamicReportType { Name = "Request", ResourceName = "HrTimeOffRequest", Parent = timeOff };
-        db.AddRange(timeOff, request, new AuthDynamicReportType { Name = "Payroll", ResourceName = "PayrollReport" });
+        db.AddRange(timeOff, request, new AuthDynamicReportType { Name = "Payroll", ResourceName = "PayrollReport" },
+            new AuthDynamicReportType { Name = "Cash book", ResourceName = "CashBookJournalReport" });
         db.Users.Add(new User { Id = 7, LanguageId = 2 });
         db.SaveChanges();
         _designerUrl = $"Designer/HrTimeOffRequest/{request.Id}";
@@ -40,7 +41,7 @@ public class DocumentsAndReportsTests : ServiceTestBase
 
     protected override Dictionary<string, string?> Settings => new(base.Settings) { ["DocumentManagement:StorageFolder"] = _storageFolder };
 
-    private void SignIn(int unitId) =>
+    private void SignIn(int? unitId) =>
         Get<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { Items = { ["User"] = new UserDTO { Id = 7, UnitId = unitId } } };
 
     private static XtraReport Report(string title)
@@ -106,6 +107,9 @@ public class DocumentsAndReportsTests : ServiceTestBase
         Assert.Equal(1, Get<AuthApplicationDbContext>().AuthDynamicReports.Count(x => x.UnitId == 3));
         SignIn(4);
         Assert.Equal("Shared", Title(await Get<ReportStorageWebExtension>().GetDataAsync("HrTimeOffRequest")));
+        Assert.Null(Title(await Get<ReportStorageWebExtension>().GetDataAsync("CashBookJournalReport"))); // no layout stored: the empty one
+        SignIn(null);
+        Assert.NotNull(await Get<IReportProviderAsync>().GetReportAsync(_designerUrl, new ReportProviderContext()));
     }
 
     [Fact]

@@ -112,13 +112,14 @@ public class SubstitutionsServiceTests : ServiceTestBase
         {
             var upsert = Upsert(timeOffId, Absent, 10, 14, substitute);
             upsert.Id = id;
+            upsert.StartDate = Today.AddDays(11); // the substitute starts a day into the leave
             Assert.True(await Service.UpdateSubstitution(upsert, Unit, 9));
             Assert.Equal(new[] { 101, 102 }, await Tickets(substitute));
         }
 
         Assert.Empty(await Tickets(Cover));
         var details = await Service.GetDetails(id, Unit);
-        Assert.Equal((6, 3), (details.SubstituteEmployeeId!.Value, details.SubstitutionActions.Count));
+        Assert.Equal((6, 3, Today.AddDays(10)), (details.SubstituteEmployeeId!.Value, details.SubstitutionActions.Count, details.StartDate!.Value));
         // Each hand-over keeps the tickets it moved.
         Assert.All(details.SubstitutionActions, a => Assert.Equal(new[] { 101, 102 }, a.TicketingList.Select(t => t.Id).Order()));
     }
@@ -144,6 +145,7 @@ public class SubstitutionsServiceTests : ServiceTestBase
         var approved = TimeOff(Absent, 3, 4);
 
         Assert.Equal(approved, await Service.VerifyUser(approved, Unit));
+        Assert.Equal(0, await Service.VerifyUser(approved, Unit + 1));
         Assert.Equal(0, await Service.VerifyUser(TimeOff(Absent, 6, 7, statusId: 1), Unit));
         Assert.Equal(0, await Service.VerifyUser(TimeOff(Other, 3, 4), Unit));
     }

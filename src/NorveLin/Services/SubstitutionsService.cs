@@ -123,8 +123,8 @@ namespace NorveLin.Services
                 .ThenInclude(x => x.LeaveManagementSubstitutionActionTickets)
                 .FirstOrDefaultAsync(x => x.Id == substitutionDTO.Id && x.UnitId == unitId);
 
-            substitution.StartDate = substitutionDTO.StartDate;
-            substitution.EndDate = substitutionDTO.EndDate;
+            substitution.StartDate = substitutionDTO.TimeOffStartDate;
+            substitution.EndDate = substitutionDTO.TimeOffEndDate;
 
             var lastSubstitutionAction = substitution.LeaveManagementSubstitutionActions.OrderByDescending(x => x.CreationDate).First();
 
@@ -368,7 +368,12 @@ namespace NorveLin.Services
         {
             var timeOff = await _context.LeaveManagementTimeOffs
                 .Include(x => x.LeaveManagementTimeOffActions)
-                .FirstOrDefaultAsync(x => x.Id == timeOffId);
+                .FirstOrDefaultAsync(x => x.Id == timeOffId && x.UnitId == unitId);
+
+            if (timeOff == null)
+            {
+                return 0;
+            }
 
             User substitutedUser = await _authUserService.GetUserById(timeOff.EmployeeId, new UserDTO());
 

@@ -78,10 +78,9 @@ namespace NorveLin.Services
             if (timeOffConfiguration != null)
             {
                 timeOffConfiguration.AddDocument = timeOffConfigurationDTO.AddDocument;
-                // A missing supervisor or archive index is stored as 0 here, while creation stores
-                // null.
-                timeOffConfiguration.SupervisionId = timeOffConfigurationDTO?.Supervision?.Id ?? 0;
-                timeOffConfiguration.ArchiveIndexId = timeOffConfigurationDTO?.ArchiveIndex?.Id ?? 0;
+                // As in creation, a missing supervisor or archive index is stored as null.
+                timeOffConfiguration.SupervisionId = timeOffConfigurationDTO?.Supervision?.Id <= 0 ? null : timeOffConfigurationDTO?.Supervision?.Id;
+                timeOffConfiguration.ArchiveIndexId = timeOffConfigurationDTO?.ArchiveIndex?.Id <= 0 ? null : timeOffConfigurationDTO?.ArchiveIndex?.Id;
                 await _DbContext.Instance.SaveChangesAsync();
             }
             return timeOffConfiguration?.Id ?? 0;

@@ -36,11 +36,11 @@ namespace NorveLin.Services.Common.Reports
                 return null;
 
             // The current user is read from HttpContext.Items under "User"; if it is missing or
-            // not a UserDTO, user is null and the next line throws, as does UnitId.Value when the
-            // user has no unit.
+            // not a UserDTO, user is null and the next line throws. A user with no unit counts as
+            // unit 0, which skips the unit's branch below, as storage does.
             httpContextAccessor.HttpContext.Items.TryGetValue("User", out var currentContext);
             var user = currentContext as UserDTO;
-            int compId = user.UnitId.Value;
+            int compId = user.UnitId ?? 0;
             int userId = user.Id;
             int userLanguageId = await authUserService.GetUserLanguageIdAsync(userId);
 

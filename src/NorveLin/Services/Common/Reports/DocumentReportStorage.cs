@@ -96,9 +96,8 @@ namespace NorveLin.Services.Common.Reports
 
                     // Journal reports are reloaded and saved again so the title label can be
                     // changed per journal; the label is looked up recursively through nested
-                    // bands. If neither lookup found a layout, compoundProperty is null and the
-                    // MemoryStream constructor throws.
-                    if (reportId.Contains("JournalReport"))
+                    // bands. If neither lookup found a layout, the empty layout below is returned.
+                    if (reportId.Contains("JournalReport") && compoundProperty != null)
                     {
                         using var fs = new MemoryStream(compoundProperty);
                         var report = new XtraReport();
