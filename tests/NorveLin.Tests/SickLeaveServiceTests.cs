@@ -116,7 +116,7 @@ public class SickLeaveServiceTests : ServiceTestBase
     [InlineData("07", 11, 0, 10, 0)]
     [InlineData("92", 2, 0, 3, 0)]
     [InlineData("02", 11, 3, 0, 7)]
-    [InlineData("04", 2, 0, 0, 3)]
+    [InlineData("04", 2, 3, 0, 0)]
     public async Task ReCalculation_SplitsDaysByCodeGroup(string code, int lastDay, int unitDays, int healthDays, int accidentDays)
     {
         // Daily allowance 100 (4200 over 42 days), paid at 75%.

@@ -576,7 +576,8 @@ namespace NorveLin.Services
                 }
                 else
                 {
-                    sickLeave.AccidentFundDays = sickLeave.SickLeaveBusinessDays;
+                    // The unit pays a work accident's first three days, so a leave that short is all the unit's.
+                    sickLeave.UnitDays = sickLeave.SickLeaveBusinessDays;
                 }
             }
 
