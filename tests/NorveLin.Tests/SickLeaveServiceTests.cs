@@ -63,6 +63,8 @@ public class SickLeaveServiceTests : ServiceTestBase
 
         Assert.True(await Service.DeleteSickLeavesCertificateCodes(id));
         Assert.False(await Service.DeleteSickLeavesCertificateCodes(id));
+        Assert.Null(await Service.GetCertificateCode(id));
+        Assert.Null(await Service.EditSickLeavesCertificateCodes(Unit, added));
         Assert.Empty(await Service.GetCertificateCodes());
     }
 
@@ -80,6 +82,7 @@ public class SickLeaveServiceTests : ServiceTestBase
         Assert.Equal("CCMAM 1003", Assert.Single(await Service.GetEmployeeSickLeaves(Employee, Unit)).Name);
         Assert.Single(await Service.GetEmployeeSickLeaves(0, Unit));
         Assert.Empty(await Service.GetSickLeaves(2));
+        Assert.Null(await Service.GetSickLeave(999));
     }
 
     [Fact]

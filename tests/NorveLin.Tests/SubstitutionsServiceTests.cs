@@ -99,6 +99,9 @@ public class SubstitutionsServiceTests : ServiceTestBase
         }
         var none = await Service.GetSubstitutionByEmployee(TimeOff(Other, 3, 4), Unit);
         Assert.Equal((0, Other, Today.AddDays(3)), (none.Id, none.SubstitutedEmployeeId!.Value, none.TimeOffStartDate!.Value));
+        Assert.Null(await Service.GetSubstitutionByEmployee(details.TimeOffId, Unit + 1));
+        Assert.Null(await Service.GetSubstitutionByEmployee(999, Unit));
+        Assert.False(await Service.UpdateSubstitution(Upsert(details.TimeOffId, Absent, 10, 14, Other), Unit, 9)); // no substitution of that id
         Assert.Equal(new[] { "Nerepartizata", "Repartizata" }, (await Service.GetStatusList()).Select(s => s.Name));
     }
 

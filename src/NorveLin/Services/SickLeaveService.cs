@@ -186,6 +186,10 @@ namespace NorveLin.Services
                 .Include(x => x.ContagiousDiseaseCode)
                 .Include(x=>x.LeaveManagementSickLeaveMonthlyContributions)
                 .FirstOrDefaultAsync(x => x.Id == id);
+            if (sickLeave == null)
+            {
+                return null;
+            }
             var employee =
                 await (from user in _dbContext.UsersViews
                        join person in _dbContext.PersonsViews on user.PersonId equals person.Id
@@ -374,6 +378,10 @@ namespace NorveLin.Services
         {
             var sickLeavesCertificateCode = await _dbContext.LeaveManagementSickLeaveCertificateCodes.Where(x => x.Id == id)
                 .FirstOrDefaultAsync();
+            if (sickLeavesCertificateCode == null)
+            {
+                return null;
+            }
 
             return new SickLeavesCertificateCodesDTO(sickLeavesCertificateCode);
         }
@@ -638,6 +646,10 @@ namespace NorveLin.Services
         public async Task<SickLeavesCertificateCodesDTO> EditSickLeavesCertificateCodes(int unitId, SickLeavesCertificateCodesDTO sickLeavesCertificateCodesDTO)
         {
             var sickLeavesCertificate = await _dbContext.LeaveManagementSickLeaveCertificateCodes.Where(x => x.Id == sickLeavesCertificateCodesDTO.Id).FirstOrDefaultAsync();
+            if (sickLeavesCertificate == null)
+            {
+                return null;
+            }
 
             sickLeavesCertificate.Code = sickLeavesCertificateCodesDTO.Code;
             sickLeavesCertificate.Name = sickLeavesCertificateCodesDTO.Name;

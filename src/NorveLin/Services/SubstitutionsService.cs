@@ -122,6 +122,10 @@ namespace NorveLin.Services
                 .Include(x => x.LeaveManagementSubstitutionActions)
                 .ThenInclude(x => x.LeaveManagementSubstitutionActionTickets)
                 .FirstOrDefaultAsync(x => x.Id == substitutionDTO.Id && x.UnitId == unitId);
+            if (substitution == null)
+            {
+                return false;
+            }
 
             substitution.StartDate = substitutionDTO.TimeOffStartDate;
             substitution.EndDate = substitutionDTO.TimeOffEndDate;
@@ -283,7 +287,7 @@ namespace NorveLin.Services
                 .ThenInclude(x => x.Status)
                 .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionTickets)
                 .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionDocuments)
-                .FirstOrDefaultAsync(x => x.TimeOffId == timeoffId);
+                .FirstOrDefaultAsync(x => x.TimeOffId == timeoffId && x.UnitId == unitId);
 
             if (obj != null)
             {
@@ -292,7 +296,11 @@ namespace NorveLin.Services
 
             var timeOff = await _context.LeaveManagementTimeOffs
                 .Include(x => x.LeaveManagementTimeOffActions)
-                .FirstOrDefaultAsync(x => x.Id == timeoffId);
+                .FirstOrDefaultAsync(x => x.Id == timeoffId && x.UnitId == unitId);
+            if (timeOff == null)
+            {
+                return null;
+            }
 
             return new SubstitutionDTO
             {
