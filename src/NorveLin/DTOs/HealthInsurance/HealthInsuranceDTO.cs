@@ -9,11 +9,11 @@ namespace NorveLin.DTOs.HealthInsurance
     {
         public string Code { get; set; }
 
-        public HealthInsuranceDTO(LeaveManagementHealthInsuranceFund healthInsurace)
+        public HealthInsuranceDTO(LeaveManagementHealthInsuranceFund healthInsurance)
         {
-            this.Id = healthInsurace.Id;
-            this.Name = healthInsurace.Name;
-            this.Code = healthInsurace.Code;
+            this.Id = healthInsurance.Id;
+            this.Name = healthInsurance.Name;
+            this.Code = healthInsurance.Code;
         }
         public HealthInsuranceDTO()
         {
