@@ -164,7 +164,7 @@ namespace NorveLin.DTOs.SickLeave
                     MonthlyContributionDTO monthlyContribution = new MonthlyContributionDTO();
                     // Convert.ToInt32 turns a null Year, Month or day count into 0 instead of
                     // leaving it null.
-                    monthlyContribution.Id = Convert.ToInt32(contribution.Id);
+                    monthlyContribution.Id = contribution.Id;
                     monthlyContribution.Year = Convert.ToInt32(contribution.Year);
                     monthlyContribution.Month = Convert.ToInt32(contribution.Month);
                     monthlyContribution.ContributionDays = Convert.ToInt32(contribution.ContributionDays);
