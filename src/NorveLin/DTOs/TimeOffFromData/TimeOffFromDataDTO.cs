@@ -1,4 +1,5 @@
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
+using NorveLin.DTOs.TimeOff;
 
 namespace NorveLin.DTOs.TimeOffFromData
 {
@@ -54,7 +55,7 @@ namespace NorveLin.DTOs.TimeOffFromData
             this.TypeId = timeOff.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id).FirstOrDefault()?.TypeId;
             // With no action the status defaults to 1 and the hours to 1, and both dates default
             // to tomorrow in UTC, e.g. 2 when today is the 1st.
-            this.StatusId = timeOff.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id).FirstOrDefault()?.StatusId ?? 1;
+            this.StatusId = timeOff.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id).FirstOrDefault()?.StatusId ?? (int)TimeOffStatus.Pending;
             this.StartDate = timeOff?.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id)?.FirstOrDefault()?.StartDate ?? DateTime.UtcNow.Date.AddDays(1).Date;
             this.EndDate = timeOff?.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id)?.FirstOrDefault()?.EndDate ?? DateTime.UtcNow.Date.AddDays(1).Date;
             this.BusinessDaysOff = timeOff.LeaveManagementTimeOffActions?.OrderByDescending(a => a.Id)?.FirstOrDefault()?.BusinessDaysOff;
