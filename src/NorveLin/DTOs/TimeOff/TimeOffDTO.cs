@@ -46,48 +46,48 @@ public class TimeOffDTO
     /// Every value except the names comes from the action with the latest CreationDate. With no
     /// actions, the nullable fields stay null and the ids become 0.
     /// </summary>
-    public TimeOffDTO(LeaveManagementTimeOff x, PersonsView user, PersonsView employee)
+    public TimeOffDTO(LeaveManagementTimeOff timeOff, PersonsView user, PersonsView employee)
     {
-        Id = x.Id;
-        EmployeeId = x.EmployeeId;
-        Employee = new UtilityDTO_Int() { Id = x.EmployeeId, Name = employee.LastName +" " + employee.FirstName  };
-        Description = x.Description;
-        Type = new TimeOffTypeDTO() {Id = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.TypeId ?? 0, Name = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Type?.Name };
+        Id = timeOff.Id;
+        EmployeeId = timeOff.EmployeeId;
+        Employee = new UtilityDTO_Int() { Id = timeOff.EmployeeId, Name = employee.LastName +" " + employee.FirstName  };
+        Description = timeOff.Description;
+        Type = new TimeOffTypeDTO() {Id = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.TypeId ?? 0, Name = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Type?.Name };
         Status = new TimeOffStatusDTO()
-            { Id = x.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.StatusId ?? 0 ,Name = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Status?.Name};
-        StartDate = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.StartDate;
-        EndDate = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.EndDate;
-        Observation = x.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Observation;
+            { Id = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.StatusId ?? 0 ,Name = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Status?.Name};
+        StartDate = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.StartDate;
+        EndDate = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.EndDate;
+        Observation = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y=>y.CreationDate).FirstOrDefault()?.Observation;
         // The submitting user is written first name first, while the employee name is written last
         // name first.
         User = user.FirstName + " " + user.LastName;
-        BusinessDaysOff = x.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.BusinessDaysOff;
-        StartHour = x.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.StartHour;
-        EndHour = x.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.EndHour;
-        BusinessHoursOff = x.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.BusinessHoursOff;
+        BusinessDaysOff = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.BusinessDaysOff;
+        StartHour = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.StartHour;
+        EndHour = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.EndHour;
+        BusinessHoursOff = timeOff.LeaveManagementTimeOffActions.OrderByDescending(y => y.CreationDate).FirstOrDefault()?.BusinessHoursOff;
         // Counts the actions after the first one. Three actions give 2, and an empty collection
         // gives -1.
-        AnswerCount = x.LeaveManagementTimeOffActions.Count()-1;
+        AnswerCount = timeOff.LeaveManagementTimeOffActions.Count()-1;
     }
 
     /// <summary>
     /// Names come from the person rows of the request's user and employee, looked up by id.
     /// </summary>
-    public TimeOffDTO(LeaveManagementTimeOff x, Dictionary<int, PersonsView> userData)
-        : this(x, userData.GetValueOrDefault(x.UserId), userData.GetValueOrDefault(x.EmployeeId))
+    public TimeOffDTO(LeaveManagementTimeOff timeOff, Dictionary<int, PersonsView> userData)
+        : this(timeOff, userData.GetValueOrDefault(timeOff.UserId), userData.GetValueOrDefault(timeOff.EmployeeId))
     {
     }
 
     /// <summary>
     /// The type, status, dates and hours come from the given action, usually the request's latest.
     /// </summary>
-    public TimeOffDTO(LeaveManagementTimeOff x, LeaveManagementTimeOffAction? action)
+    public TimeOffDTO(LeaveManagementTimeOff timeOff, LeaveManagementTimeOffAction? action)
     {
-        Id = x.Id;
-        UnitId = x.UnitId;
-        EmployeeId = x.EmployeeId;
-        WorkContractId = x.WorkContractId;
-        Description = x.Description;
+        Id = timeOff.Id;
+        UnitId = timeOff.UnitId;
+        EmployeeId = timeOff.EmployeeId;
+        WorkContractId = timeOff.WorkContractId;
+        Description = timeOff.Description;
         Type = new TimeOffTypeDTO() { Id = action?.TypeId ?? 0, Name = action?.Type?.Name };
         Status = new TimeOffStatusDTO() { Id = action?.StatusId ?? 0, Name = action?.Status?.Name };
         StartDate = action?.StartDate;
@@ -97,6 +97,6 @@ public class TimeOffDTO
         StartHour = action?.StartHour;
         EndHour = action?.EndHour;
         BusinessHoursOff = action?.BusinessHoursOff;
-        AnswerCount = x.LeaveManagementTimeOffActions.Count - 1;
+        AnswerCount = timeOff.LeaveManagementTimeOffActions.Count - 1;
     }
 }
