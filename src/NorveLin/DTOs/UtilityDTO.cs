@@ -1,5 +1,3 @@
-using PELVAVIOAuthenticatorDB.Models.ContextGeneral;
-
 namespace NorveLin.DTOs;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using PELVAVIOAuthenticatorDB.Models.ContextGeneral;
 using PELVAVIOAuthenticatorDB.Models.User;
 
 namespace NorveLin.DTOs.Employee

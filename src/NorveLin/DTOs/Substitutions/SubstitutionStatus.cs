@@ -1,6 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
-using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
-
 namespace NorveLin.DTOs.Substitutions
 {
     /// <summary>
