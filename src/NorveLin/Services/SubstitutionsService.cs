@@ -41,7 +41,7 @@ namespace NorveLin.Services
 
         #endregion
 
-        #region MyRegion
+        #region constructor
         public SubstitutionsService(IApplicationDbContext dbContext,
          PELVAVIOAuthService.Interfaces.User.IUserService authUserService,
          ITicketingApi ticketingApi)
@@ -87,10 +87,10 @@ namespace NorveLin.Services
 
             if (substitutionDTO.TransferTickets is true)
             {
-                var getTicketIds = await _ticketingApi.GetDueTicketsForAgentInRange(substitutionDTO.SubstitutedEmployeeId,
+                var ticketIdsResponse = await _ticketingApi.GetDueTicketsForAgentInRange(substitutionDTO.SubstitutedEmployeeId,
                                                                         substitutionDTO.TimeOffStartDate,
                                                                         substitutionDTO.TimeOffEndDate);
-                var substitutedEmployeeTicketIds = getTicketIds.Content;
+                var substitutedEmployeeTicketIds = ticketIdsResponse.Content;
 
 
                 List<LeaveManagementSubstitutionActionTicket> leaveManagementSubstitutionActionTickets = substitutedEmployeeTicketIds
@@ -184,12 +184,12 @@ namespace NorveLin.Services
                 return SubstitutionErrors.CannotDelete();
             }
 
-            foreach (var add in substitution.LeaveManagementSubstitutionActions)
+            foreach (var substitutionAction in substitution.LeaveManagementSubstitutionActions)
             {
-                if (add.SubstituteStartDate >= DateTime.UtcNow)
+                if (substitutionAction.SubstituteStartDate >= DateTime.UtcNow)
                 {
-                    _context.LeaveManagementSubstitutionActionDocuments.RemoveRange(add.LeaveManagementSubstitutionActionDocuments);
-                    _context.LeaveManagementSubstitutionActionTickets.RemoveRange(add.LeaveManagementSubstitutionActionTickets);
+                    _context.LeaveManagementSubstitutionActionDocuments.RemoveRange(substitutionAction.LeaveManagementSubstitutionActionDocuments);
+                    _context.LeaveManagementSubstitutionActionTickets.RemoveRange(substitutionAction.LeaveManagementSubstitutionActionTickets);
 
                     await _context.Instance.SaveChangesAsync();
                 }
@@ -208,7 +208,7 @@ namespace NorveLin.Services
 
         public async Task<SubstitutionDTO> GetDetails(int id, int unitId)
         {
-            var obj = await _context.LeaveManagementSubstitutions
+            var substitution = await _context.LeaveManagementSubstitutions
                 .Include(x => x.TimeOff)
                 .ThenInclude(x => x.LeaveManagementTimeOffActions)
                 .ThenInclude(x => x.Type)
@@ -222,7 +222,7 @@ namespace NorveLin.Services
                 .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionDocuments)
                 .FirstOrDefaultAsync(x => x.Id == id && x.UnitId == unitId);
 
-            return obj is not null ? new SubstitutionDTO(obj) : null;
+            return substitution is not null ? new SubstitutionDTO(substitution) : null;
         }
 
         public async Task<IEnumerable<UtilityDTO_Int>> GetEmployeesWithActiveContractsByTimeOff(int unitId)
@@ -262,10 +262,10 @@ namespace NorveLin.Services
         }
         public async Task<List<UtilityDTO_Int>> GetStatusList()
         {
-            var obj = await _context.LeaveManagementSubstitutionStatuses.ToListAsync();
+            var statuses = await _context.LeaveManagementSubstitutionStatuses.ToListAsync();
 
             List<UtilityDTO_Int> result = new List<UtilityDTO_Int>();
-            foreach (var item in obj)
+            foreach (var item in statuses)
             {
                 UtilityDTO_Int toAdd = new UtilityDTO_Int
                 {
@@ -280,7 +280,7 @@ namespace NorveLin.Services
 
         public async Task<SubstitutionDTO> GetSubstitutionByEmployee(int timeoffId, int unitId)
         {
-            var obj = await _context.LeaveManagementSubstitutions
+            var substitution = await _context.LeaveManagementSubstitutions
                 .Include(x => x.TimeOff)
                 .ThenInclude(x => x.LeaveManagementTimeOffActions)
                 .Include(x => x.LeaveManagementSubstitutionActions)
@@ -289,9 +289,9 @@ namespace NorveLin.Services
                 .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionDocuments)
                 .FirstOrDefaultAsync(x => x.TimeOffId == timeoffId && x.UnitId == unitId);
 
-            if (obj != null)
+            if (substitution != null)
             {
-                return new SubstitutionDTO(obj);
+                return new SubstitutionDTO(substitution);
             }
 
             var timeOff = await _context.LeaveManagementTimeOffs
@@ -316,7 +316,7 @@ namespace NorveLin.Services
 
         public async Task<IEnumerable<SubstitutionDTO>> GetSubstitutions(int unitId)
         {
-            var obj = await _context.LeaveManagementSubstitutions
+            var substitutions = await _context.LeaveManagementSubstitutions
                                                .Include(x => x.TimeOff)
                                                .ThenInclude(x => x.LeaveManagementTimeOffActions)
                                                .ThenInclude(x => x.Type)
@@ -330,7 +330,7 @@ namespace NorveLin.Services
                                                .Include(x => x.LeaveManagementSubstitutionActions).ThenInclude(x => x.LeaveManagementSubstitutionActionDocuments)
                                                .Where(x => x.UnitId == unitId)
                                                .ToListAsync();
-            var result = obj.Select(x => new SubstitutionDTO(x)).ToList();
+            var result = substitutions.Select(x => new SubstitutionDTO(x)).ToList();
             return result;
         }
 
