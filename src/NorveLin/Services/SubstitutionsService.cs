@@ -78,7 +78,7 @@ namespace NorveLin.Services
                 CreationDate = DateTime.UtcNow,
                 TransferDocuments = substitutionDTO.TransferDocuments,
                 TransferTickets = substitutionDTO.TransferTickets,
-                StatusId = 2,
+                StatusId = (int)SubstitutionStatus.Repartizata,
                 SubstituteEmployeeId = substitutionDTO.SubstituteEmployeeId
             };
             _context.LeaveManagementSubstitutionActions.Add(substitutionAction);
@@ -142,7 +142,7 @@ namespace NorveLin.Services
                 CreationDate = DateTime.UtcNow,
                 TransferDocuments = substitutionDTO.TransferDocuments,
                 TransferTickets = substitutionDTO.TransferTickets,
-                StatusId = 2,
+                StatusId = (int)SubstitutionStatus.Repartizata,
                 SubstituteEmployeeId = substitutionDTO.SubstituteEmployeeId
             };
             _context.LeaveManagementSubstitutionActions.Add(substitutionAction);
@@ -348,7 +348,7 @@ namespace NorveLin.Services
             foreach (var substitution in substitutions)
             {
                 var lastSubstitutionAction = substitution.LeaveManagementSubstitutionActions.OrderByDescending(x => x.CreationDate).FirstOrDefault();
-                if (lastSubstitutionAction?.StatusId != 2 || lastSubstitutionAction.TransferTickets is not true)
+                if (lastSubstitutionAction?.StatusId != (int)SubstitutionStatus.Repartizata || lastSubstitutionAction.TransferTickets is not true)
                 {
                     continue;
                 }
@@ -364,7 +364,7 @@ namespace NorveLin.Services
                     UnitId = substitution.UnitId,
                     SubstitutionId = substitution.Id,
                     CreationDate = DateTime.UtcNow,
-                    StatusId = 1
+                    StatusId = (int)SubstitutionStatus.Nerepartizata
                 });
             }
 
