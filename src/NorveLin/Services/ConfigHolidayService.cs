@@ -311,21 +311,21 @@ namespace NorveLin.Services
 
             // The previous year is taken from the server's local clock, so this runs against the
             // calendar year in which it is called.
-            var holidaysToUpdated = await _dbContext.LeaveManagementNationalHolidays.Where(nh => nh.UnitId == unitId && nh.Year == current_year - 1).ToListAsync();
+            var holidaysToUpdate = await _dbContext.LeaveManagementNationalHolidays.Where(nh => nh.UnitId == unitId && nh.Year == current_year - 1).ToListAsync();
 
-            foreach (var year in holidaysToUpdated)
+            foreach (var holiday in holidaysToUpdate)
             {
-                int month = year.Date.Month;
-                int day = year.Date.Day;
+                int month = holiday.Date.Month;
+                int day = holiday.Date.Day;
 
                 // Year is shifted together with Date so both fields keep naming the same year. A
                 // later run matches only rows whose Year is the previous year.
-                year.Year = year.Year + 1;
+                holiday.Year = holiday.Year + 1;
                 // Keeps month and day and moves only the year. For example, 25 December of last
                 // year becomes 25 December of this year; 29 February becomes 28 February in a common year.
-                year.Date = new DateTime((int)year.Year, month, Math.Min(day, DateTime.DaysInMonth((int)year.Year, month)));
+                holiday.Date = new DateTime((int)holiday.Year, month, Math.Min(day, DateTime.DaysInMonth((int)holiday.Year, month)));
 
-                _dbContext.LeaveManagementNationalHolidays.Update(year);
+                _dbContext.LeaveManagementNationalHolidays.Update(holiday);
             }
 
             await _dbContext.Instance.SaveChangesAsync();
