@@ -47,7 +47,7 @@ namespace NorveLin.Services
         /// </summary>
         public IQueryable<EmployeeDTO> GetAllEmployees(int unitId , bool onlyActive)
         {
-            var _result = GetEmployeeQuerry().Where(e => e.UnitId == unitId);  
+            var _result = GetEmployeeQuery().Where(e => e.UnitId == unitId);  
 
            // When onlyActive is false, inactive users are included as well.
            if(onlyActive == true)
@@ -62,10 +62,10 @@ namespace NorveLin.Services
         {
             // Throws if the join yields more than one row for this user, such as a person matched
             // twice.
-            return await GetEmployeeQuerry().Where(e => e.Id == employeeId).SingleOrDefaultAsync();
+            return await GetEmployeeQuery().Where(e => e.Id == employeeId).SingleOrDefaultAsync();
         }
 
-        private IQueryable<EmployeeDTO> GetEmployeeQuerry()
+        private IQueryable<EmployeeDTO> GetEmployeeQuery()
         {
             // Inner join: users without a matching person row are left out of every result.
             var _result = _dbContext.UsersViews.Join(_dbContext.PersonsViews,
