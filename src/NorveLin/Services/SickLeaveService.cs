@@ -71,10 +71,10 @@ namespace NorveLin.Services
                         join person in _dbContext.PersonsViews on user.PersonId equals person.Id
                         select new
                         {
-                            x = user.Id,
+                            Id = user.Id,
                             person
                         })
-                 .SingleOrDefaultAsync(entry => entry.x == employeeId);
+                 .SingleOrDefaultAsync(entry => entry.Id == employeeId);
                 var result = sickLeaves.Select(x => new SickLeaveDTO(x, employee.person));
                 return result;
             }
@@ -196,7 +196,7 @@ namespace NorveLin.Services
                        where sickLeave.EmployeeId == user.Id
                        select new 
                        {
-                           x = user.Id,
+                           Id = user.Id,
                            person
                        })
                 .SingleOrDefaultAsync();
@@ -256,7 +256,7 @@ namespace NorveLin.Services
 
             if (sickLeave != null)
             {
-                var timeOffAction2 = await _dbContext.LeaveManagementTimeOffActions.Where(x => x.TimeOffId == sickLeave.TimeOffId).OrderByDescending(x => x.CreationDate).FirstOrDefaultAsync();
+                var lastTimeOffAction = await _dbContext.LeaveManagementTimeOffActions.Where(x => x.TimeOffId == sickLeave.TimeOffId).OrderByDescending(x => x.CreationDate).FirstOrDefaultAsync();
                 sickLeave.LeaveSeries = sickLeaveDTO.LeaveSeries;
                 sickLeave.LeaveNumber = Convert.ToInt32(sickLeaveDTO.LeaveNumber);
                 sickLeave.LeaveDate = Convert.ToDateTime(sickLeaveDTO.LeaveDate);
@@ -352,8 +352,8 @@ namespace NorveLin.Services
 
         public async Task<IEnumerable<UtilityDTO_Ext<int>>> GetCertificateCodes()
         {
-            var responce = await _dbContext.LeaveManagementSickLeaveCertificateCodes.ToListAsync();
-            return responce.Select(x => new UtilityDTO_Ext<int>
+            var certificateCodes = await _dbContext.LeaveManagementSickLeaveCertificateCodes.ToListAsync();
+            return certificateCodes.Select(x => new UtilityDTO_Ext<int>
             {
                 Id = x.Id,
                 Code = x.Code,
