@@ -40,7 +40,7 @@ namespace NorveLin.Services.Common.Reports
             // unit 0, which skips the unit's branch below, as storage does.
             httpContextAccessor.HttpContext.Items.TryGetValue("User", out var currentContext);
             var user = currentContext as UserDTO;
-            int compId = user.UnitId ?? 0;
+            int unitId = user.UnitId ?? 0;
             int userId = user.Id;
             int userLanguageId = await authUserService.GetUserLanguageIdAsync(userId);
 
@@ -56,7 +56,7 @@ namespace NorveLin.Services.Common.Reports
 
             if (!id.Contains("Designer"))
             {
-                if (compId > 0)
+                if (unitId > 0)
                 {
                     var type = GetDocumentType(id);
                 }
