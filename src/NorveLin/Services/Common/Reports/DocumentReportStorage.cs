@@ -70,36 +70,36 @@ namespace NorveLin.Services.Common.Reports
                 {
                     string reportId = url.Split("/")[0];
 
-                    byte[] compoundProperty = null;
+                    byte[] layoutData = null;
                     if (reportId.Contains("IncomingInvoice"))
                     {
                         // For invoice ids the second segment must be numeric, e.g.
                         // "IncomingInvoice/42"; if it is missing or not a number, an exception is
                         // thrown.
                         long param = Convert.ToInt64(url.Split("/")[1]);
-                        compoundProperty = await _dtoService.GetReportLayout(user.UnitId, param);
-                        if (compoundProperty == null)
+                        layoutData = await _dtoService.GetReportLayout(user.UnitId, param);
+                        if (layoutData == null)
                         {
-                            compoundProperty = await _dtoService.GetReportLayout(null, param);
+                            layoutData = await _dtoService.GetReportLayout(null, param);
                         }
                     }
                     else
                     {
                         int typeId = GetReportTypeFromUrl(reportId);
-                        compoundProperty = (await authDbContext.AuthDynamicReports.FirstOrDefaultAsync(x => x.TypeId == typeId && x.UnitId == unitId))?.LayoutData;
+                        layoutData = (await authDbContext.AuthDynamicReports.FirstOrDefaultAsync(x => x.TypeId == typeId && x.UnitId == unitId))?.LayoutData;
 
-                        if (compoundProperty == null)
+                        if (layoutData == null)
                         {
-                            compoundProperty = (await authDbContext.AuthDynamicReports.FirstOrDefaultAsync(x => x.TypeId == typeId && x.UnitId == null))?.LayoutData;
+                            layoutData = (await authDbContext.AuthDynamicReports.FirstOrDefaultAsync(x => x.TypeId == typeId && x.UnitId == null))?.LayoutData;
                         }
                     }
 
                     // Journal reports are reloaded and saved again so the title label can be
                     // changed per journal; the label is looked up recursively through nested
                     // bands. If neither lookup found a layout, the empty layout below is returned.
-                    if (reportId.Contains("JournalReport") && compoundProperty != null)
+                    if (reportId.Contains("JournalReport") && layoutData != null)
                     {
-                        using var fs = new MemoryStream(compoundProperty);
+                        using var fs = new MemoryStream(layoutData);
                         var report = new XtraReport();
                         report.LoadLayout(fs);
                         var lblTitle = report.FindControl("lblTitle", true) as XRLabel;
@@ -118,28 +118,28 @@ namespace NorveLin.Services.Common.Reports
                     }
                     else if (reportId.Contains("PayrollReport"))
                     {
-                        if (compoundProperty != null)
+                        if (layoutData != null)
                         {
-                            using var ms = new MemoryStream(compoundProperty);
+                            using var ms = new MemoryStream(layoutData);
                             return ms.ToArray();
                         }
                     }
                     else
                     {
-                        if (compoundProperty != null)
+                        if (layoutData != null)
                         {
-                            using var ms = new MemoryStream(compoundProperty);
+                            using var ms = new MemoryStream(layoutData);
                             return ms.ToArray();
                         }
                     }
                 }
             }
 
-            using var s2 = new MemoryStream();
-            var report2 = new XtraReport();
-            report2.SaveLayoutToXml(s2);
+            using var emptyLayoutStream = new MemoryStream();
+            var emptyReport = new XtraReport();
+            emptyReport.SaveLayoutToXml(emptyLayoutStream);
             // ToArray gives only the written XML; GetBuffer's trailing zero bytes made it unloadable.
-            return s2.ToArray();
+            return emptyLayoutStream.ToArray();
         }
 
         public override Dictionary<string, string> GetUrls()
