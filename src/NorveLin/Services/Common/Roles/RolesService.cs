@@ -167,7 +167,7 @@ namespace NorveLin.Services.Common.Roles
         {
             // Users are joined to persons with an inner join, so a user without a matching person
             // row is left out of the list.
-            var elems = await (from user in _dbContext.UsersViews
+            var userApplicationRoles = await (from user in _dbContext.UsersViews
                          join person in _dbContext.PersonsViews on user.PersonId equals person.Id
                          where user.UnitId == unitId
                          select new UserApplicationRole
@@ -180,14 +180,14 @@ namespace NorveLin.Services.Common.Roles
 
             // One role query runs per user (N+1). With a unit of 200 users that means 201 database
             // round trips.
-            foreach (var elem in elems)
+            foreach (var userApplicationRole in userApplicationRoles)
             {
                 // The join to UnitsViews drops a role whose unit has no view row, and the user
                 // then gets null RolePermissions. Only the Role part is filled; Permissions stays
                 // unset.
                 var item = await (from userRole in _dbContext.LeaveManagementUserRoles
                                   join unit in _dbContext.UnitsViews on userRole.Role.UnitId equals unit.Id
-                                  where userRole.UserId == elem.UserId
+                                  where userRole.UserId == userApplicationRole.UserId
                      select new RolePermissionsDTO
                      {
                          Role = new RoleDTO
@@ -199,9 +199,9 @@ namespace NorveLin.Services.Common.Roles
                          }
                      }).FirstOrDefaultAsync();
 
-                elem.RolePermissions = item;
+                userApplicationRole.RolePermissions = item;
             }
-            return elems;
+            return userApplicationRoles;
         }
 
         public async Task<List<PermissionDTO>> GetPermissionsForRoleAsync(int roleId)
