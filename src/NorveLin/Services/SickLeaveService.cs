@@ -117,11 +117,11 @@ namespace NorveLin.Services
             {
                 UnitId = unitId,
                 UserId = userId,
-                EmployeeId = Convert.ToInt32(sickLeaveDTO.EmployeeId),
+                EmployeeId = sickLeaveDTO.EmployeeId,
                 LeaveSeries = sickLeaveDTO.LeaveSeries,
                 LeaveNumber = Convert.ToInt32(sickLeaveDTO.LeaveNumber),
                 LeaveDate = Convert.ToDateTime(sickLeaveDTO.LeaveDate),
-                LeaveTypeId = Convert.ToInt32(certificateCode.LeaveTypeId),
+                LeaveTypeId = certificateCode.LeaveTypeId,
                 ParentId = sickLeaveDTO.InitialLeaveId == null ? null : Convert.ToInt32(sickLeaveDTO.InitialLeaveId),
                 CertificateCodeId = sickLeaveDTO.CertificateCode.Id,
                 EmergencyCodeId = sickLeaveDTO.EmergencyCodeId == null ? null : Convert.ToInt32(sickLeaveDTO.EmergencyCodeId),
@@ -148,7 +148,7 @@ namespace NorveLin.Services
                 HealthFundAllowance = Convert.ToInt32(sickLeaveDTO.HealthFundAllowance),
                 AccidentFundAllowance = Convert.ToInt32(sickLeaveDTO.AccidentFundAllowance),
                 SickLeaveAllowance = Convert.ToInt32(sickLeaveDTO.SickLeaveAllowance),
-                TimeOffId = Convert.ToInt32(timeOff.Id),
+                TimeOffId = timeOff.Id,
 
             };
             _dbContext.LeaveManagementSickLeaves.Add(sickLeave);
@@ -262,7 +262,7 @@ namespace NorveLin.Services
                 sickLeave.LeaveDate = Convert.ToDateTime(sickLeaveDTO.LeaveDate);
                 sickLeave.ParentId = sickLeaveDTO.InitialLeaveId == null || sickLeaveDTO.InitialLeaveId <= 0 ? null : Convert.ToInt32(sickLeaveDTO.InitialLeaveId);
                 sickLeave.CertificateCodeId = sickLeaveDTO.CertificateCode.Id;
-                sickLeave.LeaveTypeId = Convert.ToInt32(certificateCode.LeaveTypeId);
+                sickLeave.LeaveTypeId = certificateCode.LeaveTypeId;
                 sickLeave.EmergencyCodeId = sickLeaveDTO.EmergencyCodeId == null ? null : sickLeaveDTO.EmergencyCodeId;
                 sickLeave.ContagiousDiseaseCodeId = sickLeaveDTO.ContagiousDiseaseCodeId == null || sickLeaveDTO.ContagiousDiseaseCodeId <= 0 ? null : sickLeaveDTO.ContagiousDiseaseCodeId;
                 sickLeave.PrescriptionPlaceId = sickLeaveDTO.PrescriptionPlaceId == null ? null : Convert.ToInt32(sickLeaveDTO.PrescriptionPlaceId);
@@ -511,8 +511,6 @@ namespace NorveLin.Services
             sickLeave.HealthFundAllowance = 0;
             sickLeave.AccidentFundAllowance = 0;      
 
-            sickLeave.MonthlyContributions = sickLeave.MonthlyContributions;
-
             foreach (var item in sickLeave.MonthlyContributions)
             {
                 if (item.ContributionDays > 0)
@@ -531,7 +529,6 @@ namespace NorveLin.Services
 
             var certificateCode = await _dbContext.LeaveManagementSickLeaveCertificateCodes.FirstOrDefaultAsync(x => x.Id == sickLeave.CertificateCode.Id); 
 
-            sickLeave.Percentage = sickLeave.Percentage;
             sickLeave.SickLeaveCalendarDays = Convert.ToInt32((Convert.ToDateTime(sickLeave.ToDate) - Convert.ToDateTime(sickLeave.FromDate)).TotalDays) + 1;
 
             sickLeave.SickLeaveBusinessDays = await _timeOffService.GetNumberOfBusinessDaysOff(Convert.ToDateTime(sickLeave.FromDate), Convert.ToDateTime(sickLeave.ToDate), unitId);
