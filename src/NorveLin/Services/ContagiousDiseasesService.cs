@@ -1,4 +1,3 @@
-using System.Collections;
 using PELVAVIOLeaveManagementDB.Models;
 using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using Microsoft.EntityFrameworkCore;

@@ -1,9 +1,7 @@
 using DevExpress.XtraReports.UI;
 using DevExpress.XtraReports.Services;
 using DevExpress.XtraReports.Web.Extensions;
-using PELVAVIOAuthenticatorDB.Models;
 using PELVAVIOAuthService.Interfaces.User;
-using Microsoft.Extensions.Caching.Memory;
 using Microsoft.AspNetCore.Http;
 using PELVAVIOAuthenticatorDB.Models.User;
 

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using PELVAVIOLeaveManagementDB.Models;
-using PELVAVIOLeaveManagementDB.Models.ContextGeneral;
 using NorveLin.Interfaces.Common.Roles;
 using System.Collections.Generic;
 
