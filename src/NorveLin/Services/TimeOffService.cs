@@ -66,7 +66,7 @@ namespace NorveLin.Services
         }
         public async Task<int> AddScheduler(TimeOffSchedulerDTO schedulerDTO, int unitId, int userId)
         {
-            var businessDaysOfWeek = await GetNumberOfBusinessDaysOff(schedulerDTO.StartDate ?? DateTime.UtcNow.AddDays(1), schedulerDTO.EndDate ?? DateTime.UtcNow.AddDays(1), unitId);
+            var businessDaysOff = await GetNumberOfBusinessDaysOff(schedulerDTO.StartDate ?? DateTime.UtcNow.AddDays(1), schedulerDTO.EndDate ?? DateTime.UtcNow.AddDays(1), unitId);
 
             var timeOff = new LeaveManagementScheduleTimeOff()
             {
@@ -74,7 +74,7 @@ namespace NorveLin.Services
                 UserId = userId,
                 EmployeeId = schedulerDTO.EmployeeId,
                 CreationDate = DateTime.UtcNow,
-                DaysOff = businessDaysOfWeek,
+                DaysOff = businessDaysOff,
                 StartDate = schedulerDTO.StartDate,
                 EndDate = schedulerDTO.EndDate,
             };
@@ -130,7 +130,7 @@ namespace NorveLin.Services
                     UnitId = unitId,
                     UserId = userId,
                     StatusId = timeOffDTO.StatusId,
-                    TypeId = (int?)timeOffDTO.TypeId,
+                    TypeId = timeOffDTO.TypeId,
                     StartDate = timeOffDTO.StartDate,
                     EndDate = timeOffDTO.EndDate,
                     BusinessDaysOff = timeOffDTO.BusinessDaysOff,
@@ -180,7 +180,7 @@ namespace NorveLin.Services
             }
             //Update Used Days 
             var employeeUsedDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(x => x.EmployeeId == timeOffDTO.EmployeeId && x.UnitId == unitId && x.Year == timeOffDTO.StartDate.Value.Year).FirstOrDefaultAsync();
-            var daysOff = (int)0;
+            var daysOff = 0;
             if ((lastAction.BusinessDaysOff < timeOffDTO.BusinessDaysOff) && lastAction.BusinessDaysOff != null && timeOffDTO.BusinessDaysOff != null && employeeUsedDays != null)
             {
                 daysOff = (int)(timeOffDTO.BusinessDaysOff - lastAction.BusinessDaysOff);
@@ -213,7 +213,7 @@ namespace NorveLin.Services
                 UnitId = unitId,
                 UserId = userId,
                 StatusId = 1, //Only create, when update is processed then change the status
-                TypeId = (int?)timeOffFromData.TypeId,
+                TypeId = timeOffFromData.TypeId,
                 StartDate = timeOffFromData.StartDate,
                 EndDate = timeOffFromData.EndDate,
                 BusinessDaysOff = timeOffFromData.BusinessDaysOff,
@@ -256,7 +256,7 @@ namespace NorveLin.Services
             timeOff.LeaveManagementTimeOffActions.Add(timeOffAction);
             await _dbContext.Instance.SaveChangesAsync();
 
-            return timeOff.Id; ;
+            return timeOff.Id;
         }
 
         public async Task<bool> DeleteEmployeesTimeOffDays(int id)
@@ -306,10 +306,10 @@ namespace NorveLin.Services
         {
             // default employee.WeddingDate 
             // seniority calculation based off employee.StartDate
-            DateTime yearCalcThresold = new DateTime(year, 12, 31);
+            DateTime yearCalcThreshold = new DateTime(year, 12, 31);
 
             var employees = await _dbContext.LeaveManagementEmployees.Where(x => x.EmployeesUnitAssignations.Any(z => z.UnitId == unitId)
-                               && x.StartDate <= yearCalcThresold // hired its due for leaves
+                               && x.StartDate <= yearCalcThreshold // hired its due for leaves
                                     &&
                                     (x.EmployeeStatus.IsAl == false && x.EmployeeStatus.IsNal == false)   // allowed to take leaves for these status
                                     &&
@@ -362,7 +362,7 @@ namespace NorveLin.Services
 
         public async Task<IEnumerable<TimeOffDTO>> GetAllTimeOffList(int unitId)
         {
-            var privadayTypes = new List<int>() { 1, 16, 19 };
+            var privateDayTypes = new List<int>() { 1, 16, 19 };
 
             var timeOffData = await _dbContext.LeaveManagementTimeOffs
                    .Include(x => x.Employee)
@@ -380,7 +380,7 @@ namespace NorveLin.Services
                        Id = x.Id,
                        EmployeeId = x.EmployeeId,
                        TypeId = a.TypeId != null && a.TypeId > 0 ? a.TypeId : a.SpecialLeaveTypeId, //When is Special Leave must be >1 and not 0
-                       TypeName = a.SpecialLeaveTypeId != null && a.SpecialLeaveTypeId > 0 && !privadayTypes.Contains(a.SpecialLeaveTypeId.Value) ? "Permiso Especial " + a.SpecialLeaveType.Name : a.Type.Name,
+                       TypeName = a.SpecialLeaveTypeId != null && a.SpecialLeaveTypeId > 0 && !privateDayTypes.Contains(a.SpecialLeaveTypeId.Value) ? "Permiso Especial " + a.SpecialLeaveType.Name : a.Type.Name,
                        StartDate = a.StartDate != null ? (DateTime)a.StartDate : DateTime.UtcNow,
                        EndDate = a.EndDate != null ? (DateTime)a.EndDate : DateTime.UtcNow,
                        StatusId = x.LeaveManagementTimeOffActions.Where(x => x.Order >= 0).OrderByDescending(o => o.Order).Select(s => s.StatusId).First(),
