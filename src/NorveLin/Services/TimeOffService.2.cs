@@ -126,7 +126,7 @@ namespace NorveLin.Services
                 .Include(x => x.LeaveManagementTimeOffActions)
                 .ThenInclude(t => t.Status)
                 .ThenInclude(s => s.LeaveManagementTimeOffStatusTranslations)
-                .Where(x => x.UnitId == unitId && x.LeaveManagementTimeOffActions.OrderByDescending(a => a.Order).Select(a => a.StatusId).FirstOrDefault() == 2)
+                .Where(x => x.UnitId == unitId && x.LeaveManagementTimeOffActions.OrderByDescending(a => a.Order).Select(a => a.StatusId).FirstOrDefault() == (int)TimeOffStatus.Approved)
                 .Select(x => new SimpleApprovedTimeOffsDTO(x, 1)).ToListAsync();
         }
 
@@ -261,7 +261,7 @@ namespace NorveLin.Services
             .Where(t =>
                 t.EmployeeId == employeeId &&
                 ((t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().StartDate.Value.Year == year || t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().EndDate.Value.Year == year)) &&
-                t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().StatusId == 2 &&
+                t.LeaveManagementTimeOffActions.OrderByDescending(x => x.Id).FirstOrDefault().StatusId == (int)TimeOffStatus.Approved &&
                 t.LeaveManagementTimeOffActions.OrderByDescending(x => x.StartDate).FirstOrDefault().Type.Code == TimeOffType.CO.ToString()
             ).ToListAsync();
 

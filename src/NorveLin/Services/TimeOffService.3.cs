@@ -22,7 +22,7 @@ public partial class TimeOffService : ITimeOffService
         foreach (var timeOff in timeOffs) 
         {
             var lastAction = timeOff.LeaveManagementTimeOffActions.OrderByDescending(x => x.CreationDate).FirstOrDefault();
-            if (lastAction.StatusId == 2)
+            if (lastAction.StatusId == (int)TimeOffStatus.Approved)
             {
                 timeoffs.Add(new()
                 {

@@ -55,7 +55,7 @@ namespace NorveLin.Services
                             .Include(e => e.TimeOff)
                             .Include(e => e.Type).ThenInclude(e => e.LeaveManagementLeaveTypeTranslations)
                             .Include(e => e.Status).ThenInclude(e => e.LeaveManagementTimeOffStatusTranslations)
-                            .Where(t => t.UnitId == unitId && t.StatusId == 2 && t.Order == t.TimeOff.LeaveManagementTimeOffActions.Max(a => a.Order))
+                            .Where(t => t.UnitId == unitId && t.StatusId == (int)TimeOffStatus.Approved && t.Order == t.TimeOff.LeaveManagementTimeOffActions.Max(a => a.Order))
                             .Join(
                                 _dbContext.UsersViews,
                                 timeOffAction => timeOffAction.UserId,

@@ -101,7 +101,7 @@ namespace NorveLin.Services
                 CreationDate = DateTime.Now,
                 UnitId = unitId,
                 UserId = userId,
-                StatusId = 1, //Only create, when update is processed then change the status
+                StatusId = (int)TimeOffStatus.Pending, //Only create, when update is processed then change the status
                 StartDate = specialLeaveDTO.FromDate,
                 EndDate = specialLeaveDTO.ToDate,
                 BusinessDaysOff = specialLeaveDTO.NoDays,
@@ -148,7 +148,7 @@ namespace NorveLin.Services
                 }
                 timeOff.LeaveManagementTimeOffActions.Add(timeoffAction);
                 await _dbContext.Instance.SaveChangesAsync();
-                if (timeOffDTO.StatusId == 3 || timeOffDTO.StatusId == 4)
+                if (timeOffDTO.StatusId == (int)TimeOffStatus.Rejected || timeOffDTO.StatusId == (int)TimeOffStatus.Cancelled)
                 {
                     //Cancellation and Rejection 
                     var substitution = await _dbContext.LeaveManagementSubstitutions.Include(e => e.LeaveManagementSubstitutionActions).ThenInclude(l => l.LeaveManagementSubstitutionActionDocuments).Include(e => e.LeaveManagementSubstitutionActions).ThenInclude(l => l.LeaveManagementSubstitutionActionTickets).Where(x => x.TimeOffId == timeOff.Id && x.UnitId == unitId).FirstOrDefaultAsync();
@@ -212,7 +212,7 @@ namespace NorveLin.Services
                 CreationDate = DateTime.UtcNow,
                 UnitId = unitId,
                 UserId = userId,
-                StatusId = 1, //Only create, when update is processed then change the status
+                StatusId = (int)TimeOffStatus.Pending, //Only create, when update is processed then change the status
                 TypeId = timeOffFromData.TypeId,
                 StartDate = timeOffFromData.StartDate,
                 EndDate = timeOffFromData.EndDate,
@@ -233,10 +233,10 @@ namespace NorveLin.Services
             }
             if (timeOffFromData.TypeId == 14 || timeOffFromData.TypeId == 24)
             {
-                timeOffAction.StatusId = 2;
+                timeOffAction.StatusId = (int)TimeOffStatus.Approved;
             }
 
-            if (timeOffFromData.TypeId == 1)
+            if (timeOffFromData.TypeId == (int)TimeOffType.CO)
             {
                 var employeeUsedDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(x => x.EmployeeId == timeOffFromData.EmployeeId && x.UnitId == unitId && x.Year == timeOffFromData.StartDate.Value.Year).FirstOrDefaultAsync();
                 if (employeeUsedDays != null)
@@ -384,7 +384,7 @@ namespace NorveLin.Services
                        StartDate = a.StartDate != null ? (DateTime)a.StartDate : DateTime.UtcNow,
                        EndDate = a.EndDate != null ? (DateTime)a.EndDate : DateTime.UtcNow,
                        StatusId = x.LeaveManagementTimeOffActions.Where(x => x.Order >= 0).OrderByDescending(o => o.Order).Select(s => s.StatusId).First(),
-                       BusinessDaysOff = x.LeaveManagementTimeOffActions.Where(x => x.Order >= 0 && x.StatusId == 2).Select(x => x.BusinessDaysOff).FirstOrDefault(),
+                       BusinessDaysOff = x.LeaveManagementTimeOffActions.Where(x => x.Order >= 0 && x.StatusId == (int)TimeOffStatus.Approved).Select(x => x.BusinessDaysOff).FirstOrDefault(),
                        TimeOffDays = x.LeaveManagementTimeOffActions.Select(x => x.BusinessDaysOff).FirstOrDefault(),
                        Actions = x.LeaveManagementTimeOffActions.OrderBy(x => x.Order).Select(action => new TimeOffActionListDTO()
                        {
@@ -404,7 +404,7 @@ namespace NorveLin.Services
         public async Task<IEnumerable<TimeOffDTO>> GetTimeOffDataSource(int typeId, int unitId)
         {
             var privateDayTypes = new List<int>() { 1, 16, 19 };
-            if (typeId == 1) //Vacation
+            if (typeId == (int)TimeOffType.CO) //Vacation
             {
                 var timeOffData = await _dbContext.LeaveManagementTimeOffs.Include(x => x.Employee).Include(x => x.LeaveManagementTimeOffActions).Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.Type).Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.SpecialLeaveType)
                     .Where(x => x.UnitId == unitId && x.LeaveManagementTimeOffActions.Any(x => x.TypeId == typeId))
@@ -418,7 +418,7 @@ namespace NorveLin.Services
                         Id = x.Id,
                         EmployeeId = x.EmployeeId,
                         TypeId = a.TypeId != null && a.TypeId > 0 ? a.TypeId : a.SpecialLeaveTypeId, //When is Special Leave must be >1 and not 0
-                        TypeName = a.SpecialLeaveTypeId != null && a.SpecialLeaveTypeId > 0 && !privateDayTypes.Contains(a.SpecialLeaveTypeId.Value) ? "Permiso especial " + a.SpecialLeaveType.Name : a.TypeId == 1 ? "Vacaciones" : a.Type.Name,
+                        TypeName = a.SpecialLeaveTypeId != null && a.SpecialLeaveTypeId > 0 && !privateDayTypes.Contains(a.SpecialLeaveTypeId.Value) ? "Permiso especial " + a.SpecialLeaveType.Name : a.TypeId == (int)TimeOffType.CO ? "Vacaciones" : a.Type.Name,
                         StartDate = a.StartDate != null ? (DateTime)a.StartDate : DateTime.UtcNow,
                         EndDate = a.EndDate != null ? (DateTime)a.EndDate : DateTime.UtcNow,
                         StatusId = x.LeaveManagementTimeOffActions.Where(x => x.Order >= 0).OrderByDescending(o => o.Order).Select(s => s.StatusId).First(),
