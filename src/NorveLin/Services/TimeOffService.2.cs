@@ -195,8 +195,8 @@ namespace NorveLin.Services
                 return null;
             }
             // The employee's time-off-days records.
-            var employeeTmeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(e => e.EmployeeId == timeOff.EmployeeId).ToListAsync();
-            var timeOffFromData = new TimeOffFromDataDTO(timeOff, employeeTmeOffDays);
+            var employeeTimeOffDays = await _dbContext.LeaveManagementEmployeeTimeOffDays.Where(e => e.EmployeeId == timeOff.EmployeeId).ToListAsync();
+            var timeOffFromData = new TimeOffFromDataDTO(timeOff, employeeTimeOffDays);
             // A missing start or end date falls back to tomorrow (UTC), so an open request counts
             // at most that one day.
             timeOffFromData.BusinessDaysOff = await GetNumberOfBusinessDaysOff(timeOffFromData.StartDate ?? DateTime.UtcNow.AddDays(1), timeOffFromData.EndDate ?? DateTime.UtcNow.AddDays(1), unitId);
@@ -308,7 +308,7 @@ namespace NorveLin.Services
                 person => person.Id,
                 (user, person) => person)
             .FirstOrDefaultAsync();
-            var employeeName = await _dbContext.UsersViews
+            var requester = await _dbContext.UsersViews
             .Where(u => u.Id == timeOffData.UserId)
             .Join(
                 _dbContext.PersonsViews,
@@ -316,7 +316,7 @@ namespace NorveLin.Services
                 person => person.Id,
                 (userView, person) => person)
             .FirstOrDefaultAsync();
-            return new TimeOffHistoryDTO(timeOffData, employeeName, employee, languageId);
+            return new TimeOffHistoryDTO(timeOffData, requester, employee, languageId);
         }
 
         public async Task<IEnumerable<TimeOffDTO>> GetTimeOffList(int unitId)

@@ -18,13 +18,13 @@ public partial class TimeOffService : ITimeOffService
                                             .Include(x => x.LeaveManagementTimeOffActions).ThenInclude(x => x.Type)
                                             .Where(x=>x.EmployeeId == employeeId)
                                             .ToListAsync();
-        var timeoffs = new List<UtilityDTO_Int>();
+        var result = new List<UtilityDTO_Int>();
         foreach (var timeOff in timeOffs) 
         {
             var lastAction = timeOff.LeaveManagementTimeOffActions.OrderByDescending(x => x.CreationDate).FirstOrDefault();
             if (lastAction.StatusId == (int)TimeOffStatus.Approved)
             {
-                timeoffs.Add(new()
+                result.Add(new()
                 {
                     Id = timeOff.Id,
                     Name = lastAction.Type.Code + ": " + lastAction.StartDate.Value.ToShortDateString() + " - " + lastAction.EndDate.Value.ToShortDateString()
@@ -32,7 +32,7 @@ public partial class TimeOffService : ITimeOffService
             }
 
         }
-        return timeoffs;
+        return result;
     }
 
     public async Task<List<TimeOffStatusDTO>> GetTimeOffStatuses(int languageId) 
