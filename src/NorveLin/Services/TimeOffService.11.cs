@@ -8,12 +8,12 @@ namespace NorveLin.Services
     public partial class TimeOffService : ITimeOffService
     {
         /// <summary>
-        /// Gets a list of deadlines based on the unit ID
+        /// Gets a list of time offs based on the unit ID
         /// </summary>
         public async Task<IEnumerable<TimeOffDTO>> GetTimeOffByUnitIdAsync(int unitId)
         {
-            // Query deadlines by unit ID
-            List<LeaveManagementTimeOff> deadlines = await _dbContext.LeaveManagementTimeOffs
+            // Query time offs by unit ID
+            List<LeaveManagementTimeOff> timeOffs = await _dbContext.LeaveManagementTimeOffs
                                                             .Include(e => e.LeaveManagementTimeOffActions)
                                                             .ThenInclude(e => e.Type)
                                                             .Include(e => e.LeaveManagementTimeOffActions)
@@ -21,8 +21,8 @@ namespace NorveLin.Services
                                                             .Where(e => e.UnitId == unitId)
                                                             .ToListAsync();
 
-            // Gets a list of distinct "UserIds" from deadlines
-            List<int> userIds = deadlines.Select(t => t.EmployeeId).Concat(deadlines.Select(t => t.UserId)).Distinct().ToList();
+            // Gets a list of distinct "UserIds" from time offs
+            List<int> userIds = timeOffs.Select(t => t.EmployeeId).Concat(timeOffs.Select(t => t.UserId)).Distinct().ToList();
 
             // User names and complete names
             Dictionary<int, PersonsView> userData = await _dbContext.UsersViews
@@ -32,7 +32,7 @@ namespace NorveLin.Services
                 .ToDictionaryAsync(x => x.Id, x => x.Person);
 
             // Map the query to the DTO using LINQ
-            return deadlines.Select(t => new TimeOffDTO(t, userData.GetValueOrDefault(t.EmployeeId), userData.GetValueOrDefault(t.UserId)));
+            return timeOffs.Select(t => new TimeOffDTO(t, userData.GetValueOrDefault(t.EmployeeId), userData.GetValueOrDefault(t.UserId)));
         }
 
         /// <summary>
@@ -40,8 +40,8 @@ namespace NorveLin.Services
         /// </summary>
         public async Task<IEnumerable<TimeOffSchedulerDTO>> GetTimeOffSchedulerByUnitIdAsync(int unitId)
         {
-            // Query of unit deadlines mapped to the schedule DTO
-            List<TimeOffSchedulerDTO> deadlines = await _dbContext.LeaveManagementTimeOffs
+            // Query of unit time offs mapped to the schedule DTO
+            List<TimeOffSchedulerDTO> timeOffs = await _dbContext.LeaveManagementTimeOffs
                 .Include(e => e.LeaveManagementTimeOffActions)
                     .ThenInclude(e => e.Type)
                 .Include(e => e.LeaveManagementTimeOffActions)
@@ -54,7 +54,7 @@ namespace NorveLin.Services
             // running the query again. A unit with no time-off records yields an empty list, not
             // null. Unlike the unit listing above, no employee or requester person details are
             // attached here.
-            return deadlines;
+            return timeOffs;
         }
     }
 }
