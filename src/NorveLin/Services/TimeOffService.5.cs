@@ -51,14 +51,14 @@ namespace NorveLin.Services
             if (!list.Any())
                 return new List<TimeOffDTO>();
 
-            // ✅ Collect all user IDs involved
+            // Collect all user IDs involved
             var userIds = list
                 .Select(t => t.EmployeeId)
                 .Concat(list.Select(t => t.UserId))
                 .Distinct()
                 .ToList();
 
-            // ✅ Fetch users and their persons only once
+            // Fetch users and their persons only once
             var userData = await _dbContext.UsersViews
                 .Join(_dbContext.PersonsViews,
                     user => user.PersonId,
