@@ -29,15 +29,15 @@ namespace NorveLin.Services
         {
             // A single action with status 3 or 4 excludes the request even if it also has a
             // status-2 action.
-            List<LeaveManagementTimeOff> timeOffs = await la.LeaveManagementTimeOffs.Include(e => e.LeaveManagementTimeOffActions).ThenInclude(e => e.Type).Include(e => e.LeaveManagementTimeOffActions).ThenInclude(e => e.Status).Where((LeaveManagementTimeOff x) => x.EmployeeId == employeeId && x.LeaveManagementTimeOffActions.Any((LeaveManagementTimeOffAction y) => y.StatusId == 2) && !x.LeaveManagementTimeOffActions.Any((LeaveManagementTimeOffAction y) => y.StatusId == 3) && !x.LeaveManagementTimeOffActions.Any((LeaveManagementTimeOffAction y) => y.StatusId == 4)).ToListAsync();
-            LeaveManagementEmployeeTimeOffDay timeOffDay = await la.LeaveManagementEmployeeTimeOffDays.FirstOrDefaultAsync((LeaveManagementEmployeeTimeOffDay d) => d.EmployeeId == employeeId && d.Year == DateTime.UtcNow.Year);
+            List<LeaveManagementTimeOff> timeOffs = await _dbContext.LeaveManagementTimeOffs.Include(e => e.LeaveManagementTimeOffActions).ThenInclude(e => e.Type).Include(e => e.LeaveManagementTimeOffActions).ThenInclude(e => e.Status).Where((LeaveManagementTimeOff x) => x.EmployeeId == employeeId && x.LeaveManagementTimeOffActions.Any((LeaveManagementTimeOffAction y) => y.StatusId == 2) && !x.LeaveManagementTimeOffActions.Any((LeaveManagementTimeOffAction y) => y.StatusId == 3) && !x.LeaveManagementTimeOffActions.Any((LeaveManagementTimeOffAction y) => y.StatusId == 4)).ToListAsync();
+            LeaveManagementEmployeeTimeOffDay timeOffDay = await _dbContext.LeaveManagementEmployeeTimeOffDays.FirstOrDefaultAsync((LeaveManagementEmployeeTimeOffDay d) => d.EmployeeId == employeeId && d.Year == DateTime.UtcNow.Year);
             // The same used-day count for the current UTC year goes on every entry, so it is
             // computed once here.
             int? days = await GetUsedDays(employeeId, DateTime.UtcNow.Year);
             // Every request shares the given employeeId, so this list holds at most that one id.
             List<int> userIds = timeOffs.Select((LeaveManagementTimeOff t) => t.EmployeeId).Distinct().ToList();
-            Dictionary<int, PersonsView> userData = await (from user in la.UsersViews
-                                                           join person in la.PersonsViews on user.PersonId equals person.Id
+            Dictionary<int, PersonsView> userData = await (from user in _dbContext.UsersViews
+                                                           join person in _dbContext.PersonsViews on user.PersonId equals person.Id
                                                            where userIds.Contains(user.Id)
                                                            select new
                                                            {
@@ -69,7 +69,7 @@ namespace NorveLin.Services
 
                         // Runs one synchronous query per request entry, and Result blocks until it
                         // completes. An id with no match yields null, so Religion becomes null.
-                        return la.Religions.FirstOrDefault((PELVAVIOAuthenticatorDB.Models.ContextGeneral.Religion f) => (int)f.Id == religionId);
+                        return _dbContext.Religions.FirstOrDefault((PELVAVIOAuthenticatorDB.Models.ContextGeneral.Religion f) => (int)f.Id == religionId);
                     }).Result?.Name_EN
                 },
                 StartFrom = r.StartFrom,

@@ -19,7 +19,7 @@ namespace NorveLin.Services
         /// </summary>
         public async Task<IEnumerable<TimeOffDTO>> GetActiveTimeOffs(int unitId, int? typeId = null, int? employeeId = null)
         {
-            var query = la.LeaveManagementTimeOffs
+            var query = _dbContext.LeaveManagementTimeOffs
                 .Include(e => e.LeaveManagementTimeOffActions)
                     .ThenInclude(e => e.Type)
                 .Include(e => e.LeaveManagementTimeOffActions)
@@ -64,9 +64,9 @@ namespace NorveLin.Services
             // One query resolves both employees and creators. A user id with no matching person
             // row is absent from the dictionary, so that side of the DTO becomes null rather than
             // failing.
-            var userData = await la.UsersViews
+            var userData = await _dbContext.UsersViews
                 .Join(
-                    la.PersonsViews,
+                    _dbContext.PersonsViews,
                     user => user.PersonId,
                     person => person.Id,
                     (user, person) => new { user, person }

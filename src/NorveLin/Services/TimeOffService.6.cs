@@ -37,13 +37,13 @@ namespace NorveLin.Services
         /// </summary>
         public async Task<IEnumerable<EmployeeTimeOffDaysDTO>> GetEmployeesTimeOffsAsync(int unitId, int year)
         {
-            return await la.LeaveManagementEmployeeTimeOffDays
+            return await _dbContext.LeaveManagementEmployeeTimeOffDays
                 .Where(employeeTimeOffDay => employeeTimeOffDay.UnitId == unitId && employeeTimeOffDay.Year == year)
-            .Join(la.UsersViews,
+            .Join(_dbContext.UsersViews,
                 employeeTimeOffDay => employeeTimeOffDay.EmployeeId,
                 user => user.Id,
                 (employeeTimeOffDay, user) => new { employeeTimeOffDay, user })
-                    .Join(la.PersonsViews,
+                    .Join(_dbContext.PersonsViews,
                         x => x.user.PersonId,
                         person => person.Id,
                         (x, person) => EmployeeTimeOffDaysMapper.ToDTO(
@@ -61,15 +61,15 @@ namespace NorveLin.Services
         /// </summary>
         public async Task<IEnumerable<UtilityDTO_Int>> GetAllEmployeesWithBalanceTimeOffAsync(int unitId)
         {
-            return await la.LeaveManagementEmployeeTimeOffDays
+            return await _dbContext.LeaveManagementEmployeeTimeOffDays
                .Where(e => e.UnitId == unitId && e.Days > 0) // lọc trước
 
-               .Join(la.UsersViews,
+               .Join(_dbContext.UsersViews,
                    timeOffDay => timeOffDay.EmployeeId,
                    user => user.Id,
                    (timeOffDay, user) => new { timeOffDay, user })
 
-               .Join(la.PersonsViews,
+               .Join(_dbContext.PersonsViews,
                    x => x.user.PersonId,
                    person => person.Id,
                    (x, person) => new UtilityDTO_Int
