@@ -86,12 +86,12 @@ public partial class TimeOffService(IConfiguration configuration)
             .Select(x => new { x.Id, x.Person })
             .ToDictionary(x => x.Id, x => x.Person!);
 
-        bool noEmployeeId = !typeId.HasValue;
+        bool noTypeId = !typeId.HasValue;
 
         var results = timeOffs.Select(timeOff => new TimeOffDTO(timeOff, userData[timeOff.UserId], userData[timeOff.EmployeeId]));
 
         // When no type is given, results are also limited to StartDate >= startDate, if one is given.
-        return noEmployeeId ? results.Where(x => !startDate.HasValue || x.StartDate >= startDate) : results;
+        return noTypeId ? results.Where(x => !startDate.HasValue || x.StartDate >= startDate) : results;
     }
 
     public async Task<IEnumerable<TimeOffDTO>> GetFilteredDTOAsync(int unitId, int? typeId, int? employeeId, bool onlyActives)
@@ -202,7 +202,7 @@ public partial class TimeOffService(IConfiguration configuration)
         return timeOffs.Select(timeOff => new TimeOffDTO(timeOff, users: userData));
     }
 
-    #region new
+    #region Calendar
     public async Task<IEnumerable<CalendarDataDTO>> GetCalendarDataByUserIdsAsync(int? unitId, DateTime startDate, DateTime endDate, IEnumerable<int> userIds)
     {
         var timeOffs = await _unitOfWork.LeaveManagementTimeOff.Get(
