@@ -1,8 +1,0 @@
-using NorveLin.Interfaces;
-
-namespace NorveLin.Services
-{
-    public partial class TimeOffService : ITimeOffService
-    {
-    }
-}
