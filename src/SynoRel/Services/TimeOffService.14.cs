@@ -18,7 +18,7 @@ namespace SynoRel.Services
     {
         public async Task<IEnumerable<TimeOffDTO>> GetTimeOffsAsync(int unitId, int? typeId = null, int? employeeId = null)
         {
-            var query = la.LeaveManagementTimeOffs
+            var query = _context.LeaveManagementTimeOffs
                 .Include(e => e.LeaveManagementTimeOffActions)
                 .ThenInclude(e => e.Type)
                 .Include(e => e.LeaveManagementTimeOffActions).ThenInclude(e => e.Status)
@@ -54,8 +54,8 @@ namespace SynoRel.Services
 
             // Keyed by user Id so MapToTimeOffDTO can resolve both employee and requester from one
             // query; ToDictionaryAsync throws if the join yields the same user Id twice.
-            var userData = await (from user in la.UsersViews
-                                  join person in la.PersonsViews on user.PersonId equals person.Id
+            var userData = await (from user in _context.UsersViews
+                                  join person in _context.PersonsViews on user.PersonId equals person.Id
                                   where userIds.Contains(user.Id)
                                   select new
                                   {

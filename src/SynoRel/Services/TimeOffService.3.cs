@@ -16,7 +16,7 @@ namespace SynoRel.Services
         public async Task<List<TimeOffTypeDTO>> GetTimeOffTypes(int languageId)
         {
 #nullable disable
-            List<LeaveManagementLeaveType> dbTimeOffTypes = await la.LeaveManagementLeaveTypes
+            List<LeaveManagementLeaveType> dbTimeOffTypes = await _context.LeaveManagementLeaveTypes
                 .Include(t => t.LeaveManagementLeaveTypeTranslations)
                 .ToListAsync();
 
@@ -57,7 +57,7 @@ namespace SynoRel.Services
 
         public async Task<List<UtilityDTO_Int>> GetTypesList()
         {
-            var leaveType = await la.LeaveManagementLeaveTypes.ToListAsync();
+            var leaveType = await _context.LeaveManagementLeaveTypes.ToListAsync();
 
             List<UtilityDTO_Int> list = new List<UtilityDTO_Int>();
 
@@ -79,7 +79,7 @@ namespace SynoRel.Services
             // When no balance row exists for the unit, employee and year, the result is 21.
             // Otherwise it is carry-over plus the year's days minus used days, with null counted
             // as 0. Example: 3 + 22 - 10 gives 15.
-            var employeeTimeOffDay = await la.LeaveManagementEmployeeTimeOffDays
+            var employeeTimeOffDay = await _context.LeaveManagementEmployeeTimeOffDays
                 .FirstOrDefaultAsync(e => e.UnitId == unitId && e.EmployeeId == employeeId && e.Year == year);
 #nullable restore
             int days = 21;
@@ -92,7 +92,7 @@ namespace SynoRel.Services
 
         public async Task<int> GetVacationDaysUsed(int unitId, int employeeId, int year)
         {
-            var employeeTimeOffDay = await la.LeaveManagementEmployeeTimeOffDays
+            var employeeTimeOffDay = await _context.LeaveManagementEmployeeTimeOffDays
                 .FirstOrDefaultAsync(e => e.UnitId == unitId && e.EmployeeId == employeeId && e.Year == year);
 
             // Returns 0 both when the row is missing and when UsedDays is null.
@@ -101,7 +101,7 @@ namespace SynoRel.Services
 
         public async Task Update(TimeOffFromDataDTO timeOffFromData, int unitId, int userId)
         {
-            var timeOff = await la.LeaveManagementTimeOffs
+            var timeOff = await _context.LeaveManagementTimeOffs
                 .Include(t=> t.LeaveManagementTimeOffActions)
                 .FirstOrDefaultAsync(t => t.Id == timeOffFromData.Id && t.UnitId == unitId);
 
@@ -132,20 +132,20 @@ namespace SynoRel.Services
 
             timeOff.LeaveManagementTimeOffActions.Add(timeOffAction);
 
-            await la.Instance.SaveChangesAsync();
+            await _context.Instance.SaveChangesAsync();
 
             await UpdateDocument(timeOff.Id, unitId);
         }
 
         public async Task<int> UpdateEmployeesTimeOffDays(EmployeeTimeOffDaysDTO timeOffDaysConfigDTO)
         {
-            var timeOffDays = await la.LeaveManagementEmployeeTimeOffDays.Where(x => x.Id == timeOffDaysConfigDTO.Id).FirstOrDefaultAsync();
+            var timeOffDays = await _context.LeaveManagementEmployeeTimeOffDays.Where(x => x.Id == timeOffDaysConfigDTO.Id).FirstOrDefaultAsync();
 
             timeOffDays.Days = timeOffDaysConfigDTO.Days;
             timeOffDays.DaysFromPreviousYear = timeOffDaysConfigDTO.DaysFromPreviousYear;
             timeOffDays.UsedDays = timeOffDaysConfigDTO.UsedDays;
 
-            await la.Instance.SaveChangesAsync();
+            await _context.Instance.SaveChangesAsync();
 
             return timeOffDaysConfigDTO.Id;
         }
@@ -155,17 +155,17 @@ namespace SynoRel.Services
 
             // Picks requests with status 2 and both dates set whose span touches previousYear,
             // including requests that start or end in another year.
-            var anualTimeOffs = await la.LeaveManagementTimeOffs.Where(x => x.UnitId == unitId && x.StatusId == 2)
+            var anualTimeOffs = await _context.LeaveManagementTimeOffs.Where(x => x.UnitId == unitId && x.StatusId == 2)
                 .Where(x => x.StartDate.HasValue && x.EndDate.HasValue && x.StartDate.Value.Year <= previousYear && x.EndDate.Value.Year >= previousYear)
                 .ToListAsync();
 
-                var holidaysList = await la.LeaveManagementCalendarHolidays.Where(h => h.UnitId == unitId)
+                var holidaysList = await _context.LeaveManagementCalendarHolidays.Where(h => h.UnitId == unitId)
                 .Where(h => h.HolidayDatetime.Year == previousYear)
                 .Select(h => new { h.HolidayDatetime, h.Code })
                 .Distinct()
                 .ToListAsync();
 
-            var unitConfigAllEmployees = await la.LeaveManagementUnitConfigs.Where(u => u.UnitId == unitId).ToListAsync();
+            var unitConfigAllEmployees = await _context.LeaveManagementUnitConfigs.Where(u => u.UnitId == unitId).ToListAsync();
 
             // The name joins the first name to the last name with no space between them. It is
             // used only in the log text.
@@ -255,7 +255,7 @@ namespace SynoRel.Services
 
                 var name = users.Where(u => u.Id == timeOff.EmployeeId).FirstOrDefault()?.Name;
 
-                var timeOffAction = await la.LeaveManagementTimeOffActions.Where(ta => ta.TimeOffId == timeOff.Id)
+                var timeOffAction = await _context.LeaveManagementTimeOffActions.Where(ta => ta.TimeOffId == timeOff.Id)
                 .OrderByDescending(ta => ta.CreationDate)
                 .FirstOrDefaultAsync();
 
@@ -268,7 +268,7 @@ namespace SynoRel.Services
                 // Days and DaysFromPreviousYear keep the stored values for previousYear (0 for a new
                 // row). UsedDays is the employee's running total; the int cast truncates a half day
                 // left in that total.
-                var storedDays = await la.LeaveManagementEmployeeTimeOffDays
+                var storedDays = await _context.LeaveManagementEmployeeTimeOffDays
                     .FirstOrDefaultAsync(d => d.EmployeeId == timeOff.EmployeeId && d.UnitId == timeOff.UnitId && d.Year == previousYear);
                 usedDaysByEmployee[timeOff.EmployeeId] = usedDaysByEmployee.GetValueOrDefault(timeOff.EmployeeId) + daysBetween;
                 EmployeeTimeOffDaysFromDataDTO employeeTimeOffDaysFromData = new()
@@ -310,7 +310,7 @@ namespace SynoRel.Services
         {
             // The balance row is keyed by employee, unit and year. A new row is built and added to
             // the set, so the save below inserts it.
-            LeaveManagementEmployeeTimeOffDay employeeTimeOffDays = await la.LeaveManagementEmployeeTimeOffDays
+            LeaveManagementEmployeeTimeOffDay employeeTimeOffDays = await _context.LeaveManagementEmployeeTimeOffDays
                 .FirstOrDefaultAsync(d => (d.EmployeeId == employeeTimeOffDaysFromData.EmployeeId) && d.UnitId == unitId && d.Year == employeeTimeOffDaysFromData.Year);
 
             if (employeeTimeOffDays == null)
@@ -324,7 +324,7 @@ namespace SynoRel.Services
                     Year = employeeTimeOffDaysFromData.Year,
                     EmployeeId = employeeTimeOffDaysFromData.EmployeeId
                 };
-                la.LeaveManagementEmployeeTimeOffDays.Add(employeeTimeOffDays);
+                _context.LeaveManagementEmployeeTimeOffDays.Add(employeeTimeOffDays);
             }
             else
             {
@@ -333,7 +333,7 @@ namespace SynoRel.Services
                 employeeTimeOffDays.UsedDays = employeeTimeOffDaysFromData.UsedDays;
             }
 
-            await la.Instance.SaveChangesAsync();
+            await _context.Instance.SaveChangesAsync();
 
             // Id is read from the object after saving.
             return employeeTimeOffDays?.Id;
@@ -342,7 +342,7 @@ namespace SynoRel.Services
         public async Task<TimeOffSchedulerDTO> UpdateScheduler(TimeOffSchedulerDTO schedulerDTO, int unitId, int userId)
         {
 #nullable disable
-            LeaveManagementScheduleTimeOff timeOff = await la.LeaveManagementScheduleTimeOffs.FirstOrDefaultAsync(t => t.Id == schedulerDTO.Id && t.UnitId == unitId);
+            LeaveManagementScheduleTimeOff timeOff = await _context.LeaveManagementScheduleTimeOffs.FirstOrDefaultAsync(t => t.Id == schedulerDTO.Id && t.UnitId == unitId);
             // When a date is missing, tomorrow in UTC is used for the business-day count.
             int businessDaysOff = await GetNumberOfBusinessDaysOff(schedulerDTO.StartDate ?? DateTime.UtcNow.AddDays(1), schedulerDTO.EndDate ?? DateTime.UtcNow.AddDays(1), unitId);
 
@@ -357,9 +357,9 @@ namespace SynoRel.Services
 
                 // The entity was loaded through this context and is already tracked; Update saves
                 // the changes to its existing row.
-                la.LeaveManagementScheduleTimeOffs.Update(timeOff);
+                _context.LeaveManagementScheduleTimeOffs.Update(timeOff);
 
-                await la.Instance.SaveChangesAsync();
+                await _context.Instance.SaveChangesAsync();
             }
 
             // Throws when no scheduled record matched the id and unit.
@@ -384,7 +384,7 @@ namespace SynoRel.Services
 
         private async Task UpdateDocument(int timeOffId, int unitId)
         {
-            var timeOff = await la.LeaveManagementTimeOffs.Include(t=>t.LeaveManagementTimeOffActions).FirstOrDefaultAsync((t) => t.Id == timeOffId && t.UnitId == unitId);
+            var timeOff = await _context.LeaveManagementTimeOffs.Include(t=>t.LeaveManagementTimeOffActions).FirstOrDefaultAsync((t) => t.Id == timeOffId && t.UnitId == unitId);
 
             if (timeOff == null)
             {
@@ -400,7 +400,7 @@ namespace SynoRel.Services
                 #nullable disable
                 // This counts distinct employees with an action that lies fully inside the range,
                 // each once whatever the number of their actions or requests.
-                int count = await la.LeaveManagementTimeOffActions.Where(e => (e.UnitId == unitId) && e.StartDate != null && e.StartDate >= startDate && e.EndDate != null && e.EndDate <= endDate).Select(e => e.TimeOff.EmployeeId).Distinct().CountAsync();
+                int count = await _context.LeaveManagementTimeOffActions.Where(e => (e.UnitId == unitId) && e.StartDate != null && e.StartDate >= startDate && e.EndDate != null && e.EndDate <= endDate).Select(e => e.TimeOff.EmployeeId).Distinct().CountAsync();
                 
                 #nullable restore
  

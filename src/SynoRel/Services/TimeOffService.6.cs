@@ -23,7 +23,7 @@ namespace SynoRel.Services
         {
             // Inner joins drop any time-off-day row whose employee has no user or whose user has
             // no person; an employee with several qualifying rows appears once per row.
-            var employeesWithVacation = await la.LeaveManagementEmployeeTimeOffDays.Where(e => e.UnitId == unitId && e.Days > 0).Join(la.UsersViews, timeOffDay => timeOffDay.EmployeeId, user => user.Id,(timeOffDay, user) => new {timeOffDay, user}).Join(la.PersonsViews, x => x.user.PersonId,person => person.Id, (x, person) => new UtilityDTO_Int
+            var employeesWithVacation = await _context.LeaveManagementEmployeeTimeOffDays.Where(e => e.UnitId == unitId && e.Days > 0).Join(_context.UsersViews, timeOffDay => timeOffDay.EmployeeId, user => user.Id,(timeOffDay, user) => new {timeOffDay, user}).Join(_context.PersonsViews, x => x.user.PersonId,person => person.Id, (x, person) => new UtilityDTO_Int
             {
                 Id = x.timeOffDay.EmployeeId,
                 Name = person.FirstName + " " + person.LastName,
@@ -38,7 +38,7 @@ namespace SynoRel.Services
         {
             // Only the unit's approved actions. Inner joins drop actions whose user or person row
             // is missing; the query runs only when awaited below.
-            var approvedAction = la.LeaveManagementTimeOffActions.Include(a=>a.TimeOff).Include(a=>a.Type).ThenInclude(a=>a.LeaveManagementLeaveTypeTranslations).Include(a=>a.Status).ThenInclude(a=>a.LeaveManagementTimeOffStatusTranslations).Where(a=>a.TimeOff.UnitId == unitId && a.StatusId == 2).Join(la.UsersViews,timeOffAction=> timeOffAction.UserId,user=>user.Id, (timeOffAction, user)=>new {timeOffAction, user}).Join(la.PersonsViews,x=> x.user.PersonId, person => person.Id, (x, person)=>new TimeOffActionJoin
+            var approvedAction = _context.LeaveManagementTimeOffActions.Include(a=>a.TimeOff).Include(a=>a.Type).ThenInclude(a=>a.LeaveManagementLeaveTypeTranslations).Include(a=>a.Status).ThenInclude(a=>a.LeaveManagementTimeOffStatusTranslations).Where(a=>a.TimeOff.UnitId == unitId && a.StatusId == 2).Join(_context.UsersViews,timeOffAction=> timeOffAction.UserId,user=>user.Id, (timeOffAction, user)=>new {timeOffAction, user}).Join(_context.PersonsViews,x=> x.user.PersonId, person => person.Id, (x, person)=>new TimeOffActionJoin
             {
                 TimeOffAction = x.timeOffAction,
                 Person = person,
@@ -53,7 +53,7 @@ namespace SynoRel.Services
             {
                 // A request needs a substitute only when no substitution row carries its
                 // TimeOffId.
-                var timeOffInSubstitution = la.LeaveManagementSubstitutions.FirstOrDefault(x => x.TimeOffId == item.TimeOffId);
+                var timeOffInSubstitution = _context.LeaveManagementSubstitutions.FirstOrDefault(x => x.TimeOffId == item.TimeOffId);
 
                 if (timeOffInSubstitution == null)
                 {

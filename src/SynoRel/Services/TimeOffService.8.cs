@@ -22,7 +22,7 @@ namespace SynoRel.Services
         {
             // The latest-action filter runs in the database. A request with no actions has no
             // latest type, so it never matches and is left out.
-            var timeoffs = await la.LeaveManagementTimeOffs.Include(e => e.LeaveManagementTimeOffActions).ThenInclude(e => e.Type).Include(e => e.LeaveManagementTimeOffActions).ThenInclude(e => e.Status).Where(x => x.UnitId == unitId && x.LeaveManagementTimeOffActions.OrderByDescending(y=> y.CreationDate).FirstOrDefault().TypeId == typeId).ToListAsync();
+            var timeoffs = await _context.LeaveManagementTimeOffs.Include(e => e.LeaveManagementTimeOffActions).ThenInclude(e => e.Type).Include(e => e.LeaveManagementTimeOffActions).ThenInclude(e => e.Status).Where(x => x.UnitId == unitId && x.LeaveManagementTimeOffActions.OrderByDescending(y=> y.CreationDate).FirstOrDefault().TypeId == typeId).ToListAsync();
             
             // Returning early skips the user lookup when nothing matched.
             if(!timeoffs.Any()) return new List<TimeOffDTO>();
@@ -32,8 +32,8 @@ namespace SynoRel.Services
 
             // Each user is keyed to their joined person record. A missing id later gives a null
             // person through GetValueOrDefault instead of throwing.
-            var userData = await la.UsersViews
-                .Join(la.PersonsViews,
+            var userData = await _context.UsersViews
+                .Join(_context.PersonsViews,
                     user => user.PersonId,
                     person => person.Id,
                     (user, person) => new { user, person })
