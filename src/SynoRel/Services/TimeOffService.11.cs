@@ -52,9 +52,9 @@ namespace SynoRel.Services
                     (userView, person) => person)
                 .FirstOrDefaultAsync();
 
-            var timeOffHistroy = new TimeOffHistoryDTO(timeOffData,personApprover,personRequest,languageId);
+            var timeOffHistory = new TimeOffHistoryDTO(timeOffData,personApprover,personRequest,languageId);
 
-            return timeOffHistroy;
+            return timeOffHistory;
         }
 
         public async Task<IEnumerable<TimeOffDTO>> GetTimeOffsByUnitId(int unitId)

@@ -179,14 +179,14 @@ namespace SynoRel.Services
 		{
 			// Returns each employee with at least one request in the unit exactly once, with an
 			// empty name for the caller to fill in.
-			var timeOffList = from timeOffs in await _context.LeaveManagementTimeOffs.Include(s => s.LeaveManagementTimeOffActions).Where(s => s.UnitId == unitId).ToListAsync()
-				group timeOffs by timeOffs.EmployeeId into employee
+			var employeeList = from timeOff in await _context.LeaveManagementTimeOffs.Include(s => s.LeaveManagementTimeOffActions).Where(s => s.UnitId == unitId).ToListAsync()
+				group timeOff by timeOff.EmployeeId into employee
 								  select new UtilityDTO_Int
 								  {
 									  Id = employee.Key,
 									  Name = ""
 								  };
-			return timeOffList;
+			return employeeList;
 		}
 		public async Task<IEnumerable<EmployeeTimeOffDaysDTO>> GetEmployeesTimeOff(int year, int unitId)
 		{
@@ -387,21 +387,21 @@ namespace SynoRel.Services
 		/// </summary>
 		public async Task<EmployeeTimeOffDaysDTO> GetTimeOffDaysConfig(int timeoffConfigId, int unitId)
 		{
-			var timeOff = await _context.LeaveManagementEmployeeTimeOffConfigurations.Include(e => e.LeaveManagementTimeOffCalculationMethod).FirstOrDefaultAsync(x => x.Id == timeoffConfigId);
+			var timeOffConfig = await _context.LeaveManagementEmployeeTimeOffConfigurations.Include(e => e.LeaveManagementTimeOffCalculationMethod).FirstOrDefaultAsync(x => x.Id == timeoffConfigId);
 
-			if (timeOff == null)
+			if (timeOffConfig == null)
 			{
 				return null;
 			}
 			EmployeeTimeOffDaysDTO timeOffDays = new EmployeeTimeOffDaysDTO()
 			{
-				Id = timeOff.EmployeeTimeOffDaysId,
-				TotalNoDay = timeOff.NoOfTimeOffDays,
-				LeftNoDays = timeOff.NoOfTimeOffDaysLeft,
-				YearTimeOff = timeOff.YearTimeOff,
-				TimeOffConfigId = timeOff.LeaveManagementConfigTimeOffDaysId,
-				EmploySimpleTimeOffConfigurationId = timeOff.Id,
-				CalculationCode = timeOff.LeaveManagementTimeOffCalculationMethod.CalculationMethodCode
+				Id = timeOffConfig.EmployeeTimeOffDaysId,
+				TotalNoDay = timeOffConfig.NoOfTimeOffDays,
+				LeftNoDays = timeOffConfig.NoOfTimeOffDaysLeft,
+				YearTimeOff = timeOffConfig.YearTimeOff,
+				TimeOffConfigId = timeOffConfig.LeaveManagementConfigTimeOffDaysId,
+				EmploySimpleTimeOffConfigurationId = timeOffConfig.Id,
+				CalculationCode = timeOffConfig.LeaveManagementTimeOffCalculationMethod.CalculationMethodCode
 			};
 			return timeOffDays;
 		}

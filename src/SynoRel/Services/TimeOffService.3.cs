@@ -203,12 +203,12 @@ namespace SynoRel.Services
                 if (timeOff.EndHour != null && timeOff.EndHour == TimeOnly.Parse("00:00:00.000"))
                     timeOff.EndHour = TimeOnly.Parse(PelvavioUtils.GetConfigFieldValue(unitConfig.FieldsSchema, Constants.LM_ConfigQueryField_EndAfternoonDayHour));
 
-                bool timeOffIsNotNull = timeOff.StartHour != null && timeOff.EndHour != null;
+                bool hoursAreSet = timeOff.StartHour != null && timeOff.EndHour != null;
 
                 // For a request on a single date, the length in hours sets the day count: 1 to 3
                 // hours counts as half a day, more than 3 counts as a full day, and under 1 hour
                 // counts as 0. Example: 09:00 to 12:00 gives 0.5.
-                if (timeOffIsNotNull && daysBetween == 0)
+                if (hoursAreSet && daysBetween == 0)
                 {
                     TimeSpan timeIntervalHours = ((TimeOnly)timeOff.EndHour) - ((TimeOnly)timeOff.StartHour);
 
@@ -216,9 +216,9 @@ namespace SynoRel.Services
                     else if (timeIntervalHours.TotalHours > 3) { daysBetween = 1; }
                     else { daysBetween = 0; }
                 }
-                else if(timeOffIsNotNull && ((TimeOnly)timeOff.StartHour).Hour == TimeOnly.Parse(PelvavioUtils.GetConfigFieldValue(unitConfig.FieldsSchema, Constants.LM_ConfigQueryField_StartMorningDayHour)).Hour)
+                else if(hoursAreSet && ((TimeOnly)timeOff.StartHour).Hour == TimeOnly.Parse(PelvavioUtils.GetConfigFieldValue(unitConfig.FieldsSchema, Constants.LM_ConfigQueryField_StartMorningDayHour)).Hour)
                     daysBetween -= 1;
-                else if (timeOffIsNotNull && ((timeOff.TypeId != 15 && timeOff.TypeId != 16 && timeOff.TypeId != 17) && timeOff.EndHour != null && ((TimeOnly)timeOff.EndHour).Hour < TimeOnly.Parse(PelvavioUtils.GetConfigFieldValue(unitConfig.FieldsSchema, Constants.LM_ConfigQueryField_EndAfternoonDayHour)).Hour))
+                else if (hoursAreSet && ((timeOff.TypeId != 15 && timeOff.TypeId != 16 && timeOff.TypeId != 17) && timeOff.EndHour != null && ((TimeOnly)timeOff.EndHour).Hour < TimeOnly.Parse(PelvavioUtils.GetConfigFieldValue(unitConfig.FieldsSchema, Constants.LM_ConfigQueryField_EndAfternoonDayHour)).Hour))
                     daysBetween -= 1;
 
 

@@ -86,9 +86,9 @@ namespace SynoRel.Services
                 }
 
                 // The approver's name is set only if that id is among the loaded people.
-                if (people.TryGetValue(timeOff.authorizedEmployeeId, out var person2))
+                if (people.TryGetValue(timeOff.authorizedEmployeeId, out var authorizedPerson))
                 {
-                    timeOff.authorizedEmployeeName = $"{person2.FirstName} {person2.SecondName} {person2.FirstLastName} {person2.SecondLastName}";
+                    timeOff.authorizedEmployeeName = $"{authorizedPerson.FirstName} {authorizedPerson.SecondName} {authorizedPerson.FirstLastName} {authorizedPerson.SecondLastName}";
                 }
             }
 
