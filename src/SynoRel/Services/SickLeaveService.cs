@@ -455,7 +455,7 @@ namespace SynoRel.Services
         
         public async Task<SickLeaveDTO> GetSickLeaveReCalculationBase(SickLeaveDTO sickLeave, int unitId)
         {
-            int base_100 = 100;
+            int percentageBase = 100;
             //VALORE INDENNITA' G.
             sickLeave.DailyAllowance = Math.Round((Convert.ToInt32(sickLeave.TotalContributionDays) == 0) ? 0 
                 : Convert.ToDecimal(Convert.ToInt32(sickLeave.TotalGrossIncome)) / Convert.ToInt32(sickLeave.TotalContributionDays), 2);
@@ -468,9 +468,9 @@ namespace SynoRel.Services
             sickLeave.LeaveTypeId = certificateCode.LeaveTypeId;
             
             // Decontarea unitatii (barem 5 zile / cc 2/3 --> pana la 3 zile)
-            sickLeave.UnitAllowance = Convert.ToInt32(sickLeave.UnitDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / base_100);
-            sickLeave.HealthFundAllowance = Convert.ToInt32(sickLeave.HealthFundDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / base_100);
-            sickLeave.AccidentFundAllowance = Convert.ToInt32(sickLeave.AccidentFundDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / base_100);
+            sickLeave.UnitAllowance = Convert.ToInt32(sickLeave.UnitDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / percentageBase);
+            sickLeave.HealthFundAllowance = Convert.ToInt32(sickLeave.HealthFundDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / percentageBase);
+            sickLeave.AccidentFundAllowance = Convert.ToInt32(sickLeave.AccidentFundDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / percentageBase);
             sickLeave.SickLeaveAllowance = sickLeave.UnitAllowance + sickLeave.HealthFundAllowance + sickLeave.AccidentFundAllowance;
 
             return sickLeave;
@@ -478,8 +478,7 @@ namespace SynoRel.Services
         
         public async Task<SickLeaveDTO> GetReCalculationMonthlyContributions(SickLeaveDTO sickLeave, int unitId)
         {
-            int base_100 = 100;
-            var oldSickLeave = sickLeave;
+            int percentageBase = 100;
             // SICK LEAVE VALUES
             sickLeave.ReadOnly = false;
             sickLeave.TotalGrossIncome = 0;
@@ -493,7 +492,7 @@ namespace SynoRel.Services
             sickLeave.AccidentFundAllowance = 0;
             sickLeave.MonthlyContributions = sickLeave.MonthlyContributions;
 
-            foreach (var item in oldSickLeave.MonthlyContributions)
+            foreach (var item in sickLeave.MonthlyContributions)
             {
                 if (item.ContributionDays > 0)
                 {
@@ -574,9 +573,9 @@ namespace SynoRel.Services
                 
             sickLeave.LeaveTypeId = certificateCode.LeaveTypeId;
             // Decontarea unitatii (barem 5 zile / cc 2/3 --> pana la 3 zile)
-            sickLeave.UnitAllowance = Convert.ToInt32(sickLeave.UnitDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / base_100);
-            sickLeave.HealthFundAllowance = Convert.ToInt32(sickLeave.HealthFundDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / base_100);
-            sickLeave.AccidentFundAllowance = Convert.ToInt32(sickLeave.AccidentFundDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / base_100);
+            sickLeave.UnitAllowance = Convert.ToInt32(sickLeave.UnitDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / percentageBase);
+            sickLeave.HealthFundAllowance = Convert.ToInt32(sickLeave.HealthFundDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / percentageBase);
+            sickLeave.AccidentFundAllowance = Convert.ToInt32(sickLeave.AccidentFundDays * sickLeave.DailyAllowance * Convert.ToDecimal(sickLeave.Percentage) / percentageBase);
             sickLeave.SickLeaveAllowance = sickLeave.UnitAllowance + sickLeave.HealthFundAllowance + sickLeave.AccidentFundAllowance;
 
             return sickLeave;
