@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using System.Linq.Expressions;
 using SynoRel.DTOs.Employee;
 using SynoRel.Interfaces;
 using PELVAVIOLeaveManagementDB.Models;
@@ -30,7 +29,7 @@ namespace SynoRel.Services
         /// </summary>
         public IQueryable<EmployeeDTO> GetAllEmployees(int unitId, bool onlyActive)
         {
-            var query = GetEmployeeQuerry().Where(e => e.UnitId == unitId) ;
+            var query = GetEmployeeQuery().Where(e => e.UnitId == unitId) ;
 
             if (onlyActive)
             {
@@ -43,7 +42,7 @@ namespace SynoRel.Services
 
         public async Task<EmployeeDTO?> GetByIdAsync(int employeeId)
         {
-            var query = GetEmployeeQuerry().Where(e => e.Id == employeeId);
+            var query = GetEmployeeQuery().Where(e => e.Id == employeeId);
             // Null when no employee has this id. It throws if more than one row matches.
             var employee = await query.SingleOrDefaultAsync();
             return employee;
@@ -53,7 +52,7 @@ namespace SynoRel.Services
         /// This is an inner join, so users without a matching person row never appear. The
         /// projection is built inside the query so that only the listed columns are read.
         /// </summary>
-        private IQueryable<EmployeeDTO> GetEmployeeQuerry()
+        private IQueryable<EmployeeDTO> GetEmployeeQuery()
         {
             return _dbContext.UsersViews
                                .Join(_dbContext.PersonsViews,

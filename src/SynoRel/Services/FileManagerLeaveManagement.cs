@@ -40,18 +40,18 @@ namespace SynoRel.Services
             {
                 // Passing null as the first argument adds the folder without a parent, next to the
                 // other root folders searched above.
-                var folderId = await _documentManagementServices.AddFolder(
+                var folder = await _documentManagementServices.AddFolder(
                     null,
                     CATEGORY_NAME,
                     unitId: unitId,
                     categoryId: categoryId
                 );
-                return folderId.Id;
+                return folder.Id;
             }
             else
             {
-                var folderId = folders.FirstOrDefault(x => x?.Name == CATEGORY_NAME);
-                return folderId?.Id ?? 0;
+                var folder = folders.FirstOrDefault(x => x?.Name == CATEGORY_NAME);
+                return folder?.Id ?? 0;
             }
         }
 
