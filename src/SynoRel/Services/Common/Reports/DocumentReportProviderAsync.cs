@@ -34,13 +34,12 @@ namespace SynoRel.Services.Common.Reports
             }
 
             // The signed-in user is read from the request items under the key "User".
-            _httpContextAccessor.HttpContext.Items.TryGetValue("User", out var userClaim);
-            UserDTO user = userClaim as UserDTO;
+            _httpContextAccessor.HttpContext.Items.TryGetValue("User", out var userObj);
+            UserDTO user = userObj as UserDTO;
             int unitId = user.UnitId ?? 0;
             
             int userId = user.Id;
             int languageId = await _authUserService.GetUserLanguageIdAsync(userId);
-            var idWithQueryString = id;
             // The storage lookup above uses the raw id, but the "Designer" check and the document
             // type use it without its query string, e.g. "Leave/Annual?x=1" becomes
             // "Leave/Annual".

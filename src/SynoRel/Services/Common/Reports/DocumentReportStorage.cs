@@ -108,13 +108,13 @@ namespace SynoRel.Services.Common.Reports
                         {
                             XtraReport r = new XtraReport();
                             r.LoadLayout(ms);
-                            XRLabel? xlb = r.FindControl("lblTitle", true) as XRLabel;
+                            XRLabel? lblTitle = r.FindControl("lblTitle", true) as XRLabel;
                             // CashBook and BankJournal are checked separately. A url containing
                             // both ends with the BankJournal title.
-                            if (url.Contains("CashBook") && xlb != null)
-                                xlb.Text = "Registru de casă";
-                            if (url.Contains("BankJournal") && xlb != null)
-                                xlb.Text = "Jurnal de bancă";
+                            if (url.Contains("CashBook") && lblTitle != null)
+                                lblTitle.Text = "Registru de casă";
+                            if (url.Contains("BankJournal") && lblTitle != null)
+                                lblTitle.Text = "Jurnal de bancă";
 
                             using (MemoryStream ms2 = new MemoryStream())
                             {
