@@ -20,7 +20,7 @@ namespace NorveLin.Services
             _documentManagementServices = documentManagementServices; 
         }
 
-         private async Task<int> GetTasksCategoryId(int unitId)
+         private async Task<int> GetLeaveManagementCategoryId(int unitId)
         {
             // Always zero, so uploads and new folders are given category 0.
             int categoryId = 0;
@@ -28,24 +28,24 @@ namespace NorveLin.Services
             return categoryId;
         }
 
-        private async Task<int> GetTasksFolder(int unitId, int categoryId)
+        private async Task<int> GetLeaveManagementFolder(int unitId, int categoryId)
         {
-            var documentManagementTasksFolders = await _documentManagementServices.GetFoldersByNameFromRoot(unitId, CATEGORY_NAME);
+            var leaveManagementFolders = await _documentManagementServices.GetFoldersByNameFromRoot(unitId, CATEGORY_NAME);
 
             // A null lookup result yields folder 0 and no folder is created.
-            if (documentManagementTasksFolders is null)
+            if (leaveManagementFolders is null)
             {
                 return 0;
             }
 
             // Folders are matched by exact name; x?. skips null entries in the list.
-            if (!documentManagementTasksFolders.Any(x => x?.Name == CATEGORY_NAME))
+            if (!leaveManagementFolders.Any(x => x?.Name == CATEGORY_NAME))
             {
                 // Created at the root (null parent) when the unit has no folder of this name yet.
                 return (await _documentManagementServices.AddFolder(null, CATEGORY_NAME, unitId, categoryId)).Id;
             }
 
-            return documentManagementTasksFolders.FirstOrDefault(x => x?.Name == CATEGORY_NAME)?.Id ?? 0;
+            return leaveManagementFolders.FirstOrDefault(x => x?.Name == CATEGORY_NAME)?.Id ?? 0;
         }
 
         public async Task<FilesFolderListDTO> GetFolderById(
@@ -59,9 +59,9 @@ namespace NorveLin.Services
        
         private async Task<(int? folderId, int? fileId)> UploadFilesToAzure(List<FormFileLikeDTO> files, int unitId, int userId)
         {
-            var categoryId = await GetTasksCategoryId(unitId);
+            var categoryId = await GetLeaveManagementCategoryId(unitId);
             // The folder lookup needs the category id, so the category is resolved first.
-            var folderId = await GetTasksFolder(unitId, categoryId);
+            var folderId = await GetLeaveManagementFolder(unitId, categoryId);
             return await _documentManagementServices.UploadFilesToAzure(folderId, userId, files, categoryId);
         }
 

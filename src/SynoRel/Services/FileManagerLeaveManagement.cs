@@ -13,7 +13,7 @@ namespace SynoRel.Services
         const string CATEGORY_NAME = "LeaveManagement";
         private readonly IDocumentManagementServices _documentManagementServices = documentManagementServices;
 
-        private async Task<int> GetTasksCategoryId(int unitId)
+        private async Task<int> GetLeaveManagementCategoryId(int unitId)
         {
             return 0;
         }
@@ -22,7 +22,7 @@ namespace SynoRel.Services
         /// Finds the folder named CATEGORY_NAME at the unit's root and creates it if it is absent.
         /// Returns 0 when the lookup itself yields null.
         /// </summary>
-        private async Task<int> GetTasksFolder(int unitId, int categoryId)
+        private async Task<int> GetLeaveManagementFolder(int unitId, int categoryId)
         {
             var folders = await _documentManagementServices.GetFoldersByNameFromRoot(
                 unitId,
@@ -70,12 +70,12 @@ namespace SynoRel.Services
             int? physicalStorageId
         )> UploadFilesToAzure(List<FormFileLikeDTO> files, int unitId, int userId)
         {
-            var categoryId = await GetTasksCategoryId(unitId);
+            var categoryId = await GetLeaveManagementCategoryId(unitId);
             // The category id must be resolved first because both folder creation and the upload
             // take it. The folder must exist before the upload so the file lands inside it.
-            var tasksFolderId = await GetTasksFolder(unitId, categoryId);
+            var leaveManagementFolderId = await GetLeaveManagementFolder(unitId, categoryId);
             var file = await _documentManagementServices.UploadFilesToAzure(
-                folderId: tasksFolderId,
+                folderId: leaveManagementFolderId,
                 userId: userId,
                 files: files,
                 categoryId: categoryId
