@@ -28,38 +28,38 @@ namespace NorveLin.DTOs.SubstitutionActions
         /// Both document and ticket collections must be loaded; Count is read on each without a
         /// null check.
         /// </summary>
-        public SubstitutionActionDTO(LeaveManagementSubstitutionAction substitutionActions)
+        public SubstitutionActionDTO(LeaveManagementSubstitutionAction substitutionAction)
         {
-            this.Id = substitutionActions.Id;
-            this.UnitId = substitutionActions.UnitId;
-            this.UserId = substitutionActions.UserId;
-            this.SubstitutionId = substitutionActions.SubstitutionId;
-            this.StatusId = substitutionActions.StatusId;
+            this.Id = substitutionAction.Id;
+            this.UnitId = substitutionAction.UnitId;
+            this.UserId = substitutionAction.UserId;
+            this.SubstitutionId = substitutionAction.SubstitutionId;
+            this.StatusId = substitutionAction.StatusId;
             // The employee id is widened to long, and null is kept as null.
-            this.SubstituteEmployeeId = substitutionActions.SubstituteEmployeeId == null ? null : Convert.ToInt64(substitutionActions.SubstituteEmployeeId);
+            this.SubstituteEmployeeId = substitutionAction.SubstituteEmployeeId == null ? null : Convert.ToInt64(substitutionAction.SubstituteEmployeeId);
             // A null transfer flag is reported as false, so callers can treat both flags as plain
             // yes or no.
-            this.TransferDocuments = substitutionActions.TransferDocuments == null ? false : substitutionActions.TransferDocuments;
-            this.TransferTickets = substitutionActions.TransferTickets == null ? false : substitutionActions.TransferTickets;
-            this.CreationDate = substitutionActions.CreationDate;
-            this.SubstituteStartDate = substitutionActions.SubstituteStartDate;
-            this.SubstituteEndDate = substitutionActions.SubstituteEndDate;
+            this.TransferDocuments = substitutionAction.TransferDocuments == null ? false : substitutionAction.TransferDocuments;
+            this.TransferTickets = substitutionAction.TransferTickets == null ? false : substitutionAction.TransferTickets;
+            this.CreationDate = substitutionAction.CreationDate;
+            this.SubstituteStartDate = substitutionAction.SubstituteStartDate;
+            this.SubstituteEndDate = substitutionAction.SubstituteEndDate;
 
             // The lists are always created, so an action with no documents or tickets gives empty
             // lists rather than null.
             this.DocumentsList = new();
-            if (substitutionActions.LeaveManagementSubstitutionActionDocuments.Count > 0)
+            if (substitutionAction.LeaveManagementSubstitutionActionDocuments.Count > 0)
             {
-                foreach (LeaveManagementSubstitutionActionDocument document in substitutionActions.LeaveManagementSubstitutionActionDocuments.Where(x => x.SubstitutionActionId == substitutionActions.Id))
+                foreach (LeaveManagementSubstitutionActionDocument document in substitutionAction.LeaveManagementSubstitutionActionDocuments.Where(x => x.SubstitutionActionId == substitutionAction.Id))
                 {
                     this.DocumentsList.Add(new UtilityDTO_Int { Id = document.Id });
                 }
             }
 
             this.TicketingList = new();
-            if (substitutionActions.LeaveManagementSubstitutionActionTickets.Count > 0)
+            if (substitutionAction.LeaveManagementSubstitutionActionTickets.Count > 0)
             {
-                foreach (LeaveManagementSubstitutionActionTicket ticket in substitutionActions.LeaveManagementSubstitutionActionTickets.Where(x => x.SubstitutionActionId == substitutionActions.Id))
+                foreach (LeaveManagementSubstitutionActionTicket ticket in substitutionAction.LeaveManagementSubstitutionActionTickets.Where(x => x.SubstitutionActionId == substitutionAction.Id))
                 {
                     this.TicketingList.Add(new UtilityDTO_Int { Id = ticket.TicketId });
                 }
